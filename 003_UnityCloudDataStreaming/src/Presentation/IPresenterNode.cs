@@ -1,0 +1,20 @@
+using Unity.Mathematics;
+using Unity.Cloud.DataStreaming.Runtime;
+using Double4x4 = Unity.Mathematics.double4x4;
+
+namespace Unity.Cloud.DataStreaming.Presentation
+{
+    /// <summary>
+    /// SetTransform accepts either transform values or a full matrix.
+    /// </summary>
+    interface IPresenterNode
+    {
+        string Name { get; set; }
+        TransformValues LocalTransform { get; set; }
+        double4x4 WorldTransform { get; }
+
+        IPresenterObject CreateObject(PresenterObjectType type);
+        void SetTransform(TransformValues transform);
+        void SetTransform(Double4x4 transform);
+    }
+}
