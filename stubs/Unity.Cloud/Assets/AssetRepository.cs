@@ -1,0 +1,202 @@
+// Stand-in for the Cloud SDK's Assets library: the repository and its entities, working over HTTP against the
+// Asset Manager service (stubs/CloudService).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Unity.Cloud.Common;
+
+namespace Unity.Cloud.Assets
+{
+    public interface IAssetRepository
+    {
+        IAsyncEnumerable<IAssetProject> ListAssetProjectsAsync(OrganizationId organizationId, Range range, CancellationToken cancellationToken);
+    }
+
+    public interface IAssetProject
+    {
+        ProjectDescriptor Descriptor { get; }
+        string Name { get; }
+        AssetQueryBuilder QueryAssets();
+    }
+
+    public interface IAsset
+    {
+        AssetDescriptor Descriptor { get; }
+        string Name { get; }
+        IAsyncEnumerable<IDataset> ListDatasetsAsync(Range range, CancellationToken cancellationToken);
+    }
+
+    public interface IDataset
+    {
+        DatasetDescriptor Descriptor { get; }
+        string Name { get; }
+        IEnumerable<string> SystemTags { get; }
+    }
+
+    public static class AssetRepositoryFactory
+    {
+        public static IAssetRepository Create(IServiceHttpClient serviceHttpClient, IServiceHostResolver serviceHostResolver)
+        {
+            return new AssetRepository(new AssetsClient(serviceHttpClient, serviceHostResolver));
+        }
+    }
+
+    /// <summary>
+    /// Builds a query over the assets of one or more projects.
+    /// </summary>
+    public class AssetQueryBuilder
+    {
+        readonly AssetsClient m_Client;
+        readonly ProjectDescriptor[] m_Projects;
+
+        internal AssetQueryBuilder(AssetsClient client, IEnumerable<ProjectDescriptor> projects)
+        {
+            m_Client = client;
+            m_Projects = projects.ToArray();
+        }
+
+        public async IAsyncEnumerable<IAsset> ExecuteAsync([EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            foreach (var project in m_Projects)
+            {
+                var page = await m_Client.GetAsync<Page<AssetJson>>($"projects/{project.ProjectId}/assets", cancellationToken);
+                foreach (var json in page.Results)
+                {
+                    yield return new Asset(m_Client, project, json);
+                }
+            }
+        }
+    }
+
+    sealed class AssetRepository : IAssetRepository
+    {
+        readonly AssetsClient m_Client;
+
+        public AssetRepository(AssetsClient client)
+        {
+            m_Client = client;
+        }
+
+        public async IAsyncEnumerable<IAssetProject> ListAssetProjectsAsync(OrganizationId organizationId, Range range, [EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            var page = await m_Client.GetAsync<Page<ProjectJson>>($"organizations/{organizationId}/projects", cancellationToken);
+            foreach (var json in AssetsClient.Slice(page.Results, range))
+            {
+                yield return new AssetProject(m_Client, new ProjectDescriptor(organizationId, new ProjectId(json.Id)), json);
+            }
+        }
+    }
+
+    sealed class AssetProject : IAssetProject
+    {
+        readonly AssetsClient m_Client;
+
+        public ProjectDescriptor Descriptor { get; }
+        public string Name { get; }
+
+        public AssetProject(AssetsClient client, ProjectDescriptor descriptor, ProjectJson json)
+        {
+            m_Client = client;
+            Descriptor = descriptor;
+            Name = json.Name;
+        }
+
+        public AssetQueryBuilder QueryAssets() => new AssetQueryBuilder(m_Client, new[] { Descriptor });
+    }
+
+    sealed class Asset : IAsset
+    {
+        readonly AssetsClient m_Client;
+
+        public AssetDescriptor Descriptor { get; }
+        public string Name { get; }
+
+        public Asset(AssetsClient client, ProjectDescriptor project, AssetJson json)
+        {
+            m_Client = client;
+            Descriptor = new AssetDescriptor(project, new AssetId(json.Id), new AssetVersion(json.Version));
+            Name = json.Name;
+        }
+
+        public async IAsyncEnumerable<IDataset> ListDatasetsAsync(Range range, [EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            var page = await m_Client.GetAsync<Page<DatasetJson>>($"{Descriptor.Path}/datasets", cancellationToken);
+            foreach (var json in AssetsClient.Slice(page.Results, range))
+            {
+                yield return new Dataset(Descriptor, json);
+            }
+        }
+    }
+
+    sealed class Dataset : IDataset
+    {
+        public DatasetDescriptor Descriptor { get; }
+        public string Name { get; }
+        public IEnumerable<string> SystemTags { get; }
+
+        public Dataset(AssetDescriptor asset, DatasetJson json)
+        {
+            Descriptor = new DatasetDescriptor(asset, new DatasetId(json.Id));
+            Name = json.Name;
+            SystemTags = json.SystemTags ?? new List<string>();
+        }
+    }
+
+    /// <summary>
+    /// Sends the Asset Manager requests, relative to the service's assets path.
+    /// </summary>
+    sealed class AssetsClient
+    {
+        const string k_BasePath = "/assets/v1/";
+
+        readonly IServiceHttpClient m_ServiceHttpClient;
+        readonly IServiceHostResolver m_ServiceHostResolver;
+
+        public AssetsClient(IServiceHttpClient serviceHttpClient, IServiceHostResolver serviceHostResolver)
+        {
+            m_ServiceHttpClient = serviceHttpClient;
+            m_ServiceHostResolver = serviceHostResolver;
+        }
+
+        public string GetUri(string path) => m_ServiceHostResolver.GetResolvedRequestUri(k_BasePath + path);
+
+        public Task<T> GetAsync<T>(string path, CancellationToken cancellationToken)
+        {
+            return m_ServiceHttpClient.GetJsonAsync<T>(GetUri(path), cancellationToken: cancellationToken);
+        }
+
+        public static IEnumerable<T> Slice<T>(List<T> items, Range range)
+        {
+            var (offset, length) = range.GetOffsetAndLength(items.Count);
+            return items.Skip(offset).Take(length);
+        }
+    }
+
+    class Page<T>
+    {
+        public List<T> Results { get; set; } = new List<T>();
+    }
+
+    class ProjectJson
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    class AssetJson
+    {
+        public string Id { get; set; }
+        public string Version { get; set; }
+        public string Name { get; set; }
+    }
+
+    class DatasetJson
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public List<string> SystemTags { get; set; }
+    }
+}
