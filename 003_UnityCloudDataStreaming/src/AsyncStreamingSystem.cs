@@ -12,7 +12,7 @@ namespace Unity.Cloud.DataStreaming
 {
     sealed partial class AsyncStreamingSystem : IStreamingSystem
     {
-        static readonly UCLogger k_Logger = LoggerProvider.GetLogger<StreamingSystem>();
+        static readonly UCLogger k_Logger = LoggerProvider.GetLogger<AsyncStreamingSystem>();
 
         public event Action OnBeginProcessing;
 

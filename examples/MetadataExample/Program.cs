@@ -80,4 +80,6 @@ sealed class OtherDataset(DatasetDescriptor descriptor, IDataset dataset) : IDat
     public DatasetDescriptor Descriptor { get; } = descriptor;
     public string Name => dataset.Name;
     public IEnumerable<string> SystemTags => dataset.SystemTags;
+    public Task<IFile> GetFileAsync(string filePath, CancellationToken cancellationToken) => dataset.GetFileAsync(filePath, cancellationToken);
+    public Uri GetFileUrl(string filePath) => dataset.GetFileUrl(filePath);
 }

@@ -25,6 +25,21 @@ public static class CloudServiceHost
         app.MapGet($"{k_Assets}/projects/{{projectId}}/assets/{{assetId}}/versions/{{version}}/datasets", (string projectId, string assetId, string version) =>
             catalog.FindAsset(projectId, assetId, version) is { } asset ? Page(asset.Datasets) : Results.NotFound());
 
+        const string asset = k_Assets + "/projects/{projectId}/assets/{assetId}/versions/{version}";
+        app.MapGet(asset + "/files/{**path}", (string projectId, string assetId, string version, string path) =>
+            catalog.FindAsset(projectId, assetId, version) is { } found && catalog.FileInfo(found, null, path) is { } info ? Results.Json(info, Catalog.JsonOptions) : Results.NotFound());
+        app.MapGet(asset + "/datasets/{datasetId}/files/{**path}", (HttpRequest request, string projectId, string assetId, string version, string datasetId, string path) =>
+        {
+            if (catalog.FindAsset(projectId, assetId, version) is not { } found || catalog.FileInfo(found, datasetId, path) is not { } info)
+                return Results.NotFound();
+            if (request.Query["info"] == "true")
+                return Results.Json(info, Catalog.JsonOptions);
+            if (request.Query["url"] == "true")
+                return Results.Json(new { location = $"{request.Scheme}://{request.Host}/storage/v1/{datasetId}/{path}" });
+            return catalog.Download(datasetId, path);
+        });
+        app.MapGet("/storage/v1/{datasetId}/{**path}", (string datasetId, string path) => catalog.Download(datasetId, path));
+
         app.MapGet(k_Metadata + "/keys", (string projectId, string assetId, string version, string datasetId) =>
             catalog.LoadMetadata(projectId, assetId, version, datasetId) is { } instances
                 ? Results.Json(new { keys = MetadataQuery.Keys(instances) })
@@ -64,6 +79,42 @@ public sealed class Catalog
 
     public AssetJson? FindAsset(string projectId, string assetId, string version) =>
         Assets.FirstOrDefault(a => a.ProjectId == projectId && a.Id == assetId && a.Version == version);
+
+    /// <summary>
+    /// The path and the ids of the datasets of an asset holding a file (only <paramref name="datasetId"/> when given),
+    /// or null when none does.
+    /// </summary>
+    public object? FileInfo(AssetJson asset, string? datasetId, string path)
+    {
+        var ids = asset.Datasets.Where(d => (datasetId == null || d.Id == datasetId) && File.Exists(FilePath(d.Id, path))).Select(d => d.Id).ToList();
+        return ids.Count == 0 ? null : new { path, datasetIds = ids };
+    }
+
+    /// <summary>
+    /// A file of a dataset with its content type; byte ranges are answered 206.
+    /// </summary>
+    public IResult Download(string datasetId, string path)
+    {
+        var file = FilePath(datasetId, path);
+        if (!File.Exists(file))
+            return Results.NotFound();
+        var contentType = Path.GetExtension(file).ToLowerInvariant() switch
+        {
+            ".json" => "application/json",
+            ".glb" => "model/gltf-binary",
+            ".gltf" => "model/gltf+json",
+            ".png" => "image/png",
+            _ => "application/octet-stream",
+        };
+        return Results.File(file, contentType, enableRangeProcessing: true);
+    }
+
+    string FilePath(string datasetId, string path)
+    {
+        var root = Path.GetFullPath(Path.Combine(m_Folder, "files", datasetId));
+        var file = Path.GetFullPath(Path.Combine(root, path));
+        return file.StartsWith(root + Path.DirectorySeparatorChar) ? file : "";
+    }
 
     /// <summary>
     /// The metadata instances of a dataset, or null when the dataset is unknown.

@@ -54,6 +54,8 @@ namespace Unity.Mathematics
 
         public static float abs(float v) => Math.Abs(v);
 
+        public static double3 abs(double3 v) => new double3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
+
         public static double sqrt(double v) => Math.Sqrt(v);
 
         public static double clamp(double v, double lo, double hi) => Math.Max(lo, Math.Min(hi, v));

@@ -8,11 +8,9 @@ namespace Tests.Metadata;
 [Collection(CloudCollection.Name)]
 public sealed class MetadataTests(CloudServiceFixture cloud)
 {
-    async Task<IMetadataRepository> CreateRepositoryAsync(string datasetId = null)
+    async Task<IMetadataRepository> CreateRepositoryAsync()
     {
         var dataset = await cloud.GetDatasetAsync("Streamable");
-        if (datasetId != null)
-            dataset = new RenamedDataset(new DatasetDescriptor(dataset.Descriptor.AssetDescriptor, new DatasetId(datasetId)));
         return new MetadataRepositoryFactory().Create(dataset, cloud.ServiceHttpClient, cloud.ServiceHostResolver);
     }
 
@@ -95,7 +93,8 @@ public sealed class MetadataTests(CloudServiceFixture cloud)
     [Fact]
     public async Task UnknownDatasetGivesEmptyResults()
     {
-        var repository = await CreateRepositoryAsync("00000000-0000-0000-0000-000000000000");
+        var path = (await MetadataPathAsync()).Replace("3f2e1d0c-b4a5-4c6d-9e8f-7a6b5c4d3e2f", "00000000-0000-0000-0000-000000000000");
+        var repository = new MetadataRepositoryFactory().Create(cloud.ServiceHttpClient, new Uri(cloud.ServiceHostResolver.GetResolvedRequestUri(path)));
 
         Assert.Empty(await repository.GetAllPathsAsync());
         Assert.Empty(await NamesAsync(repository.Query()));
@@ -105,12 +104,5 @@ public sealed class MetadataTests(CloudServiceFixture cloud)
     {
         var d = (await cloud.GetDatasetAsync("Streamable")).Descriptor;
         return $"/assets/metadata/v1beta2/projects/{d.ProjectId}/assets/{d.AssetId}/versions/{d.AssetVersion}/datasets/{d.DatasetId}/";
-    }
-
-    sealed class RenamedDataset(DatasetDescriptor descriptor) : IDataset
-    {
-        public DatasetDescriptor Descriptor { get; } = descriptor;
-        public string Name => "renamed";
-        public IEnumerable<string> SystemTags => Array.Empty<string>();
     }
 }

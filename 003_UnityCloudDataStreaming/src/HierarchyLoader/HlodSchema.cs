@@ -86,8 +86,8 @@ namespace Unity.Cloud.DataStreaming.HierarchyLoader
 
                 var center = new double3(volume[0], volume[1], volume[2]);
                 var radius = volume[3];
-                // The radius is passed as the size, which is half the full width of the sphere.
-                return DoubleBounds.Transform3x4(new DoubleBounds(center, new double3(radius, radius, radius)), transform);
+                // The size is the sphere's full width, twice its radius.
+                return DoubleBounds.Transform3x4(new DoubleBounds(center, 2 * new double3(radius, radius, radius)), transform);
             }
 
             /// <summary>

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Unity.Cloud.DataStreaming.Scheduling
 {
     /// <summary>
-    /// Background work goes to the thread pool. Any other constraint posts the work to the given
+    /// Work with no constraint goes to the thread pool. MainThread work is posted to the given
     /// synchronization context.
     /// </summary>
     class TaskRunner : ITaskRunner
@@ -17,7 +17,7 @@ namespace Unity.Cloud.DataStreaming.Scheduling
 
         public Task Run(Action action, TaskConstraint constraint, CancellationToken token)
         {
-            if (constraint == TaskConstraint.Background)
+            if (constraint == TaskConstraint.None)
             {
                 return RunInBackgroundAsync(action, token);
             }
@@ -51,7 +51,7 @@ namespace Unity.Cloud.DataStreaming.Scheduling
 
         public Task<TResult> Run<TResult>(Func<TResult> func, TaskConstraint constraint, CancellationToken token)
         {
-            if (constraint == TaskConstraint.Background)
+            if (constraint == TaskConstraint.None)
             {
                 return RunInBackgroundAsync(func, token);
             }
@@ -79,7 +79,7 @@ namespace Unity.Cloud.DataStreaming.Scheduling
 
         public Task Run(Func<Task> func, TaskConstraint constraint, CancellationToken token)
         {
-            if (constraint == TaskConstraint.Background)
+            if (constraint == TaskConstraint.None)
             {
                 return RunInBackgroundAsync(func, token);
             }

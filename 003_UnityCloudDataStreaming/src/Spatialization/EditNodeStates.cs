@@ -4,21 +4,6 @@ using Unity.Cloud.DataStreaming.Memory;
 
 namespace Unity.Cloud.DataStreaming.Spatialization
 {
-    interface IEditNodeStates : IEditCurrentState, IEditTargetState
-    {
-        bool WasLoaded(NodeId nodeId);
-
-        void SetWasLoaded(NodeId nodeId, bool value);
-
-        bool HasExtraTilesets(NodeId nodeId);
-
-        void SetHasExtraTilesets(NodeId nodeId, bool value);
-
-        ResourceRequest GetLoadingCost(NodeId nodeId);
-
-        void SetLoadingCost(NodeId nodeId, ResourceRequest cost);
-    }
-
     class EditNodeStates : IEditNodeStates
     {
         const int k_InitialDetailNodeCapacity = 1000;

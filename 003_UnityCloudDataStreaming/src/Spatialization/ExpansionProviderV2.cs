@@ -200,7 +200,7 @@ namespace Unity.Cloud.DataStreaming.Spatialization
                 // On failure the budget change made when the target was built is undone:
                 // expansions acquired their cost up front and collapses released theirs, so the
                 // reverse operation runs here and no node state is touched.
-                if (code != ExpansionCode.Success)
+                if (code != ExpansionCode.Complete)
                 {
                     if (target.IsExpanding)
                     {
@@ -331,9 +331,9 @@ namespace Unity.Cloud.DataStreaming.Spatialization
             }
 
             var target = new ExpansionTarget(
-                name: this,
+                provider: this,
                 node: targetData.Node,
-                cost: targetData.Cost,
+                initialCost: targetData.Cost,
                 isExpanding: targetData.IsExpanding,
                 unloadingNodes: targetData.UnloadingNodes,
                 nodesToDisplay: targetData.NodesToDisplay,

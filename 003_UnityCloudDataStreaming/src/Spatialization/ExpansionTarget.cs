@@ -118,7 +118,7 @@ namespace Unity.Cloud.DataStreaming.Spatialization
 
             foreach (ExpansionTarget dependency in m_Dependencies)
             {
-                if (await dependency.WaitResultAsync() != ExpansionCode.Success)
+                if (await dependency.WaitResultAsync() != ExpansionCode.Complete)
                 {
                     return true;
                 }

@@ -1,4 +1,5 @@
 using Unity.Cloud.DataStreaming.Decoding;
+using Unity.Cloud.DataStreaming.Memory;
 
 namespace Unity.Cloud.DataStreaming.Spatialization
 {
@@ -9,6 +10,12 @@ namespace Unity.Cloud.DataStreaming.Spatialization
         /// </summary>
         bool WasLoaded(NodeId nodeId);
         void SetWasLoaded(NodeId nodeId, bool value);
+
+        bool HasExtraTilesets(NodeId nodeId);
+        void SetHasExtraTilesets(NodeId nodeId, bool value);
+
+        ResourceRequest GetLoadingCost(NodeId nodeId);
+        void SetLoadingCost(NodeId nodeId, ResourceRequest cost);
 
         NodeId AddNode(NodeId parentId, NodeData data);
     }

@@ -3,7 +3,7 @@ using Unity.Cloud.DataStreaming.Runtime;
 
 namespace Unity.Cloud.DataStreaming.Utilities
 {
-    class StageObserverCollection : IStageObserverCollection
+    class StageObserverCollection : IStageObserverCollection, IReadOnlyCollection<IStageObserver>
     {
         readonly List<IStageObserver> m_Observers = new();
 

@@ -27,6 +27,7 @@ namespace Unity.Cloud.Assets
         AssetDescriptor Descriptor { get; }
         string Name { get; }
         IAsyncEnumerable<IDataset> ListDatasetsAsync(Range range, CancellationToken cancellationToken);
+        Task<IFile> GetFileAsync(string filePath, CancellationToken cancellationToken);
     }
 
     public interface IDataset
@@ -34,6 +35,14 @@ namespace Unity.Cloud.Assets
         DatasetDescriptor Descriptor { get; }
         string Name { get; }
         IEnumerable<string> SystemTags { get; }
+        Task<IFile> GetFileAsync(string filePath, CancellationToken cancellationToken);
+        Uri GetFileUrl(string filePath);
+    }
+
+    public interface IFile
+    {
+        FileDescriptor Descriptor { get; }
+        IAsyncEnumerable<IDataset> GetLinkedDatasetsAsync(Range range, CancellationToken cancellationToken);
     }
 
     public static class AssetRepositoryFactory
@@ -126,22 +135,77 @@ namespace Unity.Cloud.Assets
             var page = await m_Client.GetAsync<Page<DatasetJson>>($"{Descriptor.Path}/datasets", cancellationToken);
             foreach (var json in AssetsClient.Slice(page.Results, range))
             {
-                yield return new Dataset(Descriptor, json);
+                yield return new Dataset(m_Client, Descriptor, json);
             }
+        }
+
+        /// <summary>
+        /// The file at this path in any dataset of the asset; throws <see cref="NotFoundException"/> when none has it.
+        /// </summary>
+        public async Task<IFile> GetFileAsync(string filePath, CancellationToken cancellationToken)
+        {
+            var json = await m_Client.GetAsync<FileJson>($"{Descriptor.Path}/files/{filePath}?info=true", cancellationToken);
+            return new AssetFile(m_Client, new DatasetDescriptor(Descriptor, new DatasetId(json.DatasetIds[0])), json);
         }
     }
 
     sealed class Dataset : IDataset
     {
+        readonly AssetsClient m_Client;
+
         public DatasetDescriptor Descriptor { get; }
         public string Name { get; }
         public IEnumerable<string> SystemTags { get; }
 
-        public Dataset(AssetDescriptor asset, DatasetJson json)
+        public Dataset(AssetsClient client, AssetDescriptor asset, DatasetJson json)
         {
+            m_Client = client;
             Descriptor = new DatasetDescriptor(asset, new DatasetId(json.Id));
             Name = json.Name;
             SystemTags = json.SystemTags ?? new List<string>();
+        }
+
+        /// <summary>
+        /// Throws <see cref="NotFoundException"/> when the dataset has no such file.
+        /// </summary>
+        public async Task<IFile> GetFileAsync(string filePath, CancellationToken cancellationToken)
+        {
+            var json = await m_Client.GetAsync<FileJson>($"{Descriptor.Path}/files/{filePath}?info=true", cancellationToken);
+            return new AssetFile(m_Client, Descriptor, json);
+        }
+
+        /// <summary>
+        /// The library link of a file; fetching it with url=true answers the file's download location.
+        /// </summary>
+        public Uri GetFileUrl(string filePath) => new Uri(m_Client.GetUri($"{Descriptor.Path}/files/{filePath}"));
+    }
+
+    sealed class AssetFile : IFile
+    {
+        readonly AssetsClient m_Client;
+        readonly FileJson m_Json;
+
+        public FileDescriptor Descriptor { get; }
+
+        public AssetFile(AssetsClient client, DatasetDescriptor dataset, FileJson json)
+        {
+            m_Client = client;
+            m_Json = json;
+            Descriptor = new FileDescriptor(dataset, json.Path);
+        }
+
+        /// <summary>
+        /// The datasets of the asset that hold this file.
+        /// </summary>
+        public async IAsyncEnumerable<IDataset> GetLinkedDatasetsAsync(Range range, [EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            var asset = Descriptor.DatasetDescriptor.AssetDescriptor;
+            var page = await m_Client.GetAsync<Page<DatasetJson>>($"{asset.Path}/datasets", cancellationToken);
+            var linked = page.Results.Where(d => m_Json.DatasetIds.Contains(d.Id)).ToList();
+            foreach (var json in AssetsClient.Slice(linked, range))
+            {
+                yield return new Dataset(m_Client, asset, json);
+            }
         }
     }
 
@@ -191,6 +255,12 @@ namespace Unity.Cloud.Assets
         public string Id { get; set; }
         public string Version { get; set; }
         public string Name { get; set; }
+    }
+
+    class FileJson
+    {
+        public string Path { get; set; }
+        public List<string> DatasetIds { get; set; } = new List<string>();
     }
 
     class DatasetJson

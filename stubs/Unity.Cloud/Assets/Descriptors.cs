@@ -65,4 +65,20 @@ namespace Unity.Cloud.Assets
 
         internal string Path => $"{AssetDescriptor.Path}/datasets/{DatasetId}";
     }
+
+    public readonly struct FileDescriptor : IEquatable<FileDescriptor>
+    {
+        public DatasetDescriptor DatasetDescriptor { get; }
+        public string Path { get; }
+
+        public FileDescriptor(DatasetDescriptor datasetDescriptor, string path)
+        {
+            DatasetDescriptor = datasetDescriptor;
+            Path = path;
+        }
+
+        public bool Equals(FileDescriptor other) => DatasetDescriptor.Equals(other.DatasetDescriptor) && Path == other.Path;
+        public override bool Equals(object obj) => obj is FileDescriptor other && Equals(other);
+        public override int GetHashCode() => HashCode.Combine(DatasetDescriptor, Path);
+    }
 }
