@@ -400,16 +400,15 @@ namespace Unity.Cloud.CSEDemo
         {
             switch (state)
             {
-                case AuthenticationState.SignedIn:
+                case AuthenticationState.LoggedIn:
                 {
                     Debug.Log("Retrieving organisations");
                     _ = GetOrganisations();
                     break;
                 }
-                case AuthenticationState.Expired:
-                case AuthenticationState.SignedOut:
+                case AuthenticationState.LoggedOut:
                 {
-                    // On sign-out or expiry all cached lists and selections are dropped. In-flight
+                    // On sign-out all cached lists and selections are dropped. In-flight
                     // searches and requests are cancelled so they cannot publish stale results.
                     m_AllOrganisations?.Clear();
                     m_AllAssetProjects?.Clear();

@@ -38,13 +38,14 @@ namespace Unity.Cloud.CSEDemo
             // m_Stage stays null until a stage is created, so calling GroundObject before that
             // throws.
             PlatformServices.DataStreamer.StageCreated.Subscribe(stage => { m_Stage = stage; });
-            PlatformServices.DataStreamer.StageCreated.Unsubscribe(_ => { m_Stage = null; });
+            PlatformServices.DataStreamer.StageDestroyed.Subscribe(() => { m_Stage = null; });
         }
 
         // Controls the size of the grid cells
         public void SetGridSize(float gridSize)
         {
             // This edits the shared material, so every renderer using it shows the new grid size.
+            m_GridSize = gridSize;
             m_Material = GetComponent<MeshRenderer>().sharedMaterial;
             
             // Adjust size due to shader scaling

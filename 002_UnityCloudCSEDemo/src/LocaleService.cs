@@ -29,9 +29,10 @@ namespace Unity.Cloud.CSEDemo
         {
             if (locale == EnglishLocaleCode || locale == JapaneseLocaleCode)
             {
-                // Only the stored preference changes; CurrentLocale stays as it was until
-                // Initialize runs again, so the notice still shows in the old language.
+                // The stored preference and CurrentLocale change together, so the notice shows in
+                // the new language.
                 PlayerPrefs.SetString(k_LocaleKey, locale);
+                CurrentLocale = locale;
                 Dialog.DisplayInfo(GetString(k_LanguageChangeName));
             }
             else

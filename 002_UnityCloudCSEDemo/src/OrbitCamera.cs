@@ -236,7 +236,7 @@ namespace Unity.Cloud.CSEDemo
                 m_Stage = stage;
             });
             
-            PlatformServices.DataStreamer.StageCreated.Unsubscribe(_ =>
+            PlatformServices.DataStreamer.StageDestroyed.Subscribe(() =>
             {
                 m_Stage = null;
             });

@@ -231,7 +231,7 @@ namespace Unity.Cloud.CSEDemo
 
             // Uses the current tab index rather than the unbound index, keeping the selected panel
             // visible while tabs are rebuilt.
-            if (m_currentExistingToolPanels.TryGetValue(toolData[m_ToolTabs.tabIndex], out var visualElement))
+            if (m_currentExistingToolPanels.TryGetValue(toolData[m_ToolTabs.value], out var visualElement))
             {
                 visualElement.style.display = DisplayStyle.Flex;
             }
@@ -245,7 +245,7 @@ namespace Unity.Cloud.CSEDemo
             }
             // Re-marks the selected tab on every rebind, since rebuilding the item list recreates
             // the tab items.
-            tabItem.selected = m_ToolTabs.tabIndex == index;
+            tabItem.selected = m_ToolTabs.value == index;
         }
 
         void OnToolActiveChanged(StreamingToolAsset toolAsset, bool active)

@@ -81,4 +81,20 @@ namespace Unity.Cloud.Assets
         public override bool Equals(object obj) => obj is FileDescriptor other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(DatasetDescriptor, Path);
     }
+
+    public readonly struct CollectionDescriptor : IEquatable<CollectionDescriptor>
+    {
+        public ProjectDescriptor ProjectDescriptor { get; }
+        public string Path { get; }
+
+        public CollectionDescriptor(ProjectDescriptor projectDescriptor, string path)
+        {
+            ProjectDescriptor = projectDescriptor;
+            Path = path;
+        }
+
+        public bool Equals(CollectionDescriptor other) => ProjectDescriptor.Equals(other.ProjectDescriptor) && Path == other.Path;
+        public override bool Equals(object obj) => obj is CollectionDescriptor other && Equals(other);
+        public override int GetHashCode() => HashCode.Combine(ProjectDescriptor, Path);
+    }
 }

@@ -59,6 +59,33 @@ namespace Unity.Cloud.Common
         Task AddAuthorization(HttpHeaders headers);
     }
 
+    public readonly struct AppId
+    {
+        readonly string m_Value;
+        public AppId(string value) { m_Value = value; }
+        public override string ToString() => m_Value ?? string.Empty;
+    }
+
+    /// <summary>
+    /// Gives the id of the app sending requests.
+    /// </summary>
+    public interface IAppIdProvider
+    {
+        AppId GetAppId();
+    }
+
+    /// <summary>
+    /// Sets the authorization header of a request.
+    /// </summary>
+    public static class ServiceHeaderUtils
+    {
+        public static void AddAuthorization(HttpHeaders headers, string value, string scheme)
+        {
+            headers.Remove("Authorization");
+            headers.TryAddWithoutValidation("Authorization", $"{scheme} {value}");
+        }
+    }
+
     /// <summary>
     /// Resolves a service path to a full URI on the service host.
     /// </summary>
@@ -77,8 +104,8 @@ namespace Unity.Cloud.Common
         readonly IServiceAuthorizer m_ServiceAuthorizer;
         readonly (string Name, string Value)[] m_Headers;
 
-        public ServiceHttpClient(IHttpClient httpClient, IServiceAuthorizer serviceAuthorizer, object appIdProvider)
-            : this(httpClient, serviceAuthorizer, Array.Empty<(string, string)>())
+        public ServiceHttpClient(IHttpClient httpClient, IServiceAuthorizer serviceAuthorizer, IAppIdProvider appIdProvider)
+            : this(httpClient, serviceAuthorizer, appIdProvider == null ? Array.Empty<(string, string)>() : new[] { ("X-Unity-Cloud-App-Id", appIdProvider.GetAppId().ToString()) })
         {
         }
 

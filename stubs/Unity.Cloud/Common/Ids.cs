@@ -52,4 +52,14 @@ namespace Unity.Cloud.Common
         public override int GetHashCode() => m_Value?.GetHashCode() ?? 0;
         public override string ToString() => m_Value ?? string.Empty;
     }
+
+    public readonly struct UserId : IEquatable<UserId>
+    {
+        readonly string m_Value;
+        public UserId(string value) { m_Value = value; }
+        public bool Equals(UserId other) => m_Value == other.m_Value;
+        public override bool Equals(object obj) => obj is UserId other && Equals(other);
+        public override int GetHashCode() => m_Value?.GetHashCode() ?? 0;
+        public override string ToString() => m_Value ?? string.Empty;
+    }
 }

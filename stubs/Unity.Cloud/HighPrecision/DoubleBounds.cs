@@ -87,5 +87,8 @@ namespace Unity.Cloud.HighPrecision.Runtime
             Origin = origin;
             Direction = direction;
         }
+
+        /// <summary>The point at <paramref name="distance"/> along the ray.</summary>
+        public double3 GetPoint(double distance) => Origin + Direction * distance;
     }
 }
