@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Unity.AppUI.UI;
 using UnityEngine.UIElements;
+using TextField = UnityEngine.UIElements.TextField;
 
 namespace Unity.Cloud.CSEDemo
 {

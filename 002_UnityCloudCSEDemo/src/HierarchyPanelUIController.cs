@@ -3,6 +3,7 @@ using System.Linq;
 using Unity.AppUI.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Button = UnityEngine.UIElements.Button;
 
 namespace Unity.Cloud.CSEDemo
 {

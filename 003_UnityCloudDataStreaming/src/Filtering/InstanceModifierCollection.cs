@@ -73,7 +73,7 @@ namespace Unity.Cloud.DataStreaming.Filtering
         public IReadOnlyCollection<RenderObjectId> Roots { get; }
     }
 
-    sealed class InstanceModifierCollection : IInstanceModifierCollection // Hidden from API, do not expose.
+    sealed class InstanceModifierCollection : IInstanceModifierCollection, IReadOnlyCollection<InstanceModifier> // Hidden from API, do not expose.
     {
         // The ordered collection of instance modifiers.
         readonly List<InstanceModifier> m_Modifiers = new();

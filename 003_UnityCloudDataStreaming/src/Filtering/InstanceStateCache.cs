@@ -329,6 +329,11 @@ namespace Unity.Cloud.DataStreaming.Filtering
                 ModelId = modelStream;
             }
 
+            public bool Equals(InstanceKey other)
+            {
+                return InstanceId == other.InstanceId && ModelId == other.ModelId;
+            }
+
             public override bool Equals(object obj)
             {
                 return obj is InstanceKey key && Equals(key);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Unity.Cloud.Common;
 using Unity.Cloud.DataStreaming.Picking;
 using Unity.Cloud.DataStreaming.Shading;
 using Unity.Cloud.DataStreaming.Utilities;

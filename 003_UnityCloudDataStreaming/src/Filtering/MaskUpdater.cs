@@ -14,24 +14,6 @@ using UnityEngine;
 
 namespace Unity.Cloud.DataStreaming.Filtering
 {
-    struct ModifierInstanceBatch
-    {
-        public IEnumerable<InstanceCommand> Commands { get; }
-        public ModifierInstanceBatch(IEnumerable<InstanceCommand> commands)
-        {
-            Commands = commands;
-        }
-    }
-
-    struct ModifierRenderObjectBatch
-    {
-        public IEnumerable<RenderObjectCommand> Commands { get; }
-        public ModifierRenderObjectBatch(IEnumerable<RenderObjectCommand> commands)
-        {
-            Commands = commands;
-        }
-    }
-
     /// <summary>
     /// Receives instance transitions and passes them to registered modifiers, then rebuilds the
     /// masks that drive per-instance highlight and visibility.
@@ -104,6 +86,47 @@ namespace Unity.Cloud.DataStreaming.Filtering
             ModelStreamId modelStreamId, IEnumerable<InstanceId> instances, bool visibility, Action completed)
         {
             m_Cache.SetVisibility(modelStreamId, instances, visibility, completed);
+        }
+
+        /// <summary>
+        /// The asynchronous follow-up is started when the masks applying the change are swapped
+        /// in; the swap does not wait for the task it returns.
+        /// </summary>
+        void IInstanceUpdater.SetHighlight(
+            ModelStreamId modelStreamId, IEnumerable<InstanceId> instances, Color32 highlight, Func<Task> func)
+        {
+            m_Cache.SetHighlight(modelStreamId, instances, highlight, func == null ? null : () => func());
+        }
+
+        void IInstanceUpdater.SetVisibility(
+            ModelStreamId modelStreamId, IEnumerable<InstanceId> instances, bool visibility, Func<Task> func)
+        {
+            m_Cache.SetVisibility(modelStreamId, instances, visibility, func == null ? null : () => func());
+        }
+
+        /// <summary>
+        /// The render object hooks keyed by RenderObjectId are not served here: render objects come
+        /// through AddRenderObject and RemoveRenderObject, and their display changes and mask
+        /// updates through UpdateMasksAsync.
+        /// </summary>
+        void IInstanceUpdater.OnLoad(RenderObjectId id, RenderObjectData data)
+        {
+            throw new NotSupportedException();
+        }
+
+        void IInstanceUpdater.OnUnload(RenderObjectId id)
+        {
+            throw new NotSupportedException();
+        }
+
+        void IInstanceUpdater.OnUpdateVisibility(RenderObjectId id, bool visibility)
+        {
+            throw new NotSupportedException();
+        }
+
+        void IInstanceUpdater.Update(ModelStreamId id)
+        {
+            throw new NotSupportedException();
         }
 
         /// <summary>

@@ -61,7 +61,7 @@ namespace Unity.Cloud.DataStreaming.Utilities
         }
 #endif
 
-        internal static void DisplayGameObject(UnityEngine.Object gameObject, bool visible)
+        internal static void DisplayGameObject(this UnityEngine.Object gameObject, bool visible)
         {
             var flags = visible ? UnityEngine.HideFlags.DontSave : (UnityEngine.HideFlags.HideInHierarchy | UnityEngine.HideFlags.HideInInspector | UnityEngine.HideFlags.DontSave);
             gameObject.hideFlags = flags;

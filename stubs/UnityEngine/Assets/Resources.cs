@@ -47,13 +47,15 @@ namespace UnityEngine
     /// <item>Material: a ".json" object with "shader" (a shader name), and optionally "floats"
     /// (name → number), "colors" and "vectors" (name → [x, y, z, w]), "keywords" (names) and
     /// "tags" (name → value).</item>
+    /// <item>VisualTreeAsset, StyleSheet and InputActionAsset: a ".uxml", ".uss" or ".inputactions"
+    /// (or ".json") file in its own format (ResourceFileTypes.cs).</item>
     /// </list>
     /// <para>
     /// The same path and type give the same object until it is destroyed. <see cref="Register"/>
     /// puts an object the host made under a path, ahead of the files.
     /// </para>
     /// </summary>
-    public static class Resources
+    public static partial class Resources
     {
         static readonly Dictionary<string, Object> k_Registered = new Dictionary<string, Object>(StringComparer.Ordinal);
         static readonly Dictionary<(string file, Type type), Object> k_Loaded = new Dictionary<(string, Type), Object>();
@@ -127,7 +129,9 @@ namespace UnityEngine
                     .OrderBy(f => Path.GetExtension(f) == ".json" ? 0 : Path.GetExtension(f) == ".txt" ? 1 : 2)
                     .ThenBy(f => f, StringComparer.Ordinal)
                     .ToList();
-                var match = WantsJson(type) ? candidates.FirstOrDefault(f => Path.GetExtension(f) == ".json") : candidates.FirstOrDefault();
+                var preferred = PreferredExtensions(type);
+                var match = preferred != null ? candidates.FirstOrDefault(f => preferred.Contains(Path.GetExtension(f)))
+                    : WantsJson(type) ? candidates.FirstOrDefault(f => Path.GetExtension(f) == ".json") : candidates.FirstOrDefault();
                 if (match != null)
                 {
                     return match;
@@ -164,6 +168,11 @@ namespace UnityEngine
             if (type == typeof(Object) || typeof(TextAsset).IsAssignableFrom(type))
             {
                 return new TextAsset(File.ReadAllBytes(file));
+            }
+
+            if (PreferredExtensions(type) != null)
+            {
+                return LoadByExtension(file, type);
             }
 
             var json = JObject.Parse(File.ReadAllText(file));

@@ -17,7 +17,7 @@ namespace UnityEngine
     /// r/g/b/a), lists and arrays, nested [Serializable] classes and structs, and engine objects
     /// given as resource paths. Members missing from the JSON keep their values.
     /// </summary>
-    static class SerializedFields
+    static partial class SerializedFields
     {
         public static object CreateUninitialized(Type type) =>
             type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) is ConstructorInfo ctor

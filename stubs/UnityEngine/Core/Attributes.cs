@@ -40,7 +40,7 @@ namespace UnityEngine
         public int order { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = true)]
     public class TooltipAttribute : Attribute
     {
         public TooltipAttribute(string tooltip)

@@ -497,7 +497,7 @@ namespace UnityEngine
     /// Base of scripts. PlayerLoop calls the script's own Awake, OnEnable, Start, Update, LateUpdate,
     /// OnDisable and OnDestroy methods (any access level, no parameters) by reflection.
     /// </summary>
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
     }
 

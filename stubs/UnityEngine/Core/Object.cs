@@ -23,7 +23,7 @@ namespace UnityEngine
     /// Base of everything the engine owns. A destroyed object stays a live C# reference but compares
     /// equal to null (and converts to false), as in the engine.
     /// </summary>
-    public class Object
+    public partial class Object
     {
         static int s_LastInstanceId;
 

@@ -18,7 +18,8 @@ namespace UnityEngine
     /// 1. advances <see cref="Time"/> (frameCount + 1; time, timeAsDouble += deltaTime);
     /// 2. runs the work posted to <see cref="SynchronizationContext"/> before the frame began;
     /// 3. calls Start on every enabled MonoBehaviour of an active GameObject that has not started;
-    /// 4. calls Update on them, then LateUpdate;
+    /// 4. calls Update on them, resumes the coroutines whose wait is over, calls LateUpdate, then
+    /// resumes the coroutines waiting for the end of the frame;
     /// 5. destroys the objects given to Object.Destroy whose delay has passed (OnDisable, OnDestroy).
     /// In steps 3 and 4 scripts are called in ascending [DefaultExecutionOrder] order (0 without the
     /// attribute), and in creation order within one order. Awake and OnEnable are not frame steps:
@@ -97,6 +98,8 @@ namespace UnityEngine
                 }
             }
 
+            Coroutines.Run(false);
+
             foreach (var behaviour in behaviours)
             {
                 if (behaviour.Started && behaviour.isActiveAndEnabled)
@@ -104,6 +107,8 @@ namespace UnityEngine
                     Lifecycle.Invoke(behaviour, LifecycleEvent.LateUpdate);
                 }
             }
+
+            Coroutines.Run(true);
 
             ProcessDestroys();
         }
@@ -146,6 +151,7 @@ namespace UnityEngine
             }
 
             s_Context.Clear();
+            Coroutines.Clear();
             s_FrameClock.Reset();
             Time.Reset();
         }

@@ -28,20 +28,23 @@ namespace UnityEngine
 
         internal static Transform CreateForGameObject() => new Transform();
 
-        public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
-        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
-        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
+        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; MarkChanged(); } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value.normalized; MarkChanged(); } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; MarkChanged(); } }
+
+        /// <summary>Set whenever this transform or a parent moves, turns, scales or is re-parented; scripts clear it.</summary>
+        public bool hasChanged { get; set; } = true;
 
         public Vector3 position
         {
             get => m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
-            set => m_LocalPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value);
+            set => localPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value);
         }
 
         public Quaternion rotation
         {
             get => m_Parent == null ? m_LocalRotation : (m_Parent.rotation * m_LocalRotation).normalized;
-            set => m_LocalRotation = (m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value).normalized;
+            set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
         public Vector3 eulerAngles
@@ -191,7 +194,17 @@ namespace UnityEngine
                 m_LocalScale = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
             }
 
+            MarkChanged();
             gameObject?.RefreshActivation();
+        }
+
+        void MarkChanged()
+        {
+            hasChanged = true;
+            foreach (var child in m_Children)
+            {
+                child.MarkChanged();
+            }
         }
 
         static float Divide(float a, float b) => b == 0 ? 0 : a / b;

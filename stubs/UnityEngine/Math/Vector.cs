@@ -172,6 +172,7 @@ namespace UnityEngine
 
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);
+        public static implicit operator double3(Vector3 v) => new double3(v.x, v.y, v.z);
 
         public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
         public override bool Equals(object obj) => obj is Vector3 other && Equals(other);

@@ -178,6 +178,20 @@ namespace UnityEngine
             set => m_Uvs[0] = Array.ConvertAll(value ?? Array.Empty<Vector2>(), v => new Vector4(v.x, v.y, 0, 0));
         }
 
+        /// <summary>Sets texture coordinate channel <paramref name="channel"/> (0 to 7) from (x, y) values.</summary>
+        public void SetUVs(int channel, Vector2[] uvs) =>
+            m_Uvs[channel] = Array.ConvertAll(uvs ?? Array.Empty<Vector2>(), v => new Vector4(v.x, v.y, 0, 0));
+
+        /// <summary>Fills <paramref name="uvs"/> with the (x, y) values of texture coordinate channel <paramref name="channel"/>.</summary>
+        public void GetUVs(int channel, List<Vector2> uvs)
+        {
+            uvs.Clear();
+            foreach (var v in m_Uvs[channel])
+            {
+                uvs.Add(new Vector2(v.x, v.y));
+            }
+        }
+
         /// <summary>The indices of every triangle sub-mesh, in sub-mesh order, with base vertices added.</summary>
         public int[] triangles
         {

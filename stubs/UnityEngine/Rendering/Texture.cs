@@ -21,6 +21,7 @@ namespace UnityEngine
     public enum TextureFormat
     {
         ARGB32 = 5,
+        RGB24 = 3,
         RGBA32 = 4,
         RFloat = 18,
     }
@@ -49,9 +50,9 @@ namespace UnityEngine
             Pixels = new Color[Math.Max(0, width * height)];
         }
 
-        public int width { get; }
+        public int width { get; internal set; }
 
-        public int height { get; }
+        public int height { get; internal set; }
 
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 

@@ -1,0 +1,50 @@
+// Stand-in for part of the Unity engine: Resources.Load of UI views (.uxml), style sheets (.uss) and input action assets (.inputactions).
+using System.IO;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+namespace UnityEngine
+{
+    public static partial class Resources
+    {
+        /// <summary>
+        /// File types read by their own format: VisualTreeAsset from ".uxml", StyleSheet from
+        /// ".uss", InputActionAsset from ".inputactions" (or ".json") holding an input actions
+        /// JSON; null for the other types.
+        /// </summary>
+        static string[] PreferredExtensions(System.Type type)
+        {
+            if (typeof(VisualTreeAsset).IsAssignableFrom(type))
+            {
+                return new[] { ".uxml" };
+            }
+
+            if (typeof(StyleSheet).IsAssignableFrom(type))
+            {
+                return new[] { ".uss" };
+            }
+
+            if (typeof(InputActionAsset).IsAssignableFrom(type))
+            {
+                return new[] { ".inputactions", ".json" };
+            }
+
+            return null;
+        }
+
+        static Object LoadByExtension(string file, System.Type type)
+        {
+            if (typeof(VisualTreeAsset).IsAssignableFrom(type))
+            {
+                return VisualTreeAsset.LoadFromFile(file);
+            }
+
+            if (typeof(StyleSheet).IsAssignableFrom(type))
+            {
+                return StyleSheet.LoadFromFile(file);
+            }
+
+            return InputActionAsset.FromJson(File.ReadAllText(file));
+        }
+    }
+}
