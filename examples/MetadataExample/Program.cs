@@ -82,4 +82,8 @@ sealed class OtherDataset(DatasetDescriptor descriptor, IDataset dataset) : IDat
     public IEnumerable<string> SystemTags => dataset.SystemTags;
     public Task<IFile> GetFileAsync(string filePath, CancellationToken cancellationToken) => dataset.GetFileAsync(filePath, cancellationToken);
     public Uri GetFileUrl(string filePath) => dataset.GetFileUrl(filePath);
+    public IAsyncEnumerable<IFile> ListFilesAsync(Range range, CancellationToken cancellationToken) => dataset.ListFilesAsync(range, cancellationToken);
+    public Task RemoveFileAsync(string filePath, CancellationToken cancellationToken) => dataset.RemoveFileAsync(filePath, cancellationToken);
+    public Task<IFile> UploadFileAsync(FileCreation fileCreation, Stream sourceStream, IProgress<HttpProgress> progress, CancellationToken cancellationToken) =>
+        dataset.UploadFileAsync(fileCreation, sourceStream, progress, cancellationToken);
 }

@@ -5,7 +5,7 @@ using Unity.Cloud.Metadata.AssetManager;
 
 namespace Tests.Metadata;
 
-[Collection(CloudCollection.Name)]
+[Collection("Engine")]
 public sealed class MetadataTests(CloudServiceFixture cloud)
 {
     async Task<IMetadataRepository> CreateRepositoryAsync()

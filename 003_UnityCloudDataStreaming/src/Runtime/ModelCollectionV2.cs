@@ -77,6 +77,7 @@ namespace Unity.Cloud.DataStreaming.Runtime
                     // destruction is still in progress.
                     m_ModelTransforms.Remove(stream.Id);
                     await m_StageManager.DestroyStreamAsync(stream);
+                    m_Presenter.DestroyRoot(stream.Source);
                     // The model leaves the dictionary, raising ModelRemoved, only after
                     // destruction completes; a failure is logged and the model stays in it.
                     m_ModelSources.Remove(stream);

@@ -64,9 +64,10 @@ namespace Unity.Cloud.DataStreaming.Runtime
             var node = HierarchyLoaderFactory.CreateNode(uri);
             await m_ExpansionProvider.AddRootTileset(source.Id, node, baseUri);
 
-            // The result value is ignored; completing the task only releases any awaiting callers.
-            tcs.TrySetResult(false);
+            // The entry is removed first: awaiting callers resume inside TrySetResult and would
+            // otherwise find it still pending. The result value is ignored.
             m_LoadTasks.Remove(source.Id);
+            tcs.TrySetResult(false);
         }
 
         public Task DestroyStreamAsync(ModelStream stream)

@@ -1,0 +1,90 @@
+// Streaming example: opens a stage, adds the sample streamable model, places a camera near it and runs frames,
+// printing the world bounds and the GameObject tree (meshes and vertex counts) as tiles load; then moves the camera
+// away and prints the tree again as the detailed tiles unload.
+// Usage: dotnet run --project examples/StreamingExample [PATH_TO_TILESET_JSON | --asset NAME]
+// (--asset streams an Asset Manager asset of the sample project: CloudService must be running.)
+using Unity.Cloud.Assets;
+using Unity.Cloud.Common;
+using Unity.Cloud.Common.Runtime;
+using Unity.Cloud.DataStreaming.Runtime;
+using Unity.Cloud.DataStreaming.Runtime.AssetManager;
+using UnityEngine;
+
+var repositoryRoot = AppContext.BaseDirectory[..AppContext.BaseDirectory.IndexOf("/examples/", StringComparison.Ordinal)];
+Resources.Roots.Add(Path.Combine(repositoryRoot, "003_UnityCloudDataStreaming"));
+
+Action<ModelConfigurator> configure;
+if (args.Length > 1 && args[0] == "--asset")
+{
+    var serviceHttpClient = new ServiceHttpClient(new UnityHttpClient(), null, null);
+    var repository = AssetRepositoryFactory.Create(serviceHttpClient, UnityRuntimeServiceHostResolverFactory.Create());
+    var asset = await FindAssetAsync(repository, args[1]);
+    Console.WriteLine($"Streaming asset {asset.Name} ({asset.Descriptor.AssetId})");
+    configure = c => c.FromAsset(asset, serviceHttpClient);
+}
+else
+{
+    var path = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(repositoryRoot, "stubs/CloudService/data/files/3f2e1d0c-b4a5-4c6d-9e8f-7a6b5c4d3e2f/tileset.json");
+    Console.WriteLine($"Streaming {path}");
+    configure = c => c.FromUri(new Uri(path));
+}
+
+// From here on, frames run on this thread and awaited work comes back to it.
+SynchronizationContext.SetSynchronizationContext(PlayerLoop.SynchronizationContext);
+var streamer = IDataStreamer.Create();
+var stage = streamer.Open(DataStreamerSettingsBuilder.CreateDefaultBuilder().Build());
+var camera = new GameObject("Main Camera").AddComponent<Camera>();
+camera.transform.position = new Vector3(0, 5, -20);
+stage.Observers.Add(StageObserverFactory.CreateCameraObserver(camera));
+stage.Models.Add(configure);
+
+RunUntilLoaded();
+Console.WriteLine($"Near the camera, world bounds {stage.GetWorldBounds()}:");
+PrintTree();
+
+camera.transform.position = new Vector3(0, 5, -5000);
+// Detailed tiles unload once they have been too far for the unload delay (2 s).
+PlayerLoop.RunUntil(() => false, 3);
+RunUntilLoaded();
+Console.WriteLine("Far from the camera:");
+PrintTree();
+
+streamer.Close();
+PlayerLoop.RunFrame();
+
+void RunUntilLoaded()
+{
+    for (var i = 0; i < 10; i++)
+        PlayerLoop.RunFrame();
+    var loaded = stage.WaitUntilLoadedAsync();
+    if (!PlayerLoop.RunUntil(() => loaded.IsCompleted, 30))
+        Console.WriteLine("Still loading after 30 s.");
+}
+
+void PrintTree()
+{
+    foreach (var root in PlayerLoop.GetRootGameObjects())
+        Print(root, "  ");
+}
+
+static void Print(GameObject gameObject, string indent)
+{
+    if (!gameObject.activeInHierarchy)
+        return;
+    var mesh = gameObject.GetComponent<MeshFilter>()?.sharedMesh;
+    var name = gameObject.name.Length > 60 ? "…" + gameObject.name[^40..] : gameObject.name;
+    Console.WriteLine($"{indent}{name}{(mesh != null ? $" mesh: {mesh.vertexCount} vertices" : "")}");
+    foreach (Transform child in gameObject.transform)
+        Print(child.gameObject, indent + "  ");
+}
+
+static async Task<IAsset> FindAssetAsync(IAssetRepository repository, string name)
+{
+    await foreach (var project in repository.ListAssetProjectsAsync(new OrganizationId("4283551962134"), Range.All, CancellationToken.None))
+    await foreach (var asset in project.QueryAssets().ExecuteAsync(CancellationToken.None))
+    {
+        if (asset.Name == name)
+            return asset;
+    }
+    throw new ArgumentException($"No asset named {name}.");
+}
