@@ -1,6 +1,8 @@
 using Unity.Cloud.DataStreaming;
 using Unity.Cloud.DataStreaming.Decoding;
 using Unity.Cloud.DataStreaming.Memory;
+using Unity.Cloud.DataStreaming.Presentation;
+using Unity.Cloud.DataStreaming.Processing;
 using Unity.Cloud.DataStreaming.Provider;
 using Unity.Cloud.DataStreaming.Runtime;
 using Unity.Cloud.DataStreaming.Scheduling;
@@ -10,6 +12,7 @@ using UnityEngine;
 
 namespace Tests.Streaming;
 
+[Collection("Engine")]
 public sealed class CoreTests
 {
     [Fact]
@@ -101,5 +104,36 @@ public sealed class CoreTests
         await Task.WhenAll(first, second);
         Assert.Equal(new[] { "first", "second" }, ran);
         Assert.True(cancelled.IsCanceled);
+    }
+
+    [Fact]
+    public void EachFrameRunsPostedWorkWithinItsTimeLimit()
+    {
+        PlayerLoop.Reset();
+        var context = new StreamingSynchronizationContext();
+        var presenter = new DefaultPresenterNode(new DefaultPresenter(), 0, new DataSourceCollection());
+        using var system = new AsyncStreamingSystem(presenter, new IdleProcessor(), new IdleProcessor(), context, TimeSpan.FromMilliseconds(5));
+        var ran = 0;
+        for (var i = 0; i < 10; i++)
+            context.Post(_ => { Thread.Sleep(2); ran++; }, null);
+
+        system.ProcessFrame();
+        var first = ran;
+        for (var frame = 0; frame < 10 && ran < 10; frame++)
+            system.ProcessFrame();
+
+        Assert.InRange(first, 1, 4);
+        Assert.Equal(10, ran);
+    }
+
+    sealed class IdleProcessor : IProcessor, IStageManager
+    {
+        public Task ExecuteAsync(CancellationToken token) => Task.CompletedTask;
+        public Task<bool> WaitIdleStateAsync(CancellationToken token) => Task.FromResult(false);
+        public void Dispose() { }
+        public Task InstantiateStreamAsync(ModelSource source) => Task.CompletedTask;
+        public Task DestroyStreamAsync(ModelStream stream) => Task.CompletedTask;
+        public Task WaitModelsInitializedAsync() => Task.CompletedTask;
+        public Task<List<ModelBounds>> GetWorldBoundsAsync(List<ModelStreamId> streamIds) => Task.FromResult(new List<ModelBounds>());
     }
 }
