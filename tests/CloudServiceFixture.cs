@@ -44,10 +44,26 @@ public sealed class CloudServiceFixture : IAsyncLifetime
         AssetRepository = AssetRepositoryFactory.Create(ServiceHttpClient, ServiceHostResolver);
     }
 
-    public async Task<IDataset> GetDatasetAsync(string systemTag)
+    async IAsyncEnumerable<IAsset> AssetsAsync()
     {
         await foreach (var project in AssetRepository.ListAssetProjectsAsync(new OrganizationId(OrganizationId), Range.All, default))
         await foreach (var asset in project.QueryAssets().ExecuteAsync(default))
+            yield return asset;
+    }
+
+    public async Task<IAsset> FindAssetAsync(string name)
+    {
+        await foreach (var asset in AssetsAsync())
+        {
+            if (asset.Name == name)
+                return asset;
+        }
+        throw new InvalidOperationException(name);
+    }
+
+    public async Task<IDataset> GetDatasetAsync(string systemTag)
+    {
+        await foreach (var asset in AssetsAsync())
         await foreach (var dataset in asset.ListDatasetsAsync(Range.All, default))
         {
             if (dataset.SystemTags.Contains(systemTag))

@@ -24,16 +24,21 @@ public sealed class Catalog
     {
         folder = Path.GetFullPath(folder);
         var copy = Directory.CreateTempSubdirectory("cloudservice-").FullName;
-        foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(copy, Path.GetRelativePath(folder, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
+        CopyFolder(folder, copy);
 
         var catalog = JsonSerializer.Deserialize<Catalog>(File.ReadAllText(Path.Combine(copy, "catalog.json")), JsonOptions)!;
         catalog.m_Folder = copy;
         return catalog;
+    }
+
+    static void CopyFolder(string source, string target)
+    {
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(target, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
     }
 
     public AssetJson? FindAsset(string projectId, string assetId, string version) =>
@@ -88,13 +93,8 @@ public sealed class Catalog
         {
             var source = Path.Combine(m_Folder, "files", dataset.Id);
             dataset.Id = Guid.NewGuid().ToString();
-            var target = Path.Combine(m_Folder, "files", dataset.Id);
-            foreach (var file in Directory.Exists(source) ? Directory.GetFiles(source, "*", SearchOption.AllDirectories) : Array.Empty<string>())
-            {
-                var copy = Path.Combine(target, Path.GetRelativePath(source, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-                File.Copy(file, copy);
-            }
+            if (Directory.Exists(source))
+                CopyFolder(source, Path.Combine(m_Folder, "files", dataset.Id));
         }
         Assets.Add(version);
         return version;

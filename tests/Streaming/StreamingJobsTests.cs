@@ -162,7 +162,7 @@ public sealed class StreamingJobsTests(CloudServiceFixture cloud) : IDisposable
     public void ModelOverHttpAndFromAnAssetOrDataset()
     {
         var dataset = Wait(cloud.GetDatasetAsync("Streamable"));
-        var asset = Wait(FindAssetAsync("Office Building"));
+        var asset = Wait(cloud.FindAssetAsync("Office Building"));
         var before = cloud.HttpClient.Requests.Count;
         var configurations = new Action<ModelConfigurator>[]
         {
@@ -188,7 +188,7 @@ public sealed class StreamingJobsTests(CloudServiceFixture cloud) : IDisposable
     [Fact]
     public async Task RootLookupFailures()
     {
-        var chair = await FindAssetAsync("Chair");
+        var chair = await cloud.FindAssetAsync("Chair");
         var dataset = await cloud.GetDatasetAsync("Streamable");
 
         await Assert.ThrowsAsync<ArgumentException>(() => new StreamableDataset(chair, cloud.ServiceHttpClient).GetRootUriAsync(default));
@@ -243,17 +243,6 @@ public sealed class StreamingJobsTests(CloudServiceFixture cloud) : IDisposable
         var toCenter = (new Vector3(0, 5, 0) - camera.transform.position).normalized;
         Assert.True(Vector3.Dot(toCenter, camera.transform.forward) > 0.999f);
         Assert.True(camera.farClipPlane > (camera.transform.position - new Vector3(0, 5, 0)).magnitude);
-    }
-
-    async Task<IAsset> FindAssetAsync(string name)
-    {
-        await foreach (var project in cloud.AssetRepository.ListAssetProjectsAsync(new OrganizationId(CloudServiceFixture.OrganizationId), Range.All, default))
-        await foreach (var asset in project.QueryAssets().ExecuteAsync(default))
-        {
-            if (asset.Name == name)
-                return asset;
-        }
-        throw new InvalidOperationException(name);
     }
 
     sealed class RecordingModifier : InstanceModifier

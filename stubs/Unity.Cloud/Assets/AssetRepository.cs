@@ -411,15 +411,13 @@ namespace Unity.Cloud.Assets
         /// <summary>
         /// Sends a body (JSON, or the given content) and reads the JSON answer.
         /// </summary>
-        public async Task<T> SendAsync<T>(HttpMethod method, string path, object body, CancellationToken cancellationToken)
+        public Task<T> SendAsync<T>(HttpMethod method, string path, object body, CancellationToken cancellationToken)
         {
-            using var request = new HttpRequestMessage(method, GetUri(path))
+            var request = new HttpRequestMessage(method, GetUri(path))
             {
-                Content = body as HttpContent ?? (body == null ? null : new StringContent(JsonSerialization.Serialize(body), System.Text.Encoding.UTF8, "application/json"))
+                Content = body as HttpContent ?? (body == null ? null : HttpClientExtensions.ToJsonContent(body))
             };
-            using var response = await HttpClient.SendAsync(request, default, HttpCompletionOption.ResponseContentRead, null, cancellationToken);
-            await ServiceException.ThrowIfFailedAsync(response);
-            return JsonSerialization.Deserialize<T>(await response.Content.ReadAsStringAsync());
+            return HttpClientExtensions.SendJsonAsync<T>(HttpClient, request, default, cancellationToken);
         }
 
         public static IEnumerable<T> Slice<T>(List<T> items, Range range)

@@ -166,18 +166,20 @@ namespace Unity.Cloud.Common
 
         public static Task<T> PostJsonAsync<T>(this IServiceHttpClient client, string url, object body, ServiceHttpClientOptions options = default, CancellationToken cancellationToken = default)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, url)
-            {
-                Content = new StringContent(JsonSerialization.Serialize(body), Encoding.UTF8, "application/json")
-            };
+            var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = ToJsonContent(body) };
             return SendJsonAsync<T>(client, request, options, cancellationToken);
         }
 
-        static async Task<T> SendJsonAsync<T>(IServiceHttpClient client, HttpRequestMessage request, ServiceHttpClientOptions options, CancellationToken cancellationToken)
+        internal static HttpContent ToJsonContent(object body) => new StringContent(JsonSerialization.Serialize(body), Encoding.UTF8, "application/json");
+
+        /// <summary>
+        /// Sends a request and reads its JSON answer; a failed status throws (<see cref="ServiceException.ThrowIfFailedAsync"/>).
+        /// </summary>
+        internal static async Task<T> SendJsonAsync<T>(IServiceHttpClient client, HttpRequestMessage request, ServiceHttpClientOptions options, CancellationToken cancellationToken)
         {
             using (request)
             {
-                var response = await client.SendAsync(request, options, HttpCompletionOption.ResponseContentRead, null, cancellationToken);
+                using var response = await client.SendAsync(request, options, HttpCompletionOption.ResponseContentRead, null, cancellationToken);
                 await ServiceException.ThrowIfFailedAsync(response);
                 return JsonSerialization.Deserialize<T>(await response.Content.ReadAsStringAsync());
             }
