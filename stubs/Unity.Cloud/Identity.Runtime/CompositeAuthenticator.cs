@@ -66,9 +66,10 @@ namespace Unity.Cloud.Identity.Runtime
             m_Settings = settings;
         }
 
+        /// <summary>No session is kept between runs, so initialization ends awaiting a login.</summary>
         public Task InitializeAsync()
         {
-            SetState(AuthenticationState.LoggedOut);
+            SetState(AuthenticationState.AwaitingLogin);
             return Task.CompletedTask;
         }
 
@@ -82,6 +83,7 @@ namespace Unity.Cloud.Identity.Runtime
 
         public Task LogoutAsync(bool clearCache)
         {
+            SetState(AuthenticationState.AwaitingLogout);
             SetState(AuthenticationState.LoggedOut);
             return Task.CompletedTask;
         }

@@ -1,4 +1,4 @@
-// Stand-in for part of the Unity engine: Resources.Load of UI views (.uxml), style sheets (.uss) and input action assets (.inputactions).
+// Stand-in for part of the Unity engine: Resources.Load of UI views (.uxml), style sheets (.uss), input action assets (.inputactions) and images (.png).
 using System.IO;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -10,7 +10,7 @@ namespace UnityEngine
         /// <summary>
         /// File types read by their own format: VisualTreeAsset from ".uxml", StyleSheet from
         /// ".uss", InputActionAsset from ".inputactions" (or ".json") holding an input actions
-        /// JSON; null for the other types.
+        /// JSON, Texture2D from ".png"; null for the other types.
         /// </summary>
         static string[] PreferredExtensions(System.Type type)
         {
@@ -29,6 +29,11 @@ namespace UnityEngine
                 return new[] { ".inputactions", ".json" };
             }
 
+            if (typeof(Texture2D).IsAssignableFrom(type))
+            {
+                return new[] { ".png" };
+            }
+
             return null;
         }
 
@@ -42,6 +47,13 @@ namespace UnityEngine
             if (typeof(StyleSheet).IsAssignableFrom(type))
             {
                 return StyleSheet.LoadFromFile(file);
+            }
+
+            if (typeof(Texture2D).IsAssignableFrom(type))
+            {
+                var texture = new Texture2D(2, 2);
+                texture.LoadImage(File.ReadAllBytes(file));
+                return texture;
             }
 
             return InputActionAsset.FromJson(File.ReadAllText(file));

@@ -38,7 +38,8 @@ namespace UnityEngine
     /// path order. Load("a/b") finds the file "a/b.*" in the first resources folder that has one:
     /// </para>
     /// <list type="bullet">
-    /// <item>TextAsset (or Object): the file's bytes; any extension, ".txt" and ".json" first.</item>
+    /// <item>TextAsset (or Object): the file's bytes; any extension, ".txt" and ".json" first. An
+    /// untyped load of a ".json" object with a "$type" member gives the ScriptableObject it describes.</item>
     /// <item>ScriptableObject types: a ".json" object whose fields fill the object's serialized
     /// fields (public ones and those marked [SerializeField], also under [FormerlySerializedAs]
     /// names). A "$type" member names the concrete class (full or simple name), required when the
@@ -47,8 +48,8 @@ namespace UnityEngine
     /// <item>Material: a ".json" object with "shader" (a shader name), and optionally "floats"
     /// (name → number), "colors" and "vectors" (name → [x, y, z, w]), "keywords" (names) and
     /// "tags" (name → value).</item>
-    /// <item>VisualTreeAsset, StyleSheet and InputActionAsset: a ".uxml", ".uss" or ".inputactions"
-    /// (or ".json") file in its own format (ResourceFileTypes.cs).</item>
+    /// <item>VisualTreeAsset, StyleSheet, InputActionAsset and Texture2D: a ".uxml", ".uss",
+    /// ".inputactions" (or ".json") or ".png" file in its own format (ResourceFileTypes.cs).</item>
     /// </list>
     /// <para>
     /// The same path and type give the same object until it is destroyed. <see cref="Register"/>
@@ -165,6 +166,12 @@ namespace UnityEngine
 
         static Object LoadFile(string file, Type type)
         {
+            // An untyped load gives the object a data file describes when it names its class, as the engine gives an asset's own type.
+            if (type == typeof(Object) && Path.GetExtension(file) == ".json" && JToken.Parse(File.ReadAllText(file)) is JObject described && described.ContainsKey("$type"))
+            {
+                type = typeof(ScriptableObject);
+            }
+
             if (type == typeof(Object) || typeof(TextAsset).IsAssignableFrom(type))
             {
                 return new TextAsset(File.ReadAllBytes(file));

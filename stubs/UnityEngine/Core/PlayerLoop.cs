@@ -334,13 +334,46 @@ namespace UnityEngine
     {
         static readonly ConcurrentDictionary<Type, MethodInfo[]> k_Methods = new ConcurrentDictionary<Type, MethodInfo[]>();
         static readonly ConcurrentDictionary<Type, int> k_Orders = new ConcurrentDictionary<Type, int>();
+        static List<Component> s_Loading;
 
         public static int ExecutionOrder(Type type) =>
             k_Orders.GetOrAdd(type, t => t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0);
 
+        /// <summary>
+        /// Runs <paramref name="build"/> as a scene load: the components it activates get Awake and
+        /// OnEnable only once it is done (every object of the scene is active and its fields are set by
+        /// then), in execution order, then in creation order.
+        /// </summary>
+        public static void Load(Action build)
+        {
+            s_Loading = new List<Component>();
+            try
+            {
+                build?.Invoke();
+            }
+            finally
+            {
+                var loaded = s_Loading;
+                s_Loading = null;
+                foreach (var component in loaded.OrderBy(c => ExecutionOrder(c.GetType())).ThenBy(c => c.Sequence))
+                {
+                    if (!component.IsDestroyed && component.gameObject.activeInHierarchy)
+                    {
+                        Activate(component);
+                    }
+                }
+            }
+        }
+
         /// <summary>Awake once, then OnEnable when the component is an enabled behaviour (or any other component).</summary>
         public static void Activate(Component component)
         {
+            if (s_Loading != null)
+            {
+                s_Loading.Add(component);
+                return;
+            }
+
             if (!component.Awoken)
             {
                 component.Awoken = true;

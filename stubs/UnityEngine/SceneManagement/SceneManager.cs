@@ -58,7 +58,9 @@ namespace UnityEngine.SceneManagement
     /// Scenes by name. A host registers each scene with <see cref="RegisterScene"/>: a builder that
     /// creates the scene's GameObjects and components (what the engine reads from a scene file).
     /// <para>
-    /// LoadScene runs the builder at once; LoadSceneAsync at the start of the next frame. The root
+    /// LoadScene runs the builder at once; LoadSceneAsync at the start of the next frame. As when a scene
+    /// file loads, the components it adds get Awake and OnEnable only after the builder (so it can set
+    /// their fields first), all in [DefaultExecutionOrder] order. The root
     /// GameObjects the builder creates belong to that scene; any other root belongs to the active
     /// scene (the last scene loaded in Single mode; before that, an unnamed scene that is always
     /// loaded). After the builder, <see cref="sceneLoaded"/> is raised. A Single load first unloads
@@ -224,7 +226,7 @@ namespace UnityEngine.SceneManagement
             }
 
             var before = new HashSet<GameObject>(PlayerLoop.GetRootGameObjects());
-            registration.builder?.Invoke();
+            Lifecycle.Load(registration.builder);
             record.Roots.AddRange(PlayerLoop.GetRootGameObjects().Where(go => !before.Contains(go)));
             sceneLoaded?.Invoke(new Scene(record.Handle), mode);
         }
