@@ -6,8 +6,10 @@ using Unity.Cloud.DataStreaming.Decoding;
 using Unity.Cloud.DataStreaming.Picking;
 using Unity.Cloud.DataStreaming.Processing;
 using Unity.Cloud.DataStreaming.Runtime;
+using Unity.Cloud.DataStreaming.Spatialization;
 using Unity.Cloud.DataStreaming.Utilities;
 using Unity.Cloud.HighPrecision.Runtime;
+using Unity.Mathematics;
 using UnityEngine;
 
 namespace Unity.Cloud.DataStreaming
@@ -24,7 +26,7 @@ namespace Unity.Cloud.DataStreaming
         readonly IStreamingSystem m_System;
         readonly IStageManager m_StageManager;
         readonly IExpansionProvider m_ExpansionProvider;
-        readonly List<ModelStreamId> m_ModelIds = new();
+        readonly Dictionary<ModelStreamId, ITransformValuesAccessor> m_ModelTransforms = new();
 
         public Stage(ITransformValuesAccessor transform, StageObserverCollection observers, IModelCollection models,
             IInstanceModifierCollection instanceModifiers, IPicker picker, IStreamingSystem system,
@@ -69,9 +71,9 @@ namespace Unity.Cloud.DataStreaming
         /// </summary>
         public Task WaitUntilLoadedAsync() => m_System.WaitIdleStateAsync(CancellationToken.None);
 
-        public async Task<DoubleBounds> GetWorldBoundsAsync() => Union(await m_StageManager.GetWorldBoundsAsync(m_ModelIds.ToList()));
+        public async Task<DoubleBounds> GetWorldBoundsAsync() => Union(await m_StageManager.GetWorldBoundsAsync(m_ModelTransforms.Keys.ToList()));
 
-        public DoubleBounds GetWorldBounds() => Union(m_ExpansionProvider.GetWorldBounds(m_ModelIds.ToList()));
+        public DoubleBounds GetWorldBounds() => Union(m_ExpansionProvider.GetWorldBounds(m_ModelTransforms.Keys.ToList()));
 
         /// <summary>
         /// Stops following the system and the models.
@@ -83,14 +85,23 @@ namespace Unity.Cloud.DataStreaming
             Models.ModelAdded.Unsubscribe(OnModelAdded);
             Models.ModelRemoved.Unsubscribe(OnModelRemoved);
             m_Observers.Clear();
-            m_ModelIds.Clear();
+            m_ModelTransforms.Clear();
         }
 
-        static DoubleBounds Union(List<ModelBounds> bounds) => bounds.Aggregate(DoubleBounds.Empty, (total, each) => DoubleBounds.Union(total, each.Bounds));
+        /// <summary>
+        /// Each model's bounds are placed in the world by its transform and the stage's, as its nodes are for the
+        /// observers; models removed meanwhile are left out.
+        /// </summary>
+        DoubleBounds Union(List<ModelBounds> bounds)
+        {
+            var stageMatrix = TargetStateController.ToMatrix(Transform.Get());
+            return bounds.Where(x => m_ModelTransforms.ContainsKey(x.Id)).Aggregate(DoubleBounds.Empty, (total, each) => DoubleBounds.Union(total,
+                DoubleBounds.Transform3x4(each.Bounds, math.mul(stageMatrix, TargetStateController.ToMatrix(m_ModelTransforms[each.Id].Get())))));
+        }
 
-        void OnModelAdded(IModelStream model) => m_ModelIds.Add(model.Id);
+        void OnModelAdded(IModelStream model) => m_ModelTransforms.Add(model.Id, model.Transform);
 
-        void OnModelRemoved(IModelStream model) => m_ModelIds.Remove(model.Id);
+        void OnModelRemoved(IModelStream model) => m_ModelTransforms.Remove(model.Id);
 
         void OnBeginProcessing() => m_StreamingStateChanged.Invoke(new StreamingState(true));
 

@@ -1,15 +1,19 @@
 // Streaming example: opens a stage, adds the sample streamable model, places a camera near it and runs frames,
 // printing the world bounds and the GameObject tree (meshes and vertex counts) as tiles load; then moves the camera
 // away and prints the tree again as the detailed tiles unload.
-// Usage: dotnet run --project examples/StreamingExample [PATH_TO_TILESET_JSON | --asset NAME]
-// (--asset streams an Asset Manager asset of the sample project: CloudService must be running.)
+// Usage: dotnet run --project examples/StreamingExample [PATH_TO_TILESET_JSON | --asset NAME] [--second]
+// (--asset streams an Asset Manager asset of the sample project: CloudService must be running. --second adds the model
+// a second time, moved 20 m along x, once the first has loaded, then removes the first.)
 using Unity.Cloud.Assets;
 using Unity.Cloud.Common;
 using Unity.Cloud.Common.Runtime;
 using Unity.Cloud.DataStreaming.Runtime;
 using Unity.Cloud.DataStreaming.Runtime.AssetManager;
+using Unity.Mathematics;
 using UnityEngine;
 
+var second = args.Contains("--second");
+args = args.Where(a => a != "--second").ToArray();
 var repositoryRoot = AppContext.BaseDirectory[..AppContext.BaseDirectory.IndexOf("/examples/", StringComparison.Ordinal)];
 Resources.Roots.Add(Path.Combine(repositoryRoot, "003_UnityCloudDataStreaming"));
 
@@ -36,11 +40,24 @@ var stage = streamer.Open(DataStreamerSettingsBuilder.CreateDefaultBuilder().Bui
 var camera = new GameObject("Main Camera").AddComponent<Camera>();
 camera.transform.position = new Vector3(0, 5, -20);
 stage.Observers.Add(StageObserverFactory.CreateCameraObserver(camera));
-stage.Models.Add(configure);
+var first = stage.Models.Add(configure);
 
 RunUntilLoaded();
+if (second)
+{
+    stage.Models.Add(configure).Transform.Set(new TransformValues(new double3(20, 0, 0), Quaternion.identity, 1));
+    RunUntilLoaded();
+}
 Console.WriteLine($"Near the camera, world bounds {stage.GetWorldBounds()}:");
 PrintTree();
+
+if (second)
+{
+    stage.Models.Remove(first);
+    RunUntilLoaded();
+    Console.WriteLine("The first model removed:");
+    PrintTree();
+}
 
 camera.transform.position = new Vector3(0, 5, -5000);
 // Detailed tiles unload once they have been too far for the unload delay (2 s).

@@ -159,6 +159,38 @@ public sealed class StreamingJobsTests(CloudServiceFixture cloud) : IDisposable
     }
 
     [Fact]
+    public void ASecondModelStreamsBesideTheFirstAndStaysWhenTheFirstIsRemoved()
+    {
+        var stage = Open();
+        var removed = new List<IModelStream>();
+        stage.Models.ModelRemoved.Subscribe(removed.Add);
+        var first = stage.Models.Add(c => c.FromUri(new Uri(k_Tileset)));
+        Wait(stage.WaitUntilLoadedAsync());
+
+        var second = stage.Models.Add(c => c.FromUri(new Uri(k_Tileset)));
+        second.Transform.Set(new TransformValues(new double3(20, 0, 0), Quaternion.identity, 1));
+        Wait(stage.WaitUntilLoadedAsync());
+
+        Assert.True(Tiles(first)["0.glb"].activeInHierarchy && Tiles(first)["1.glb"].activeInHierarchy);
+        Assert.True(Tiles(second)["0.glb"].activeInHierarchy && Tiles(second)["1.glb"].activeInHierarchy);
+        var bounds = Wait(stage.GetWorldBoundsAsync());
+        Assert.Equal(new double3(10, 5, 0), bounds.Center);
+        Assert.Equal(new double3(36, 10, 8), bounds.Size);
+
+        stage.Models.Remove(first);
+        Assert.True(PlayerLoop.RunUntil(() => removed.Count == 1, 20));
+        Wait(stage.WaitUntilLoadedAsync());
+
+        Assert.DoesNotContain(PlayerLoop.GetRootGameObjects().SelectMany(Descendants), go => go.name == first.Id.ToString());
+        Assert.True(Tiles(second)["0.glb"].activeInHierarchy && Tiles(second)["1.glb"].activeInHierarchy);
+        Assert.Equal(new double3(20, 5, 0), stage.GetWorldBounds().Center);
+
+        // The removed model's nodes are not unloaded through its removed loader once the camera leaves.
+        m_Camera.transform.position = new Vector3(0, 5, -5000);
+        Assert.True(PlayerLoop.RunUntil(() => !Tiles(second).ContainsKey("0.glb") && Tiles(second)["root.glb"].activeSelf, 20));
+    }
+
+    [Fact]
     public void ModelOverHttpAndFromAnAssetOrDataset()
     {
         var dataset = Wait(cloud.GetDatasetAsync("Streamable"));

@@ -85,10 +85,11 @@ namespace Unity.Cloud.DataStreaming.Spatialization
 
         private void AddTilesets(ExpansionTarget target, IReadOnlyCollection<HierarchyInfo> hierarchies)
         {
-            if (m_EditNodeStates.WasLoaded(target.Node.Id))
+            if (target.Node.Id.Id != 0 && m_EditNodeStates.WasLoaded(target.Node.Id))
             {
                 // This node has already been loaded, and its child will be loaded from the source model tileset,
-                // so the extra tileset nodes are already added during the SetWasLoaded call.
+                // so the extra tileset nodes are already added during the SetWasLoaded call. Node 0 is expanded
+                // again for each model root added after it loaded, whose tileset is new.
                 return;
             }
 
@@ -376,6 +377,13 @@ namespace Unity.Cloud.DataStreaming.Spatialization
             while (pendingNodes.Count > 0)
             {
                 var data = pendingNodes.Pop();
+                // Node 0 is expanded again for each model root added after it expanded; the model
+                // roots already loaded, with their tilesets, are not asked for again.
+                if (m_EditNodeStates.GetCurrentState(data.Id).IsLoaded)
+                {
+                    continue;
+                }
+
                 // Nodes that only host extra tilesets are treated as transparent, so their
                 // children are loaded in the same job as the expanded node.
                 if (m_EditNodeStates.HasExtraTilesets(data.Id))

@@ -65,7 +65,17 @@ namespace Unity.Cloud.DataStreaming.Spatialization
                     continue;
                 }
 
-                var isExpanded = isParentExpanded && IsExpanded(nodeId, stageMatrix);
+                // The nodes of a removed model leave the hierarchy with it: its loader and presenter
+                // root are gone, so they cannot be collapsed and unloaded through them.
+                var data = m_Hierarchy.GetNodeData(nodeId);
+                if (!data.AlwaysExpand && GetWorldMatrix(data.ModelStreamId, stageMatrix) == null)
+                {
+                    MarkNodeForRemoval(nodeId);
+                    m_Hierarchy.RemoveNode(nodeId);
+                    continue;
+                }
+
+                var isExpanded = isParentExpanded && IsExpanded(nodeId, data, stageMatrix);
                 if (isExpanded)
                 {
                     m_NodeStates.SetTargetState(nodeId, TargetState.Expanded);
@@ -99,26 +109,18 @@ namespace Unity.Cloud.DataStreaming.Spatialization
 
         /// <summary>
         /// Also records the node's error specification, which the evaluation uses to order
-        /// expansions. Nodes that always expand get 0, so they come first; nodes of a removed model
-        /// are collapsed.
+        /// expansions. Nodes that always expand get 0, so they come first.
         /// </summary>
-        bool IsExpanded(NodeId nodeId, double4x4 stageMatrix)
+        bool IsExpanded(NodeId nodeId, NodeData data, double4x4 stageMatrix)
         {
-            var data = m_Hierarchy.GetNodeData(nodeId);
             if (data.AlwaysExpand)
             {
                 m_NodeStates.SetErrorSpecification(nodeId, 0f);
                 return true;
             }
 
-            var worldMatrix = GetWorldMatrix(data.ModelStreamId, stageMatrix);
-            if (worldMatrix == null)
-            {
-                m_NodeStates.SetErrorSpecification(nodeId, float.MaxValue);
-                return false;
-            }
-
-            var worldBounds = DoubleBounds.Transform3x4(data.AbsoluteBounds, worldMatrix.Value);
+            var worldMatrix = GetWorldMatrix(data.ModelStreamId, stageMatrix).Value;
+            var worldBounds = DoubleBounds.Transform3x4(data.AbsoluteBounds, worldMatrix);
             var errorSpecification = GetErrorSpecification(worldBounds);
             m_NodeStates.SetErrorSpecification(nodeId, errorSpecification);
 
@@ -158,7 +160,7 @@ namespace Unity.Cloud.DataStreaming.Spatialization
         /// <summary>
         /// Translation, rotation and uniform scale as one matrix, applied scale first.
         /// </summary>
-        static double4x4 ToMatrix(TransformValues values)
+        internal static double4x4 ToMatrix(TransformValues values)
         {
             var q = values.Rotation.value;
             double x = q.x, y = q.y, z = q.z, w = q.w;
