@@ -42,7 +42,8 @@ namespace Unity.Cloud.CSEDemo.Player
                     m_Output.WriteLine("ok");
                     return true;
                 case "click":
-                    Answer(UIHost.Click(Element(argument)), argument);
+                    var target = rest == null ? argument : argument + " " + rest;
+                    Answer(UIHost.Click(Element(target)), target);
                     break;
                 case "type":
                     Answer(UIHost.Type(Element(argument), rest ?? string.Empty), argument);
@@ -85,29 +86,59 @@ namespace Unity.Cloud.CSEDemo.Player
             return true;
         }
 
-        /// <summary>Performs an input action with no value, a float or a Vector2, held for one frame.</summary>
-        void Press(string actionName, string values)
+        /// <summary>
+        /// Performs an input action with no value, a float or a Vector2, held for one frame. Actions
+        /// joined by '+' are held together (e.g. Player/AltModifier+Player/Orbit): the last one takes
+        /// the value, the ones before it are held as modifiers around it.
+        /// </summary>
+        void Press(string actionNames, string values)
         {
-            var action = actionName == null ? null : MainScene.InputActions.FindAction(actionName);
-            if (action == null || !action.enabled)
+            var actions = (actionNames ?? string.Empty).Split('+').Select(name => MainScene.InputActions.FindAction(name)).ToArray();
+            if (actions.Any(action => action == null || !action.enabled))
             {
-                m_Output.WriteLine($"no enabled action '{actionName}'");
+                m_Output.WriteLine($"no enabled action '{actionNames}'");
                 return;
             }
 
             var numbers = (values ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Number).ToArray();
-            action.Begin(numbers.Length switch
+            for (var i = 0; i < actions.Length; i++)
             {
-                0 => null,
-                1 => numbers[0],
-                _ => new Vector2(numbers[0], numbers[1]),
-            });
+                actions[i].Begin(i < actions.Length - 1 ? null : numbers.Length switch
+                {
+                    0 => null,
+                    1 => numbers[0],
+                    _ => new Vector2(numbers[0], numbers[1]),
+                });
+            }
+
             PlayerLoop.RunFrame();
-            action.End();
+            foreach (var action in actions.Reverse())
+            {
+                action.End();
+            }
+
             m_Output.WriteLine("ok");
         }
 
-        static VisualElement Element(string name) => name == null ? null : UIHost.Find(name);
+        /// <summary>
+        /// The displayed element of that name, else the first displayed one showing it as its text, label or
+        /// tooltip (buttons the code makes have no name): what is hidden cannot be clicked or typed into.
+        /// </summary>
+        static VisualElement Element(string name)
+        {
+            if (name == null)
+            {
+                return null;
+            }
+
+            if (UIHost.Find(name) is { } named && named.IsDisplayedInHierarchy())
+            {
+                return named;
+            }
+
+            return UIHost.Roots.SelectMany(root => root.Query<VisualElement>().ToList()).FirstOrDefault(element => element.IsDisplayedInHierarchy() &&
+                new[] { "text", "label", "tooltip" }.Any(property => element.GetType().GetProperty(property)?.GetValue(element) as string == name));
+        }
 
         static float Number(string text) => float.Parse(text ?? "0", CultureInfo.InvariantCulture);
 

@@ -199,16 +199,16 @@ namespace Unity.Cloud.CSEDemo
         // Set the usage and interaction with the header UI buttons depending on the AuthenticationState
         void OnOnAuthenticationStateChanged(AuthenticationState state)
         {
-            // In every state except LoggedIn and LoggedOut, all three buttons are shown. LoggedOut
-            // shows only Logout, and LoggedIn hides only Logout. States not listed in the switch
+            // In every state except LoggedIn and LoggedOut, all three buttons are shown. LoggedIn
+            // shows only Logout, and LoggedOut hides only Logout. States not listed in the switch
             // leave the UI unchanged.
             switch (state)
             {
                 case AuthenticationState.LoggedOut:
                     m_IdentityStatusLabel.text = $"Logged Out";
-                    m_LoginButton.style.display = DisplayStyle.None;
-                    m_LogoutButton.style.display = DisplayStyle.Flex;
-                    m_GuestButton.style.display = DisplayStyle.None;
+                    m_LoginButton.style.display = DisplayStyle.Flex;
+                    m_LogoutButton.style.display = DisplayStyle.None;
+                    m_GuestButton.style.display = DisplayStyle.Flex;
                     break;
                 case AuthenticationState.AwaitingLogin:
                     m_IdentityStatusLabel.text = $"Awaiting Login";
@@ -224,9 +224,9 @@ namespace Unity.Cloud.CSEDemo
                     break;
                 case AuthenticationState.LoggedIn:
                     m_IdentityStatusLabel.text = $"Logged In";
-                    m_LoginButton.style.display = DisplayStyle.Flex;
-                    m_LogoutButton.style.display = DisplayStyle.None;
-                    m_GuestButton.style.display = DisplayStyle.Flex;
+                    m_LoginButton.style.display = DisplayStyle.None;
+                    m_LogoutButton.style.display = DisplayStyle.Flex;
+                    m_GuestButton.style.display = DisplayStyle.None;
                     break;
                 case AuthenticationState.AwaitingInitialization:
                     m_IdentityStatusLabel.text = $"Awaiting Initialization";

@@ -234,10 +234,10 @@ namespace Unity.Cloud.CSEDemo
             m_FovSlider.value = m_CameraSettingsToolController.FieldOfView;
             m_OrthoSizeField.value = m_CameraSettingsToolController.OrthographicSize;
 
-            m_RotateSensitivityField.value = m_CameraSettingsToolController.RotationSensitivity;
-            m_PanSensitivityField.value = m_CameraSettingsToolController.PanSensitivity;
-            m_ZoomSensitivityField.value = m_CameraSettingsToolController.ZoomSensitivity;
-            m_FlySensitivityField.value = m_CameraSettingsToolController.FlySensitivity;
+            m_RotateSensitivityField.SetValueWithoutNotify(m_CameraSettingsToolController.RotationSensitivity);
+            m_PanSensitivityField.SetValueWithoutNotify(m_CameraSettingsToolController.PanSensitivity);
+            m_ZoomSensitivityField.SetValueWithoutNotify(m_CameraSettingsToolController.ZoomSensitivity);
+            m_FlySensitivityField.SetValueWithoutNotify(m_CameraSettingsToolController.FlySensitivity);
 
         }
 

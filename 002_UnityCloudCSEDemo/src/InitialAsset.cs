@@ -91,12 +91,13 @@ namespace Unity.Cloud.CSEDemo
 
             Logger.Log($"Adding streamable model from asset {asset.Name}");
             m_ModelStream = Stage.Models.Add(configurator => configurator.FromAsset(asset, httpClient));
-            // Listeners are keyed by the asset id string and receive the stream's transform.
-            TransformController.ModelAdded?.Invoke(asset.Descriptor.AssetId.ToString(), m_ModelStream.Transform);
 
             // Bounds is replaced only after this await completes, so code reading Bounds earlier
             // gets the previous or default value.
             DoubleBounds worldBounds = await Stage.GetWorldBoundsAsync();
+            // Listeners are keyed by the asset id string and receive the stream's transform; by now
+            // the streaming scene, loaded with the layout, holds the TransformController listening.
+            TransformController.ModelAdded?.Invoke(asset.Descriptor.AssetId.ToString(), m_ModelStream.Transform);
 
             // World bounds are double precision and narrowed to float vectors for Unity's Bounds.
             Bounds = new Bounds(worldBounds.Center.ToVector3(), worldBounds.Size.ToVector3());

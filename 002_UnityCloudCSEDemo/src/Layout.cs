@@ -75,6 +75,9 @@ namespace Unity.Cloud.CSEDemo
                 UnityEngine.Object.Destroy(placeableObject.GameObject);
             }
 
+            // The cached models are among the objects destroyed above.
+            PlaceableObject.CachedMesh.Clear();
+
             if (m_LayoutRoot)
             {
                 UnityEngine.Object.Destroy(m_LayoutRoot.gameObject);

@@ -230,8 +230,9 @@ namespace Unity.Cloud.CSEDemo
             }
 
             // Uses the current tab index rather than the unbound index, keeping the selected panel
-            // visible while tabs are rebuilt.
-            if (m_currentExistingToolPanels.TryGetValue(toolData[m_ToolTabs.value], out var visualElement))
+            // visible while tabs are rebuilt; after a tool closes the list is one shorter, so the
+            // index is kept within it.
+            if (m_currentExistingToolPanels.TryGetValue(toolData[System.Math.Min(m_ToolTabs.value, toolData.Count - 1)], out var visualElement))
             {
                 visualElement.style.display = DisplayStyle.Flex;
             }

@@ -75,6 +75,16 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Forgets every loaded and registered object, so the next start loads its data afresh (PlayerLoop.Reset).</summary>
+        internal static void Reset()
+        {
+            lock (k_Registered)
+            {
+                k_Registered.Clear();
+                k_Loaded.Clear();
+            }
+        }
+
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
         public static Object Load(string path) => Load(path, typeof(Object));

@@ -137,13 +137,15 @@ namespace UnityEngine
         /// <summary>The GameObjects without a parent, in creation order.</summary>
         public static GameObject[] GetRootGameObjects() => GameObject.All.Where(go => go.transform.parent == null).ToArray();
 
-        /// <summary>Destroys every GameObject at once, drops pending work and restarts Time at zero.</summary>
+        /// <summary>Destroys every GameObject at once, forgets the loaded resources, drops pending work and restarts Time at zero.</summary>
         public static void Reset()
         {
             foreach (var go in GetRootGameObjects())
             {
                 Object.DestroyImmediate(go);
             }
+
+            Resources.Reset();
 
             lock (k_Lock)
             {

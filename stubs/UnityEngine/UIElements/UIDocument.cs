@@ -189,7 +189,7 @@ namespace UnityEngine.UIElements
 
         /// <summary>
         /// The displayed tree under <paramref name="element"/> as indented lines: type, name, and
-        /// text, label and value where the element has them; elements with display None are left out.
+        /// text, label, value and tooltip where the element has them; elements with display None are left out.
         /// </summary>
         public static string Describe(VisualElement element)
         {
@@ -211,7 +211,7 @@ namespace UnityEngine.UIElements
                 parts.Add("#" + element.name);
             }
 
-            foreach (var property in new[] { "text", "label", "title", "value" })
+            foreach (var property in new[] { "text", "label", "title", "value", "tooltip" })
             {
                 var info = element.GetType().GetProperty(property);
                 if (info == null || info.GetIndexParameters().Length != 0)
