@@ -96,6 +96,9 @@ namespace Unity.Cloud.CSEDemo
             await newPlaceableObject.Initialize(asset, m_LayoutRoot);
             if (newPlaceableObject.GameObject)
             {
+                // A model cloned from the cache takes the rendering state of the cached object, which
+                // may have been hidden or removed.
+                SetGameObjectRenderingEnabled(newPlaceableObject.GameObject, newPlaceableObject.Visible);
                 newPlaceableObject.GameObject.transform.SetParent(m_LayoutRoot);
                 PlaceableObjects.Add(newPlaceableObject);
 
@@ -155,6 +158,7 @@ namespace Unity.Cloud.CSEDemo
             PlaceableObjects.Add(duplicate);
             duplicate.ActiveVarationIndex = original.ActiveVarationIndex;
             await duplicate.Initialize(original.Asset, m_LayoutRoot);
+            SetGameObjectRenderingEnabled(duplicate.GameObject, duplicate.Visible);
             // Offsets the copy 0.1 units along x so it does not sit exactly on top of the
             // original.
             duplicate.Transform.position = original.Transform.position + new Vector3(0.1f, 0.0f, 0.0f);

@@ -15,6 +15,7 @@ namespace Tests.Program;
 public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
 {
     const string k_OfficeBuilding = "GridItem_65a1b2c3d4e5f6a7b8c9d0e1";
+    const string k_Chair = "GridItem_66b2c3d4e5f6a7b8c9d0e1f2";
     const string k_Showroom = "GridItem_67c3d4e5f6a7b8c9d0e1f2a3";
 
     static AssetService Assets => ProjectContext.Instance.AssetService;
@@ -133,6 +134,12 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
         Assert.Equal(2, chair.VariationCount);
         Assert.Contains("Chair_Variant1", session.Run("scene"));
         Assert.Contains("text=\"Chair(1/2)\"", session.Run("show HierarchyPanel"));
+
+        // A chair added after the first was removed (the cached model it is copied from) is shown and can be picked.
+        session.Run("click Delete", "click ConfirmButton", "click AssetManagerButton", $"click {k_Chair}", "wait 1", "click AddButton");
+        ProgramSession.Until(() => Current.PlaceableObjects.Count == 1 && Current.PlaceableObjects[0] != chair);
+        session.Run("mouse 960 470", "press Player/SelectObject");
+        Assert.Same(Current.PlaceableObjects[0], ProjectContext.Instance.LayoutService.SelectedObject);
     }
 
     [Fact]
