@@ -58,8 +58,7 @@ namespace Unity.Cloud.CSEDemo.Player
                     Press(argument, rest);
                     break;
                 case "mouse":
-                    var position = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    Input.mousePosition = new Vector3(Number(position[1]), Number(position[2]));
+                    Input.mousePosition = new Vector3(Number(argument), Number(rest));
                     m_Output.WriteLine("ok");
                     break;
                 case "show":
