@@ -160,8 +160,8 @@ namespace Unity.Cloud.CSEDemo
         }
 
         /// <summary>
-        /// A layout that carries an Asset hides both save buttons. A layout without one shows only
-        /// Save. In both cases Save As stays hidden.
+        /// A layout that carries an Asset shows Save and Save As. A layout without one shows only
+        /// Save As, which creates its Asset.
         /// </summary>
         void OnLayoutChanged(Layout layout)
         {
@@ -169,13 +169,13 @@ namespace Unity.Cloud.CSEDemo
 
             if (layout.Asset != null)
             {
-                m_SaveButton.style.display = DisplayStyle.None;
-                m_SaveAsButton.style.display = DisplayStyle.None;
+                m_SaveButton.style.display = DisplayStyle.Flex;
+                m_SaveAsButton.style.display = DisplayStyle.Flex;
             }
             else
             {
-                m_SaveButton.style.display = DisplayStyle.Flex;
-                m_SaveAsButton.style.display = DisplayStyle.None;
+                m_SaveButton.style.display = DisplayStyle.None;
+                m_SaveAsButton.style.display = DisplayStyle.Flex;
             }
         }
 

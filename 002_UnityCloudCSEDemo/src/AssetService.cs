@@ -264,7 +264,7 @@ namespace Unity.Cloud.CSEDemo
             // listeners.
             m_AssetRequestCancellationTokenSource?.Cancel();
             m_AssetRequestCancellationTokenSource?.Dispose();
-            m_AssetRequestCancellationTokenSource = new CancellationTokenSource();
+            var source = m_AssetRequestCancellationTokenSource = new CancellationTokenSource();
 
             // If no branch applies (not allAssets and no project selected), assetQuery stays null
             // and listeners receive an empty list.
@@ -310,9 +310,13 @@ namespace Unity.Cloud.CSEDemo
                 }
             }
 
-            // The source is released whether the query finished, failed or was cancelled.
-            m_AssetRequestCancellationTokenSource?.Dispose();
-            m_AssetRequestCancellationTokenSource = null;
+            // The source is released whether the query finished, failed or was cancelled; a newer
+            // request's source stays, so that the next request can cancel it.
+            if (m_AssetRequestCancellationTokenSource == source)
+            {
+                source.Dispose();
+                m_AssetRequestCancellationTokenSource = null;
+            }
         }
 
         void OnCollectionSelected(IAssetCollection assetCollection)

@@ -64,9 +64,9 @@ namespace Unity.Cloud.CSEDemo
         {
             m_VariationButtonContainer.Clear();
             var variations = m_VariationController.SelectedObjectVariationCount;
-            // With at least one variation a selection exists, so its transform and parent are
-            // expected to be set; the parent's name is shown.
-            m_NameLabel.text = variations > 0 ? m_VariationController.SelectedObjectTransform.parent.name : "No object selected";
+            // With at least one variation a selection exists, so its transform is expected to be
+            // set; the selected object's name is shown.
+            m_NameLabel.text = variations > 0 ? m_VariationController.SelectedObjectTransform.name : "No object selected";
             for (int i = 0; i < variations; i++)
             {
                 // Copied per iteration so each button's callback captures its own index, e.g. 0,

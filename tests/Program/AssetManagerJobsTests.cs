@@ -175,6 +175,29 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
     }
 
     [Fact]
+    public void SignedInANewLayoutIsSavedAsAndALoadedLayoutIsSaved()
+    {
+        using var session = new ProgramSession();
+        session.OpenLayout(chairs: 0);
+        PlayerLoop.RunFrame(10f);
+        var saved = ProjectContext.Instance.LocaleService.GetString("UploadSuccessful");
+
+        Assert.Empty(session.Run("show SaveButton"));
+        session.Run("click SaveAsButton", "type TextInput Atrium", "click ConfirmButton", "wait 3");
+        Assert.Contains(saved, session.Run("show MessageLabel"));
+        Assert.Contains("text=\"Atrium\"", session.Run("click ConfirmButton", "click AssetManagerButton", "wait 1", "show AssetScrollContent"));
+
+        var before = int.Parse(Task.Run(() => cloud.FindAssetAsync("Showroom")).GetAwaiter().GetResult().Descriptor.AssetVersion.ToString());
+        session.Run($"click {k_Showroom}", "wait 1", "click LoadLayoutButton", "wait 3");
+        PlayerLoop.RunFrame(10f);
+        Assert.Contains("#SaveAsButton", session.Run("show SaveAsButton"));
+        session.Run("click SaveButton", "wait 3");
+        Assert.Contains(saved, session.Run("show MessageLabel"));
+        var after = Task.Run(() => cloud.FindAssetAsync("Showroom")).GetAwaiter().GetResult();
+        Assert.Equal((before + 1).ToString(), after.Descriptor.AssetVersion.ToString());
+    }
+
+    [Fact]
     public void RenamingAndDeletingAnAsset()
     {
         var asset = CreateLayoutAsset("Hall", "{}");

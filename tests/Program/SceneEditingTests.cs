@@ -242,6 +242,10 @@ public sealed class SceneEditingTests
         Assert.False(first.Transform.Find("Scene/Chair_Variant0").gameObject.activeSelf);
         Assert.True(first.Transform.Find("Scene/Chair_Variant1").gameObject.activeSelf);
         Assert.Contains("text=\"Chair(2/2)\"", session.Run($"show {first.GUID}"));
+
+        Assert.Contains("text=\"Chair\"", session.Run("show NameLabel"));
+        Assert.Contains("text=\"Chair(Clone)\"", session.Run("click Duplicate", "wait 0.1", "show NameLabel"));
+        Assert.Contains("text=\"No object selected\"", session.Run("mouse 10 10", "press Player/SelectObject", "wait 0.1", "show NameLabel"));
     }
 
     [Fact]

@@ -38,7 +38,7 @@ namespace UnityEngine
         /// <summary>Defaults to UnityCloudCSE under the user's local application data folder.</summary>
         public static string persistentDataPath
         {
-            get => s_PersistentDataPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "UnityCloudCSE");
+            get => s_PersistentDataPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "UnityCloudCSE");
             set => s_PersistentDataPath = value;
         }
     }
