@@ -218,7 +218,7 @@ namespace Unity.Cloud.CSEDemo
                 return;
             }
 
-            m_AssetSearchCancellationTokenSource = new CancellationTokenSource();
+            var source = m_AssetSearchCancellationTokenSource = new CancellationTokenSource();
 
             var searchFilter = new AssetSearchFilter();
             // Regex.Escape makes the user's text match literally, and the ".*" on both sides make
@@ -243,12 +243,17 @@ namespace Unity.Cloud.CSEDemo
                 // passed here.
                 var assets = await assetQuery.ToListAsync(CancellationToken.None);
                 onAssetsLoaded?.Invoke(assets);
-                m_AssetSearchCancellationTokenSource?.Dispose();
-                m_AssetSearchCancellationTokenSource = null;
             }
             catch (OperationCanceledException)
             {
-                m_AssetSearchCancellationTokenSource?.Dispose();
+                // A newer search or listing replaced this one; its results are dropped.
+            }
+
+            // As for asset requests, a newer search's source stays so that the next search can
+            // cancel it.
+            if (m_AssetSearchCancellationTokenSource == source)
+            {
+                source.Dispose();
                 m_AssetSearchCancellationTokenSource = null;
             }
         }
