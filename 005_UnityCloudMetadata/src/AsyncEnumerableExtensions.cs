@@ -11,8 +11,8 @@ namespace Unity.Cloud.Metadata
         public static async global::System.Threading.Tasks.Task<T> GetFirstOrDefaultAsync<T>(this global::System.Collections.Generic.IAsyncEnumerable<T> enumerable, global::System.Threading.CancellationToken cancellationToken)
         {
             // The token is checked only after the enumerator is created, so a cancelled token
-            // still builds one before throwing.
-            var enumerator = enumerable.GetAsyncEnumerator(cancellationToken);
+            // still builds one before throwing; it is disposed either way.
+            await using var enumerator = enumerable.GetAsyncEnumerator(cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
             // Only one item is pulled, so later results are never requested; an empty stream
@@ -20,7 +20,6 @@ namespace Unity.Cloud.Metadata
             var hasNext = await enumerator.MoveNextAsync();
             var value = hasNext ? enumerator.Current : default;
 
-            (enumerator as global::System.IDisposable)?.Dispose();
             return value;
         }
 

@@ -19,8 +19,7 @@ namespace Unity.Cloud.Metadata
             HasChildren = 1 << 3,
             Geometry = 1 << 4,
             /// <summary>
-            /// Every bit is set, so HasFlag is true for every member, and GetFieldNames then also
-            /// returns "Everything" itself.
+            /// Every bit is set, so HasFlag is true for every member; GetFieldNames lists only the fields.
             /// </summary>
             Everything = -1
         }
@@ -47,7 +46,7 @@ namespace Unity.Cloud.Metadata
 
             return Enum.GetValues(typeof(Fields))
                 .Cast<Fields>()
-                .Where(x => m_Fields.HasFlag(x))
+                .Where(x => x != Fields.None && x != Fields.Everything && m_Fields.HasFlag(x))
                 .Select((Fields x) => x.ToString())
                 .ToArray();
         }

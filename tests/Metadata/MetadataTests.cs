@@ -100,6 +100,35 @@ public sealed class MetadataTests(CloudServiceFixture cloud)
         Assert.Empty(await NamesAsync(repository.Query()));
     }
 
+    [Fact]
+    public void OptionalFieldNamesAreOnlyFields()
+    {
+        Assert.Equal(new[] { "Id" }, new OptionalData(OptionalData.Fields.Id).GetFieldNames());
+        Assert.Equal(new[] { "Id", "Name", "AncestorIds", "HasChildren", "Geometry" }, new OptionalData(OptionalData.Fields.Everything).GetFieldNames());
+    }
+
+    [Fact]
+    public async Task FirstOrDefaultDisposesTheEnumerator()
+    {
+        var disposed = false;
+        async IAsyncEnumerable<int> Items()
+        {
+            try
+            {
+                yield return 1;
+                await Task.Yield();
+                yield return 2;
+            }
+            finally
+            {
+                disposed = true;
+            }
+        }
+
+        Assert.Equal(1, await Items().GetFirstOrDefaultAsync(CancellationToken.None));
+        Assert.True(disposed);
+    }
+
     async Task<string> MetadataPathAsync()
     {
         var d = (await cloud.GetDatasetAsync("Streamable")).Descriptor;
