@@ -69,8 +69,9 @@ namespace Unity.Cloud.CSEDemo
             {
                 if (scene.name == streamingSceneName)
                 {
-                    // onMainSceneLoad fires both here after unloading and directly in
-                    // UpdateAppState, so it can run twice for a single switch back to Main.
+                    // A switch back to Main that unloads the streaming scene raises onMainSceneLoad
+                    // here, once the unload is done; UpdateAppState raises it only when there was
+                    // nothing to unload.
                     onMainSceneLoad?.Invoke();
                 }
             };
@@ -97,8 +98,10 @@ namespace Unity.Cloud.CSEDemo
                         SceneManager.UnloadSceneAsync(streamingSceneName);
                         m_LayoutService.CloseLayout();
                     }
-
-                    onMainSceneLoad?.Invoke();
+                    else
+                    {
+                        onMainSceneLoad?.Invoke();
+                    }
                     break;
                 case AppState.Streaming:
                     // load the streaming scene up where the app will do its magic

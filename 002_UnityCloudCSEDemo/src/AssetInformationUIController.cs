@@ -89,6 +89,11 @@ namespace Unity.Cloud.CSEDemo
             // the shared services are ready; the buttons hidden at the end stay hidden until an
             // asset is selected.
             await ProjectContext.Instance.InitializationTcs.Task;
+            // A panel destroyed meanwhile has already unsubscribed in OnDestroy.
+            if (!this)
+            {
+                return;
+            }
 
             m_AssetService.onAssetSelected += AssetSelected;
             m_StreamButton.style.display = DisplayStyle.None;
@@ -237,14 +242,19 @@ namespace Unity.Cloud.CSEDemo
             m_OpenedAsset = asset;
             m_AssetTypeLabel.text = asset.Type.ToString();
             m_AssetVersionLabel.text = asset.Descriptor.AssetVersion.ToString();
-            m_AssetUpdateLabel.text = asset.AuthoringInfo.Updated.ToString("dd-MMM-yyyy hh:mm:ss");
+            m_AssetUpdateLabel.text = asset.AuthoringInfo.Updated.ToString("dd-MMM-yyyy HH:mm:ss");
             // Not awaited, so both author labels fill in later, after their member lookups finish,
             // while the rest of the panel is already shown.
             AssignName(asset.AuthoringInfo.UpdatedBy, asset.AuthoringInfo.CreatedBy);
-            m_AssetCreateLabel.text = asset.AuthoringInfo.Created.ToString("dd-MMM-yyyy hh:mm:ss");
+            m_AssetCreateLabel.text = asset.AuthoringInfo.Created.ToString("dd-MMM-yyyy HH:mm:ss");
             // The thumbnail request is 200 in size; the buttons below are not made visible until
-            // this await completes.
+            // this await completes, and not at all once another asset has been selected meanwhile.
             var texture = await Utilities.DownloadThumbnail(asset, 200);
+            if (m_OpenedAsset != asset)
+            {
+                return;
+            }
+
             m_Icon.style.backgroundImage = texture;
             m_AssetService.onRequestDataForAsset?.Invoke(asset);
             if (m_AssetService.IsAssetStreamable(asset))
@@ -273,8 +283,18 @@ namespace Unity.Cloud.CSEDemo
 
         async Task AssignName(UserId updatedBy, UserId createdBy)
         {
-            m_AssetUpdateByLabel.text = await GetNameByID(updatedBy);
-            m_AssetCreateByLabel.text = await GetNameByID(createdBy);
+            // A failed lookup leaves the labels empty rather than showing the previous asset's
+            // authors, and is logged.
+            m_AssetUpdateByLabel.text = m_AssetCreateByLabel.text = string.Empty;
+            try
+            {
+                m_AssetUpdateByLabel.text = await GetNameByID(updatedBy);
+                m_AssetCreateByLabel.text = await GetNameByID(createdBy);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
         }
 
         async Task<string> GetNameByID(UserId id)
@@ -312,9 +332,8 @@ namespace Unity.Cloud.CSEDemo
         {
             OnCloseButtonPressed();
             assetManagerUIController.Hide();
-            // Places the asset into the open layout; this dereferences m_LayoutService.Current
-            // directly, so a layout must already be open.
-            m_LayoutService.Current.AddPlaceableObject(m_OpenedAsset);
+            // Places the asset into the open layout; with no layout open nothing is placed.
+            m_LayoutService.Current?.AddPlaceableObject(m_OpenedAsset);
         }
     }
 }

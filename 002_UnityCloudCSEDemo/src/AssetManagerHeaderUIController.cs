@@ -117,6 +117,9 @@ namespace Unity.Cloud.CSEDemo
 
             m_IdentityService.OnAuthenticationStateChangedEvent -= OnOnAuthenticationStateChanged;
             m_IdentityService.OnUserInfoUpdatedEvent -= OnOnUserInfoUpdated;
+            m_LayoutService.OnLayoutChange -= OnLayoutChanged;
+            m_AppStateService.onMainSceneLoad -= OnMainSceneLoaded;
+            m_AppStateService.onStreamingSceneLoad -= OnStreamingSceneLoaded;
         }
 
         void OnMainSceneLoaded()
@@ -261,10 +264,16 @@ namespace Unity.Cloud.CSEDemo
             }
 
             // The button is disabled for the duration of the save so it cannot be pressed again
-            // while the save runs. If SaveLayout throws, the button is not re-enabled.
+            // while the save runs, and enabled again even if SaveLayout throws.
             m_SaveButton.SetEnabled(false);
-            await m_LayoutService.SaveLayout();
-            m_SaveButton.SetEnabled(true);
+            try
+            {
+                await m_LayoutService.SaveLayout();
+            }
+            finally
+            {
+                m_SaveButton.SetEnabled(true);
+            }
         }
 
         async void OnLoginButtonPressed()

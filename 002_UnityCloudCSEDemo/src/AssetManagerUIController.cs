@@ -116,6 +116,11 @@ namespace Unity.Cloud.CSEDemo
 
             // Wait for the project context to be initialized.
             await ProjectContext.Instance.InitializationTcs.Task;
+            // A panel destroyed meanwhile has already unsubscribed in OnDestroy.
+            if (!this)
+            {
+                return;
+            }
 
             AssetIconLoadFailed += OnAssetIconLoadedFailed;
 

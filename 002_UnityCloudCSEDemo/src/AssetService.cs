@@ -149,8 +149,9 @@ namespace Unity.Cloud.CSEDemo
                 var progress = new Progress<HttpProgress>(progress => { DownloadProcess(progress, currentFile); });
 
                 // Files are downloaded one after another. Each output stream is disposed at the
-                // end of its own iteration, before the next file starts.
-                await using var outputStream = File.OpenWrite(destinationPath);
+                // end of its own iteration, before the next file starts; an existing file is
+                // replaced.
+                await using var outputStream = File.Create(destinationPath);
                 await file.DownloadAsync(outputStream, progress, CancellationToken.None);
             }
         }
@@ -357,15 +358,19 @@ namespace Unity.Cloud.CSEDemo
 
             Debug.Log("Getting asset projects");
             // Get the list of all asset projects on the selected organization
-            if (m_AllAssetProjects == null)
-                m_AllAssetProjects = new List<IAssetProject>();
-
-            m_AllAssetProjects.Clear();
+            // A new list each time, so a list handed earlier to listeners is not changed, and a
+            // listing replaced by a newer selection neither mixes into nor reports over it.
+            var assetProjects = m_AllAssetProjects = new List<IAssetProject>();
             var organizationId = SelectedOrganization.Id;
             await foreach (var assetProject in AssetRepository.ListAssetProjectsAsync(organizationId, Range.All, CancellationToken.None))
             {
-                m_AllAssetProjects.Add(assetProject);
+                assetProjects.Add(assetProject);
                 Debug.Log("Asset Project: " + assetProject.Name);
+            }
+
+            if (assetProjects != m_AllAssetProjects)
+            {
+                return;
             }
 
             onAssetProjectsLoaded?.Invoke(m_AllAssetProjects);
@@ -508,7 +513,7 @@ namespace Unity.Cloud.CSEDemo
 
             IAsset createdAsset = null;
             // Asset creation is cancelled after 30 seconds (k_TimeoutDelay).
-            var cancellationTokenSource = new CancellationTokenSource(k_TimeoutDelay);
+            using var cancellationTokenSource = new CancellationTokenSource(k_TimeoutDelay);
             try
             {
                 createdAsset = await assetProject.CreateAssetAsync(new AssetCreation(assetName)
@@ -667,6 +672,7 @@ namespace Unity.Cloud.CSEDemo
                 Debug.LogError(ex.Message);
                 Dialog.DisplayInfo("Error occured: " + ex.Message);
                 m_IsUploading = false;
+                ProgressManager.Dequeue();
                 return false;
             }
         }

@@ -64,9 +64,9 @@ namespace Unity.Cloud.CSEDemo
         {
             m_MainCamera = Camera.main;
             var sceneLights = FindObjectsByType<Light>(FindObjectsSortMode.None);
-            // Falls back to the first light of any type, and throws if the scene contains no
+            // Falls back to the first light of any type, and to none if the scene contains no
             // lights.
-            m_directionalLight = sceneLights[0];
+            m_directionalLight = sceneLights.Length > 0 ? sceneLights[0] : null;
             foreach (var sceneLight in sceneLights)
             {
                 if (sceneLight.type == LightType.Directional && sceneLight.gameObject.activeInHierarchy)

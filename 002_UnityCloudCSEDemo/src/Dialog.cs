@@ -151,9 +151,11 @@ namespace Unity.Cloud.CSEDemo
             m_Root.style.display = DisplayStyle.None;
             // The returned task is not awaited, so the dialog closes and IsAcceptingInput clears
             // before async work in the callback finishes, and any exception it throws goes
-            // unobserved.
+            // unobserved. The bool callback is read first, so a confirmation opened by the text
+            // callback waits for its own answer.
+            var boolCallback = m_BoolCallback;
             m_StringCallback?.Invoke(m_TextInput?.value ?? string.Empty);
-            m_BoolCallback?.Invoke(true);
+            boolCallback?.Invoke(true);
             IsAcceptingInput = false;
         }
 

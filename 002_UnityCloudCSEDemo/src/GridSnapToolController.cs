@@ -139,19 +139,20 @@ namespace Unity.Cloud.CSEDemo
 
                 // Get bounds offset
                 var boundOffsetY = target.Bounds.center.y;
-                // The bottom of the bounds is measured along Y. For example, center.y 3 with
-                // extents.y 1 gives 2.
+                // The bottom of the bounds is measured along Y from the pivot. For example,
+                // center.y 3 with extents.y 1 gives 2.
                 var boundOffset = boundOffsetY - target.Bounds.extents.y;
                 
+                // The pivot goes that offset above the surface hit, so the bottom rests on it.
                 var result = await m_Stage.RaycastAsync(ray, 2000);
                 if(result.HasIntersected)
                 {
-                    pos.y = (float)result.Point.y + boundOffset;
+                    pos.y = (float)result.Point.y - boundOffset;
                 }
                 else
                 {
-                    // On a miss, pos.y is set to the bounds offset rather than to a ground height.
-                    pos.y = boundOffset;
+                    // On a miss, the bottom rests on the ground height 0.
+                    pos.y = -boundOffset;
                 }
                 
                 target.Transform.position = pos;

@@ -104,6 +104,8 @@ namespace Unity.Cloud.CSEDemo
             {
                 m_LastSelectedObject = selectedObject;
                 m_GridSnapController.SnapObjectToGrid();
+                // Clears the fields once nothing is selected.
+                UpdateUIFromTransform();
             }
 
             if (selectedObject != null)

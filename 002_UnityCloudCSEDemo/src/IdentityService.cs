@@ -86,13 +86,15 @@ namespace Unity.Cloud.CSEDemo
             }
         }
 
-        private void OnTriggerLogin()
+        /// <summary>
+        /// Being async void, an exception rethrown after the await cannot be caught by the caller.
+        /// </summary>
+        private async void OnTriggerLogin()
         {
             try
             {
-                // LoginAsync is not awaited, so this catch only sees exceptions thrown
-                // synchronously before the first await inside it.
-                m_CompositeAuthenticator?.LoginAsync();
+                // Awaited, so a login that fails after its first await is caught and logged here too.
+                await m_CompositeAuthenticator.LoginAsync();
             }
             catch (Exception e)
             {

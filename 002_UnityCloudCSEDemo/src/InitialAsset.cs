@@ -82,28 +82,33 @@ namespace Unity.Cloud.CSEDemo
         public async void StreamModel(IAsset asset)
         {
             // Enqueue and Dequeue must stay paired, or ProgressManager.IsBusy stays true; an
-            // exception before Dequeue leaves it raised.
+            // exception still reaches the Dequeue.
             ProgressManager.Enqueue();
 
-            var httpClient = ProjectContext.Instance.IsGuest
-                ? PlatformServices.ServiceAccountServiceHttpClient
-                : PlatformServices.AuthenticatedServiceHttpClient;
+            try
+            {
+                var httpClient = ProjectContext.Instance.IsGuest
+                    ? PlatformServices.ServiceAccountServiceHttpClient
+                    : PlatformServices.AuthenticatedServiceHttpClient;
 
-            Logger.Log($"Adding streamable model from asset {asset.Name}");
-            m_ModelStream = Stage.Models.Add(configurator => configurator.FromAsset(asset, httpClient));
+                Logger.Log($"Adding streamable model from asset {asset.Name}");
+                m_ModelStream = Stage.Models.Add(configurator => configurator.FromAsset(asset, httpClient));
 
-            // Bounds is replaced only after this await completes, so code reading Bounds earlier
-            // gets the previous or default value.
-            DoubleBounds worldBounds = await Stage.GetWorldBoundsAsync();
-            // Listeners are keyed by the asset id string and receive the stream's transform; by now
-            // the streaming scene, loaded with the layout, holds the TransformController listening.
-            TransformController.ModelAdded?.Invoke(asset.Descriptor.AssetId.ToString(), m_ModelStream.Transform);
+                // Bounds is replaced only after this await completes, so code reading Bounds earlier
+                // gets the previous or default value.
+                DoubleBounds worldBounds = await Stage.GetWorldBoundsAsync();
+                // Listeners are keyed by the asset id string and receive the stream's transform; by now
+                // the streaming scene, loaded with the layout, holds the TransformController listening.
+                TransformController.ModelAdded?.Invoke(asset.Descriptor.AssetId.ToString(), m_ModelStream.Transform);
 
-            // World bounds are double precision and narrowed to float vectors for Unity's Bounds.
-            Bounds = new Bounds(worldBounds.Center.ToVector3(), worldBounds.Size.ToVector3());
-            Debug.Log("World Bounds: " + Bounds);
-
-            ProgressManager.Dequeue();
+                // World bounds are double precision and narrowed to float vectors for Unity's Bounds.
+                Bounds = new Bounds(worldBounds.Center.ToVector3(), worldBounds.Size.ToVector3());
+                Debug.Log("World Bounds: " + Bounds);
+            }
+            finally
+            {
+                ProgressManager.Dequeue();
+            }
         }
 
         /// <summary>

@@ -133,9 +133,9 @@ namespace Unity.Cloud.CSEDemo
                     return;
                 }
 
-                // The removed object only leaves the list; it is never pushed onto
-                // m_HiddenObjectsStack, so undo relies on entries added elsewhere.
+                // The removed object leaves the list and is kept on m_HiddenObjectsStack for undo.
                 PlaceableObjects.Remove(placeableObject);
+                m_HiddenObjectsStack.Push(placeableObject);
 
                 // Move the object far away to prevent a bug where Streamed Models would get a one frame mesh collider near the origin to render themself
                 placeableObject.GameObject.transform.position = m_HiddenPosition;
@@ -158,6 +158,13 @@ namespace Unity.Cloud.CSEDemo
             PlaceableObjects.Add(duplicate);
             duplicate.ActiveVarationIndex = original.ActiveVarationIndex;
             await duplicate.Initialize(original.Asset, m_LayoutRoot);
+            // A duplicate whose model failed to load leaves the list again.
+            if (!duplicate.GameObject)
+            {
+                PlaceableObjects.Remove(duplicate);
+                return;
+            }
+
             SetGameObjectRenderingEnabled(duplicate.GameObject, duplicate.Visible);
             // Offsets the copy 0.1 units along x so it does not sit exactly on top of the
             // original.
@@ -205,8 +212,9 @@ namespace Unity.Cloud.CSEDemo
                 var lastRemovedObject = m_HiddenObjectsStack.Pop();
                 PlaceableObjects.Add(lastRemovedObject);
 
-                // Reset the old position to restore placement
-                lastRemovedObject.GameObject.transform.position = lastRemovedObject.Transform.position;
+                // Reset the old position to restore placement; Position kept the last synchronized
+                // one when the object left the list.
+                lastRemovedObject.GameObject.transform.position = lastRemovedObject.Position;
                 SetGameObjectRenderingEnabled(lastRemovedObject.GameObject, true);
                 m_OrbitCamera.EncapsulateBounds(lastRemovedObject.Bounds);
                 Debug.Log($"Restored asset {lastRemovedObject.Name}");
@@ -295,7 +303,12 @@ namespace Unity.Cloud.CSEDemo
                 {
                     await placeableObject.Initialize(asset, m_LayoutRoot);
                     Logger.Log("Initialized placeable object " + asset.Name);
-                    SetGameObjectRenderingEnabled(placeableObject.GameObject, placeableObject.Visible);
+                    // An object whose model failed to load keeps its saved data but has nothing to
+                    // show.
+                    if (placeableObject.GameObject)
+                    {
+                        SetGameObjectRenderingEnabled(placeableObject.GameObject, placeableObject.Visible);
+                    }
                     IsDirty = true;
                 }
             }

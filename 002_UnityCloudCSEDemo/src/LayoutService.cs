@@ -122,6 +122,9 @@ namespace Unity.Cloud.CSEDemo
         void OnDestroy()
         {
             CloseLayout();
+            // The input action asset outlives this service.
+            m_SelectObjectAction?.Disable();
+            m_DeleteObjectAction?.Disable();
         }
 
         /// <summary>
@@ -176,7 +179,23 @@ namespace Unity.Cloud.CSEDemo
             {
                 Layout layout = Current;
                 layout.Asset = Current.InitialAsset.Asset;
-                await m_AssetService.SaveNewLayout(layout, newName);
+                try
+                {
+                    // The saved layout carries its new asset and name.
+                    if (await m_AssetService.SaveNewLayout(layout, newName) != null)
+                    {
+                        OnLayoutChange?.Invoke(layout);
+                    }
+                }
+                finally
+                {
+                    // The initial model only lends its project to the new asset; when none was
+                    // created the layout keeps no asset, so a later save cannot target the model.
+                    if (layout.Asset == layout.InitialAsset.Asset)
+                    {
+                        layout.Asset = null;
+                    }
+                }
             }
             else
             {

@@ -49,7 +49,7 @@ namespace Unity.Cloud.CSEDemo
 
             // Only one line is dropped per call, which suffices because each call adds exactly one
             // message; a message containing newlines can leave more than five lines.
-            if (m_LogLabel.text.Split('\n').Length > 5)
+            if (m_LogLabel.text.Split('\n').Length > 6)
             {
                 // Drops everything up to and including the first newline, i.e. the oldest entry.
                 m_LogLabel.text = m_LogLabel.text[(m_LogLabel.text.IndexOf('\n') + 1)..];

@@ -244,6 +244,12 @@ namespace Unity.Cloud.CSEDemo
 
         void OnDisable()
         {
+            // Awake made no actions when there was no camera.
+            if (!m_MainCamera)
+            {
+                return;
+            }
+
             m_AltModifier.Disable();
             m_OrbitAction.Disable();
             m_ZoomAction.Disable();
@@ -252,6 +258,12 @@ namespace Unity.Cloud.CSEDemo
             m_FlyUpDownAction.Disable();
             m_FocusAction.Disable();
             m_RotateAction.Disable();
+        }
+
+        void OnDestroy()
+        {
+            // The input action asset outlives this component.
+            m_ShiftModifier?.Disable();
         }
 
         void LateUpdate()
@@ -475,14 +487,9 @@ namespace Unity.Cloud.CSEDemo
             panDelta /= new Vector2(Screen.width, Screen.height); // Convert pixel delta to NDC
 
             // Negated so the scene follows the pointer; moving the target by the same offset keeps
-            // the orbit distance unchanged.
+            // the orbit distance unchanged, and the orbit angles stay as they are.
             m_TargetPan = transform.right * -panDelta.x + transform.up * -panDelta.y;
             transform.position += m_TargetPan;
-
-            // The pan delta also nudges the stored orbit angles, which take effect on the next
-            // Orbit or Rotate.
-            m_TargetOrbit.x -= panDelta.x;
-            m_TargetOrbit.y -= panDelta.y;
             target.position += m_TargetPan;
         }
 
@@ -654,6 +661,7 @@ namespace Unity.Cloud.CSEDemo
             var angles = transform.eulerAngles;
             m_TargetOrbit = new Vector2(angles.y, angles.x);
             m_TargetDist = initialDistance;
+            m_CurrentDist = initialDistance;
 
             if (m_LayoutService.SelectedObject != null)
             {

@@ -75,14 +75,20 @@ namespace Unity.Cloud.CSEDemo
             Name = asset.Name;
             GUID = Guid.NewGuid().ToString();
 
-            // Every Enqueue needs a matching Dequeue; if loading throws or returns null, the
-            // Dequeue below is never reached.
+            // Every Enqueue needs a matching Dequeue; if loading throws, the Dequeue below is
+            // never reached.
             ProgressManager.Enqueue();
 
             Logger.Log($"Initializing 3D asset {Name}");
-            // LoadGlbAsync returns null on failed download or import, and the next line then
-            // throws.
+            // LoadGlbAsync returns null on failed download or import; the object then stays
+            // without a GameObject.
             GameObject = await LoadGlbAsync();
+            if (GameObject == null)
+            {
+                ProgressManager.Dequeue();
+                return;
+            }
+
             Transform = GameObject.transform;
             Transform.SetParent(parent);
             Transform.position = Position;
@@ -131,7 +137,7 @@ namespace Unity.Cloud.CSEDemo
                 return result;
             }
 
-            // Returns null here; the Uri constructor in LoadGlbAsync then throws.
+            // Returns null here; LoadGlbAsync then loads nothing.
             Debug.LogError($"No preview GLB found for asset {asset.Name}");
 
             return result;
@@ -139,11 +145,11 @@ namespace Unity.Cloud.CSEDemo
 
         static async Task<string> GetGlb(IDataset dataset)
         {
-            // Returns the first file ending in ".glb" (case-sensitive), so later GLBs in the same
+            // Returns the first file ending in ".glb" (in any case), so later GLBs in the same
             // dataset are ignored.
             await foreach (var file in dataset.ListFilesAsync(Range.All))
             {
-                if (!file.Descriptor.Path.EndsWith(".glb"))
+                if (!file.Descriptor.Path.EndsWith(".glb", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -183,6 +189,11 @@ namespace Unity.Cloud.CSEDemo
             {
                 // download glb
                 GlbPath = await GetGlbPath(Asset);
+                if (GlbPath == null)
+                {
+                    return null;
+                }
+
                 var uri = new Uri(GlbPath);
                 GlbName = System.IO.Path.GetFileName(uri.AbsolutePath);
                 var downloadLink = GlbPath;
@@ -221,9 +232,9 @@ namespace Unity.Cloud.CSEDemo
 
                 // calculate bounds
                 m_Renderers = result.GetComponentsInChildren<Renderer>(true);
-                // A default Bounds starts at the origin with zero size, so the result always
-                // encloses the origin. Example: one mesh spanning 2..4 on x gives 0..4.
-                var bounds = new Bounds();
+                // Starts from the first renderer's bounds, so the origin is enclosed only when a
+                // mesh reaches it. Example: one mesh spanning 2..4 on x gives 2..4.
+                var bounds = m_Renderers.Length > 0 ? m_Renderers[0].bounds : new Bounds();
                 foreach (var meshRenderer in m_Renderers)
                 {
                     bounds.Encapsulate(meshRenderer.bounds);

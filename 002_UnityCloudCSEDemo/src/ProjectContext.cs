@@ -100,24 +100,31 @@ namespace Unity.Cloud.CSEDemo
         }
 
         /// <summary>
-        /// This is async void, so an exception here is never observed by a caller and
-        /// InitializationTcs would never complete.
+        /// This is async void, so an exception here is handed to everything awaiting
+        /// InitializationTcs instead of to a caller.
         /// </summary>
         async void InitializePlatformServices()
         {
-            LocaleService.Initialize();
-            
-            m_PlatformServicesInitialization = transform.GetComponentInChildren<PlatformServicesInitialization>();
-            await m_PlatformServicesInitialization.Initialize();
-            
-            // Each service is initialized after the services it receives, and all of them only
-            // after platform services finish.
-            IdentityService.InitializeAuthenticator();
-            AssetService.Initialize(IdentityService, ScreenshotService);
-            LayoutService.Initialize(AssetService, AppStateService);
-            AppStateService.Initialize(LayoutService);
-            
-            InitializationTcs.SetResult(true);
+            try
+            {
+                LocaleService.Initialize();
+
+                m_PlatformServicesInitialization = transform.GetComponentInChildren<PlatformServicesInitialization>();
+                await m_PlatformServicesInitialization.Initialize();
+
+                // Each service is initialized after the services it receives, and all of them only
+                // after platform services finish.
+                IdentityService.InitializeAuthenticator();
+                AssetService.Initialize(IdentityService, ScreenshotService);
+                LayoutService.Initialize(AssetService, AppStateService);
+                AppStateService.Initialize(LayoutService);
+
+                InitializationTcs.SetResult(true);
+            }
+            catch (Exception e)
+            {
+                InitializationTcs.SetException(e);
+            }
         }
     }
 }

@@ -143,6 +143,12 @@ namespace Unity.Cloud.CSEDemo
             }
             else //Hide UI tool panel.
             {
+                // Undoes the subscriptions its InitialiseUI made.
+                if (controller.TryGetComponent(out StreamToolUIBase streamToolUIBase))
+                {
+                    streamToolUIBase.DisposeUI();
+                }
+
                 ((List<StreamingToolAsset>)m_ToolTabs.userData).Remove(toolAsset);
 
                 // The matching tab is found by its userData, not its label, so tools sharing a

@@ -94,9 +94,10 @@ namespace Unity.Cloud.CSEDemo
 
         void RemoveModelTransform(ITransformValuesAccessor accessor)
         {
-            // First throws if the accessor was never added, and the dictionary entry is not
-            // removed, so it stays after the object is destroyed.
+            // First throws if the accessor was never added; the entry leaves with the destroyed
+            // holder.
             var (camera, _) = m_Transforms.First(x => x.Value == accessor);
+            m_Transforms.Remove(camera);
             Destroy(camera.gameObject);
         }
 

@@ -79,14 +79,15 @@ namespace Unity.Cloud.CSEDemo
             }
 
             var texturePreviewData = await DownloadFile(previewUrl.ToString());
-            var previewTexture = new Texture2D(width, width);
-            previewTexture.LoadImage(texturePreviewData);
-
-            // A failed download is not cached, so the next call retries it.
+            // A failed download is not cached, so the next call retries it; no texture is made
+            // for it.
             if (texturePreviewData.Length == 0)
             {
                 return null;
             }
+
+            var previewTexture = new Texture2D(width, width);
+            previewTexture.LoadImage(texturePreviewData);
 
             // Save the downloaded thumbnail texture into the cache.
             TextureCache[key] = previewTexture;

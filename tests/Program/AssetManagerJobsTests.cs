@@ -27,12 +27,17 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
 
     async Task<IAsset> CreateLayoutAssetAsync(string name, string json)
     {
-        var project = await cloud.AssetRepository.ListAssetProjectsAsync(new OrganizationId(CloudServiceFixture.OrganizationId), Range.All, default)
-            .FirstAsync();
-        var asset = await project.CreateAssetAsync(new AssetCreation(name) { Type = AssetType.Experience, Tags = new List<string> { "Layout" } }, default);
+        var asset = await CreateAssetAsync(name, AssetType.Experience, "Layout");
         var source = await asset.GetSourceDatasetAsync(default);
         await source.UploadFileAsync(new FileCreation(name + ".json"), new MemoryStream(Encoding.UTF8.GetBytes(json)), null, default);
         return asset;
+    }
+
+    async Task<IAsset> CreateAssetAsync(string name, AssetType type, params string[] tags)
+    {
+        var project = await cloud.AssetRepository.ListAssetProjectsAsync(new OrganizationId(CloudServiceFixture.OrganizationId), Range.All, default)
+            .FirstAsync();
+        return await project.CreateAssetAsync(new AssetCreation(name) { Type = type, Tags = tags.ToList() }, default);
     }
 
     [Fact]
@@ -104,6 +109,16 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
         var icon = new VisualElement();
         AssetManagerUIController.AssetIconLoadFailed(icon, AssetType.Model);
         Assert.Equal(Resources.Load<Texture2D>("Icons/Blank"), icon.style.backgroundImage.value.texture);
+
+        // A thumbnail that arrives after another asset was selected changes nothing of the panel.
+        Utilities.RemoveThumbnailCache(Task.Run(() => cloud.FindAssetAsync("Showroom")).GetAwaiter().GetResult());
+        panel = session.Run($"click {k_Showroom}", $"click {k_OfficeBuilding}", "wait 1", "show AssetInfoPanelRoot");
+        Assert.Contains("#StreamButton", panel);
+        Assert.DoesNotContain("#LoadLayoutButton", panel);
+
+        // With no layout open, Add places nothing.
+        session.Run($"click {k_Chair}", "wait 1", "click AddButton");
+        Assert.Null(Current);
     }
 
     [Fact]
@@ -120,6 +135,12 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
         Assert.Equal(new Vector3(8, 5, 4), Current.InitialAsset.Bounds.extents);
         Assert.DoesNotContain("#ProgressIndicator", session.Run("show ProgressUI-container"));
         Assert.Contains("Stage created", session.Run("show LogLabel"));
+
+        // Streaming again leaves the streaming scene once.
+        var mainSceneLoads = 0;
+        ProjectContext.Instance.AppStateService.onMainSceneLoad += () => mainSceneLoads++;
+        session.Run("click AssetManagerButton", $"click {k_OfficeBuilding}", "wait 1", "click StreamButton", "wait 3");
+        Assert.Equal(1, mainSceneLoads);
     }
 
     [Fact]
@@ -140,6 +161,12 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
         ProgramSession.Until(() => Current.PlaceableObjects.Count == 1 && Current.PlaceableObjects[0] != chair);
         session.Run("mouse 960 470", "press Player/SelectObject");
         Assert.Same(Current.PlaceableObjects[0], ProjectContext.Instance.LayoutService.SelectedObject);
+
+        // A model without a GLB places nothing, and its loading ends.
+        var crate = Task.Run(() => CreateAssetAsync("Crate", AssetType.Model)).GetAwaiter().GetResult();
+        session.Run("click AssetManagerButton", "click All Assets", "wait 1", $"click GridItem_{crate.Descriptor.AssetId}", "wait 1", "click AddButton", "wait 2");
+        Assert.Single(Current.PlaceableObjects);
+        Assert.False(ProgressManager.IsBusy);
     }
 
     [Fact]
@@ -185,6 +212,9 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
         Assert.Empty(session.Run("show SaveButton"));
         session.Run("click SaveAsButton", "type TextInput Atrium", "click ConfirmButton", "wait 3");
         Assert.Contains(saved, session.Run("show MessageLabel"));
+        Assert.Equal("Atrium", Current.Asset.Name);
+        Assert.Contains("text=\"Atrium\"", session.Run("show LayoutNameLabel"));
+        Assert.Contains("#SaveButton", session.Run("show SaveButton"));
         Assert.Contains("text=\"Atrium\"", session.Run("click ConfirmButton", "click AssetManagerButton", "wait 1", "show AssetScrollContent"));
 
         var before = int.Parse(Task.Run(() => cloud.FindAssetAsync("Showroom")).GetAwaiter().GetResult().Descriptor.AssetVersion.ToString());
@@ -211,6 +241,16 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
         session.Run($"click GridItem_{asset.Descriptor.AssetId}", "wait 1", "click MenuButton", "click DeleteButton", "click ConfirmButton", "wait 2");
         Assert.Empty(session.Run($"show GridItem_{asset.Descriptor.AssetId}"));
         Assert.Contains("Showroom", session.Run("show AssetScrollContent"));
+
+        // A confirmation opened by a text answer waits for its own answer.
+        var answered = false;
+        Dialog.DisplayTextInput("Name?", "", _ =>
+        {
+            Dialog.DisplayConfirmation("Sure?", _ => answered = true);
+            return Task.CompletedTask;
+        });
+        Assert.Contains("text=\"Sure?\"", session.Run("click ConfirmButton", "show MessageLabel"));
+        Assert.False(answered);
     }
 
     [Fact]
@@ -240,9 +280,12 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
         Assets.onRequestFileFromDataset(Task.Run(() => cloud.GetDatasetAsync("Streamable")).GetAwaiter().GetResult());
         Assert.True(PlayerLoop.RunUntil(() => files.Count > 0, 10));
         files.Insert(0, new OutsideFile(files[0]));
+        // A longer file already there is replaced, not overwritten in part.
+        File.WriteAllText(Path.Combine(folder, "tileset.json"), new string(' ', 100000));
         Assets.onRequestDownloadFile(files, folder);
         var expected = new[] { "tileset.json", "tiles/0.glb", "tiles/1.glb", "tiles/root.glb" };
         Assert.True(PlayerLoop.RunUntil(() => expected.All(f => File.Exists(Path.Combine(folder, f))), 10));
+        Assert.True(PlayerLoop.RunUntil(() => new FileInfo(Path.Combine(folder, "tileset.json")).Length < 100000, 10));
 
         Assert.Contains("tiles/0.glb", progress);
         Assert.False(File.Exists(Path.Combine(folder, "../outside.glb")));
@@ -273,6 +316,23 @@ public sealed class AssetManagerJobsTests(CloudServiceFixture cloud)
 
         Assert.False(ProgramSession.Wait(second));
         Assert.True(ProgramSession.Wait(first));
+    }
+
+    [Fact]
+    public void ASaveThatFailsShowsTheErrorAndEndsItsProgress()
+    {
+        var showroom = File.ReadAllText(Directory.GetFiles(Path.Combine(CloudServiceFixture.RepositoryRoot, "stubs/CloudService/data/files"), "Showroom.json", SearchOption.AllDirectories).Single());
+        var asset = CreateLayoutAsset("Annex", showroom);
+        using var session = new ProgramSession();
+        session.Run("click LoginButton", "wait 2", $"click GridItem_{asset.Descriptor.AssetId}", "wait 1", "click LoadLayoutButton", "wait 3");
+        PlayerLoop.RunFrame(10f);
+
+        // The layout's asset is deleted, then the layout is saved.
+        session.Run("click AssetManagerButton", $"click GridItem_{asset.Descriptor.AssetId}", "wait 1", "click MenuButton", "click DeleteButton", "click ConfirmButton", "wait 2");
+        session.Run("click AssetManagerButton", "click SaveButton", "wait 3");
+
+        Assert.Contains("Error occured", session.Run("show MessageLabel"));
+        Assert.False(ProgressManager.IsBusy);
     }
 
     /// <summary>A file whose path leads out of the download folder.</summary>

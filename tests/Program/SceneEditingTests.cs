@@ -54,6 +54,11 @@ public sealed class SceneEditingTests
         Assert.Contains(duplicate.GUID, list);
         Assert.Equal(new[] { second, duplicate }, Layouts.Current.PlaceableObjects);
         Assert.Null(Layouts.SelectedObject);
+
+        // Undo brings the removed object back where it stood.
+        Layouts.Current.UndoRemovePlaceableObject();
+        Assert.Contains(first, Layouts.Current.PlaceableObjects);
+        Near(Vector3.zero, first.Transform.position);
     }
 
     [Fact]
@@ -97,6 +102,9 @@ public sealed class SceneEditingTests
         var focus = session.Run("click ItemNameButton", "press Player/Focus", "scene");
         Assert.Contains("CameraTarget (0, 0.25, 0)", focus);
         Assert.Contains("Main Camera (-1.26, 0.25, 0)", focus);
+
+        // The pan left the orbit angles as they were: a quarter turn more faces along -z.
+        Assert.Contains("Main Camera (0, 0.25, 1.26)", session.Run("press Player/AltModifier+Player/Orbit 90 0", "scene"));
     }
 
     [Fact]
@@ -120,8 +128,10 @@ public sealed class SceneEditingTests
         Assert.Contains("#MetadataContainer", panel);
         Assert.DoesNotContain("#GridSizeSlider", panel);
 
-        // Closing the selected last tab leaves the other tool's tab and panel.
+        // Closing the selected last tab leaves the other tool's tab and panel, and its panel's subscriptions.
+        var metadata = GameObject.FindAnyObjectByType<MetadataToolController>();
         panel = session.Run("click Metadata", "show ToolPanel");
+        Assert.Null(metadata.onToolOpened);
         Assert.DoesNotContain("Metadata", panel);
         Assert.Contains("#GridSizeSlider", panel);
         Assert.Null(GameObject.FindAnyObjectByType<MetadataToolController>());
@@ -162,10 +172,10 @@ public sealed class SceneEditingTests
         Assert.Equal(0.05f, Gizmo.movementSnap, 5);
         Assert.Contains("value=\"10\"", session.Run("click ResetButton", "show GridSizeSlider"));
 
-        // On a miss the object rests at its bounds offset (bottom of its bounds): 0.25 - 0.45.
+        // On a miss the bottom of its bounds (0.25 - 0.45 from the pivot) rests on the ground.
         session.Run("click GroundSnapButton");
-        ProgramSession.Until(() => first.Transform.position.y < 0);
-        Assert.Contains("Chair (1.5, -0.2, 0)", session.Run("scene"));
+        ProgramSession.Until(() => first.Transform.position.y > 0);
+        Assert.Contains("Chair (1.5, 0.2, 0)", session.Run("scene"));
 
         session.Run("click LocalButton");
         Assert.Equal(TransformSpace.Local, Gizmo.space);
@@ -202,6 +212,12 @@ public sealed class SceneEditingTests
                 session.Run($"click {button}");
                 Near(direction, camera.transform.forward);
             }
+
+            // After a direction the pivot is the initial 10 ahead, and zooming continues from there.
+            session.Run("press Player/Zoom 1", "click ZNegative");
+            var before = camera.transform.position;
+            session.Run("press Player/Zoom 1");
+            Assert.Equal(1, (camera.transform.position - before).magnitude, 3);
 
             session.Run("set HorDirectionSlider 90", "set VerDirectionSlider 30", "set ShadowHeightField 12");
             Near(new Vector3(30, 90, 0), GameObject.FindAnyObjectByType<Light>().transform.eulerAngles);
