@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Unity.Cloud.Common;
 using Unity.Cloud.DataStreaming;
 using Unity.Cloud.DataStreaming.Decoding;
@@ -159,6 +160,62 @@ public sealed class FilteringPickingTests
     }
 
     [Fact]
+    public void RemovedPickablesReleaseTheirMaterials()
+    {
+        PlayerLoop.Reset();
+        var factory = new TestMaterialFactory();
+        using var picker = new RenderingPicker(factory);
+        var model = ModelStreamId.Create();
+        var root = CreateRenderObject(factory, model, 1f, new[] { k_A });
+        picker.AddPickable(null, root);
+        // The picker's one entry, read as the raycast reads it.
+        var entries = (System.Collections.IDictionary)typeof(RenderingPicker).GetField("m_DataByPickableId", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(picker);
+        var entry = entries!.Values.Cast<object>().Single();
+        var pickable = (IPickable)entry.GetType().GetField("Pickable")!.GetValue(entry);
+
+        picker.RemovePickable(root);
+        PlayerLoop.RunFrame();
+
+        Assert.True(pickable.GetIndexMaterial() == null);
+        Assert.True(pickable.GetNormalMaterial() == null);
+    }
+
+    [Fact]
+    public void AVisibilityChangeThatThrowsOffTheStreamingContextFaultsItsTask()
+    {
+        var (context, maskUpdater, _) = CreateMaskUpdater();
+        using var presenter = new FailingPresenterNode();
+        var visibility = new VisibilityExecutor(maskUpdater, presenter, new RenderingPicker(new TestMaterialFactory()), context);
+
+        var task = visibility.ChangeVisibilityAsync(new List<RenderObjectTransition>(), default);
+        var watch = Stopwatch.StartNew();
+        while (!task.IsCompleted && watch.Elapsed < TimeSpan.FromSeconds(5))
+        {
+            // As each frame does, a failing step is caught and the next one runs.
+            try { context.MainThreadProcess(); } catch (InvalidOperationException) { }
+        }
+
+        Assert.IsType<InvalidOperationException>(task.Exception?.InnerException);
+        maskUpdater.Dispose();
+    }
+
+    [Fact]
+    public void AnInstanceUnloadedAndLoadedAgainIsAllocatedAtItsNewLevel()
+    {
+        var factory = new TestMaterialFactory();
+        var model = ModelStreamId.Create();
+        var cache = new InstanceStateCache();
+
+        cache.Load(new RenderObjectId(1), CreateRenderObject(factory, model, 1f, new[] { k_A }));
+        cache.Unload(new RenderObjectId(1));
+        cache.Load(new RenderObjectId(2), CreateRenderObject(factory, model, 4f, new[] { k_A }));
+
+        var state = cache.GetState(model, k_A);
+        Assert.Equal(CommandType.Allocate, state.CommandType);
+        Assert.Equal(4f, state.GeometricError);
+    }
+
+    [Fact]
     public void InstanceMovingFromParentToChildIsUpdatedNotReloaded()
     {
         var (context, maskUpdater, _) = CreateMaskUpdater();
@@ -208,6 +265,11 @@ public sealed class FilteringPickingTests
         Assert.IsType<IndexMask>(other.Children[0].Materials[0].GetMask());
         Assert.NotSame(first, other.Children[0].Materials[0].GetMask());
         maskUpdater.Dispose();
+    }
+
+    sealed class FailingPresenterNode() : DefaultPresenterNode(new DefaultPresenter(), 0, new DataSourceCollection())
+    {
+        public override void ChangeVisibility(List<RenderObjectTransition> renderObjects) => throw new InvalidOperationException("The presenter failed.");
     }
 
     static (StreamingSynchronizationContext, MaskUpdater, Material) CreateMaskUpdater()

@@ -54,6 +54,9 @@ public sealed class GltfPresentationTests
         Assert.Equal(new Color(1, 0, 0, 1), material.UnityMaterial.GetColor("_BaseColor"));
         Assert.Equal(0.25f, material.UnityMaterial.GetFloat("_Roughness"));
         Assert.Equal("TransparentCutout", material.UnityMaterial.GetTag("RenderType", false));
+        // Single-sided: back faces are culled and normals keep their sign.
+        Assert.Equal(1, material.UnityMaterial.GetFloat("_DoubleSidedNormalMode"));
+        Assert.Equal(new Vector4(1, 1, -1, 0), material.UnityMaterial.GetVector("_DoubleSidedConstants"));
 
         Assert.Equal(new[] { k_First, k_Second }, first.UnityIdData.InstanceIds);
         Assert.Equal(FilterMode.Point, first.UnityIdData.IndexTexture.filterMode);
@@ -109,6 +112,37 @@ public sealed class GltfPresentationTests
         // The pooled GameObjects are handed out again for the next tree.
         presenter.CreatePresenterObject(await loader.LoadAsync(new BytesResponse(CreateGlb()), new Uri("file:///tiles/"), default));
         Assert.Contains(Find("Second"), new[] { first, second });
+        // A destroyed tree is forgotten, so the same render data can be created again.
+        presenter.CreatePresenterObject(root);
+    }
+
+    [Fact]
+    public async Task ADisposedCommandObjectIsForgotten()
+    {
+        PlayerLoop.Reset();
+        var model = ModelStreamId.Create();
+        var root = await CreateLoader(model).LoadAsync(new BytesResponse(CreateGlb()), new Uri("file:///tiles/"), default);
+        var sources = new DataSourceCollection();
+        using var presenter = new CommandPresenterNode(sources);
+        sources.Add(model, new ModelSource(model, null, null, LightingType.Default, default, 1f));
+        var shown = new List<bool>();
+        presenter.VisibilityUpdated += (_, visible) => shown.Add(visible);
+        var id = new RenderObjectId(1);
+
+        presenter.Allocate(id, root);
+        presenter.Free(id);
+        presenter.Show(id, true);
+        presenter.Allocate(id, root);
+
+        Assert.Empty(shown);
+    }
+
+    /// <summary>Sends the presenter its commands directly.</summary>
+    sealed class CommandPresenterNode(DataSourceCollection sources) : DefaultPresenterNode(new DefaultPresenter(), 0, sources)
+    {
+        public void Allocate(RenderObjectId id, RenderObjectData data) => CmdAllocate(id, data);
+        public void Free(RenderObjectId id) => CmdDispose(id);
+        public void Show(RenderObjectId id, bool visible) => CmdUpdateVisibility(id, visible);
     }
 
     [Fact]
@@ -119,6 +153,10 @@ public sealed class GltfPresentationTests
         Assert.True(await gltf.LoadGltfBinary(CreateGlb()));
         using var geometry = new GeometryObject(gltf, "model.glb");
 
+        // A cancelled instantiation leaves no root behind.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => geometry.InstantiateAsync(Unity.Mathematics.double4x4.identity, new CancellationToken(true)));
+        PlayerLoop.RunFrame();
+        Assert.DoesNotContain(PlayerLoop.GetRootGameObjects(), go => go.name == "model.glb");
         var root = await geometry.InstantiateAsync(Unity.Mathematics.double4x4.identity, default);
 
         var first = root.transform.GetChild(0);

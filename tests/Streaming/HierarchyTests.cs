@@ -100,6 +100,33 @@ public sealed class HierarchyTests : IDisposable
     }
 
     [Fact]
+    public void ARotatedBoxIsBoundedByItsCorners()
+    {
+        // Half-axes (1,1,0), (-1,1,0), (0,0,1): the box turned 45 degrees about z reaches 2 along x and y.
+        var box = new HlodSchema.BoundingVolume { Box = new double[] { 0, 0, 0, 1, 1, 0, -1, 1, 0, 0, 0, 1 } };
+
+        Assert.Equal(new double3(4, 4, 2), box.ToDoubleBounds(double4x4.identity).Size);
+    }
+
+    [Fact]
+    public void AFailedExpansionIsOfferedAgain()
+    {
+        var modelId = ModelStreamId.Create();
+        var (provider, _) = CreateProvider(modelId, new FixedObserver(0f));
+        _ = provider.AddRootTileset(modelId, HierarchyLoaderFactory.CreateNode(new Uri(Path.Combine(m_Folder, "tileset.json"))), new Uri(m_Folder + "/"));
+
+        provider.Update();
+        var failed = provider.GetNextExpansion();
+        var nodes = failed.NodesToDisplay.Select(n => n.Node).ToList();
+        failed.Complete(ExpansionCode.Other);
+        provider.Update();
+        var again = provider.GetNextExpansion();
+
+        Assert.False(again.IsEmpty());
+        Assert.Equal(nodes, again.NodesToDisplay.Select(n => n.Node));
+    }
+
+    [Fact]
     public void CameraNearATileExpandsItAndFarCollapsesItAfterTheUnloadDelay()
     {
         var modelId = ModelStreamId.Create();
@@ -149,6 +176,23 @@ public sealed class HierarchyTests : IDisposable
 
         var expanded = expansions.Where(e => e.IsExpanding).Select(e => e.Node.Id).ToList();
         Assert.Equal(new[] { hierarchy.RootNode, top, tile, near, far }, expanded);
+    }
+
+    [Fact]
+    public void ACollapsedTileKeepsItsParentsIndex()
+    {
+        var modelId = ModelStreamId.Create();
+        var hierarchy = new BoundingVolumeHierarchy();
+        var states = new EditNodeStates(hierarchy, default);
+        var top = AddNode(states, hierarchy.RootNode, modelId, DoubleBounds.Empty, float.MaxValue);
+        var tile = AddNode(states, top, modelId, new DoubleBounds(new double3(0, 0, 10), new double3(4, 4, 4)), 1f);
+        AddNode(states, tile, modelId, new DoubleBounds(new double3(0, 0, 10), new double3(4, 4, 4)), 0f);
+
+        var expansions = new ExpansionEvaluatorV2(new ExpandedOnly(hierarchy.RootNode, top), states, hierarchy, hierarchy).GetAllExpansions();
+
+        var collapsed = expansions.Single(e => e.Node.Id == tile);
+        Assert.False(collapsed.IsExpanding);
+        Assert.Equal(expansions.FindIndex(e => e.Node.Id == top), collapsed.ParentIndex);
     }
 
     static (ExpansionProviderV2, ModelTransformCollection) CreateProvider(ModelStreamId modelId, IStageObserver observer)
@@ -215,6 +259,16 @@ public sealed class HierarchyTests : IDisposable
     static void AssertNear(double3 expected, double3 actual)
     {
         Assert.True(math.length(expected - actual) < 0.01, $"expected {expected}, got {actual}");
+    }
+
+    /// <summary>Target states as the controller leaves them once any unload delay is over.</summary>
+    sealed class ExpandedOnly(params NodeId[] expanded) : IEditTargetState
+    {
+        public TargetState GetTargetState(NodeId nodeId, double time) => expanded.Contains(nodeId) ? TargetState.Expanded : TargetState.Collapsed;
+        public void SetTargetState(NodeId nodeId, TargetState targetState) { }
+        public float GetErrorSpecification(NodeId nodeId) => 1f;
+        public void SetErrorSpecification(NodeId nodeId, float errorSpecification) { }
+        public void SetTimeUntilCollapse(NodeId nodeId, double timeUntilCollapse) { }
     }
 
     sealed class FixedObserver(float errorSpecification) : IStageObserver

@@ -230,6 +230,18 @@ public sealed class StreamingJobsTests(CloudServiceFixture cloud) : IDisposable
     }
 
     [Fact]
+    public void AModelWhoseRootLookupFailsDoesNotHoldUpTheStage()
+    {
+        var chair = Wait(cloud.FindAssetAsync("Chair"));
+        var stage = Open();
+
+        stage.Models.Add(c => c.FromAsset(chair, cloud.ServiceHttpClient));
+
+        Wait(stage.WaitUntilLoadedAsync());
+        Assert.True(Wait(stage.GetWorldBoundsAsync()).IsEmpty);
+    }
+
+    [Fact]
     public void GeometryFromAMetadataPayloadLoadsAByteRange()
     {
         var stage = Open();

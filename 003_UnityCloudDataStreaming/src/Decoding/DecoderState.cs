@@ -42,8 +42,11 @@ namespace Unity.Cloud.DataStreaming.Decoding
                         m_Evaluated = true;
                     }
                     break;
+                // Processed follows Processing, which already cleared the result.
+                case DataSourceDecoder.State.Processed:
+                    break;
                 default:
-                    // Processed is not handled here and throws.
+                    // Only a value outside the enum throws.
                     throw new ArgumentOutOfRangeException(nameof(state), state, null);
             }
         }

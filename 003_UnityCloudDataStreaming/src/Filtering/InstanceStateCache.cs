@@ -158,8 +158,14 @@ namespace Unity.Cloud.DataStreaming.Filtering
                     if (m_States.TryGetValue(instance, out var state))
                     {
                         // An instance not yet allocated keeps Allocate, so the first command it
-                        // gets still creates it.
-                        if (state.CommandType != CommandType.Allocate)
+                        // gets still creates it. A deallocated one is allocated again at this
+                        // load's level, without the error of its earlier loads.
+                        if (state.CommandType == CommandType.Deallocate)
+                        {
+                            state.CommandType = CommandType.Allocate;
+                            state.GeometricError = data.GeometricError;
+                        }
+                        else if (state.CommandType != CommandType.Allocate)
                         {
                             state.CommandType = CommandType.Update;
                         }

@@ -68,10 +68,10 @@ namespace Unity.Cloud.DataStreaming.HierarchyLoader
                 var halfX = new double3(volume[3], volume[4], volume[5]);
                 var halfY = new double3(volume[6], volume[7], volume[8]);
                 var halfZ = new double3(volume[9], volume[10], volume[11]);
-                // Takes the per-component maximum absolute value of the three half-axes, giving an
-                // axis-aligned extent. For example, half-axes (2,0,0), (0,-3,0), (1,0,4) give
-                // half-size (2,3,4), so the size is (4,6,8).
-                var halfSize = AbsMax(halfX, halfY, halfZ);
+                // Sums the absolute values of the three half-axes per component, giving the
+                // axis-aligned extent of the oriented box. For example, half-axes (2,0,0), (0,-3,0),
+                // (1,0,4) give half-size (3,3,4), so the size is (6,6,8).
+                var halfSize = AbsSum(halfX, halfY, halfZ);
                 return DoubleBounds.Transform3x4(new DoubleBounds(center, 2 * halfSize), transform);
             }
 
@@ -123,14 +123,14 @@ namespace Unity.Cloud.DataStreaming.HierarchyLoader
             // The last three elements (indices 9, 10, and 11) define the z-axis direction and half-length.
             // The box is not necessarily axis-aligned.
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            static double3 AbsMax(double3 a, double3 b, double3 c)
+            static double3 AbsSum(double3 a, double3 b, double3 c)
             {
                 a = math.abs(a);
                 b = math.abs(b);
                 c = math.abs(c);
                 // Treats each axis direction as an absolute magnitude, so the result covers any
                 // sign of the axes.
-                return math.max(math.max(a, b), c);
+                return a + b + c;
             }
         }
 

@@ -150,7 +150,7 @@ namespace Unity.Cloud.DataStreaming.Picking
             // Reuses the depth buffer without clearing depth first, so the normal pass only keeps
             // the surfaces that won the index pass.
             commandBuffer.SetRenderTarget(textures.NormalRtId, textures.DepthRtId);
-            commandBuffer.ClearRenderTarget(true, true, Color.black);
+            commandBuffer.ClearRenderTarget(false, true, Color.black);
             foreach (var pickableData in m_DataByPickableId.Values)
             {
                 if (!pickableData.IsEnabled)
@@ -345,7 +345,7 @@ namespace Unity.Cloud.DataStreaming.Picking
         }
 
         /// <summary>
-        /// Frees IDs for reuse but does not dispose the materials of the removed pickables.
+        /// Frees IDs for reuse and disposes the materials of the removed pickables.
         /// </summary>
         public void RemovePickable(RenderObjectData data)
         {
@@ -356,6 +356,7 @@ namespace Unity.Cloud.DataStreaming.Picking
             {
                 m_DataByPickableId.Remove(pickableData.PickableId);
                 m_PickableIdGenerator.ReleaseId(pickableData.PickableId);
+                pickableData.Dispose();
             }
 
             m_DataByRenderObject.Remove(data);

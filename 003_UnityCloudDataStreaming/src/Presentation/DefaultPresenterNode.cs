@@ -243,6 +243,7 @@ namespace Unity.Cloud.DataStreaming.Presentation
                 }
 
                 entry.presenter.Model.DestroyObject(entry.presenter.Object);
+                m_RenderObjects.Remove(id);
 
                 InstanceDisposed?.Invoke(entry.render);
             }
@@ -288,6 +289,7 @@ namespace Unity.Cloud.DataStreaming.Presentation
                 }
 
                 presenterObject.Model.DestroyObject(presenterObject.Object);
+                m_PresenterObjects.Remove(renderObject);
             }
         }
 

@@ -190,10 +190,9 @@ namespace Unity.Cloud.DataStreaming.Processing
             var error = await GetExpansionCodeAsync(batch, loadAggr, token);
             if (error != ExpansionCode.Complete)
             {
-                // Only nodes that loaded without error are unloaded. This pairs NodesToDisplay
-                // with results by index, which assumes the two share the same order.
-                var unload = batch.NodesToDisplay.Where((_, i) => loadAggr.Results[i].Error == LoadCodes.None)
-                    .Select((x, i) => new NodeTransition(x.IsExpanding, loadAggr.Results[i].Node)).ToList();
+                // Only nodes that loaded without error are unloaded. Each display node is paired
+                // with its own result, since results arrive in completion order.
+                var unload = batch.NodesToDisplay.Where(x => loadAggr.Results.Any(r => r.Node == x.Node && r.Error == LoadCodes.None)).ToList();
                 await m_Loader.UnloadNodesAsync(unload, token);
                 batch.Complete(error);
                 return;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -67,10 +68,18 @@ namespace Unity.Cloud.DataStreaming.Processing
                         tcs.TrySetCanceled(token);
                         return;
                     }
-                    UpdateMainThread(swapper, renderObjects);
-                    // The bool is unused; the generic TaskCompletionSource is needed on .NET
-                    // Standard 2.1.
-                    tcs.TrySetResult(false);
+                    try
+                    {
+                        UpdateMainThread(swapper, renderObjects);
+                        // The bool is unused; the generic TaskCompletionSource is needed on .NET
+                        // Standard 2.1.
+                        tcs.TrySetResult(false);
+                    }
+                    catch (Exception e)
+                    {
+                        // A failed update faults the task, as it would throw when run inline.
+                        tcs.TrySetException(e);
+                    }
                 }, null);
                 return tcs.Task;
             }

@@ -38,9 +38,18 @@ namespace Unity.Cloud.DataStreaming.Runtime
             objectRoot.SetActive(false);
             var gameObjectInstantiator = new GameObjectInstantiator(m_GltfImport, objectRoot.transform, null,
                 new InstantiationSettings { SceneObjectCreation = SceneObjectCreation.Never });
-            if (!await m_GltfImport.InstantiateMainSceneAsync(gameObjectInstantiator, cancellationToken))
+            try
             {
-                throw new InvalidOperationException($"Unable to instantiate {m_Name}");
+                if (!await m_GltfImport.InstantiateMainSceneAsync(gameObjectInstantiator, cancellationToken))
+                {
+                    throw new InvalidOperationException($"Unable to instantiate {m_Name}");
+                }
+            }
+            catch
+            {
+                // A failed or cancelled instantiation leaves no root behind.
+                UnityEngine.Object.Destroy(objectRoot);
+                throw;
             }
 
             ApplyTransformationMatrix(objectRoot.transform, transformationMatrix);
@@ -60,10 +69,11 @@ namespace Unity.Cloud.DataStreaming.Runtime
         /// <param name="matrix">The the desired transformation matrix.</param>
         public static void ApplyTransformationMatrix(Transform transform, double4x4 matrix)
         {
-            // An invalid TRS only logs a warning; the decomposed values are still applied.
+            // An invalid TRS only logs a warning and leaves the transform as it is.
             if (!HPMath.ValidTRS(matrix))
             {
                 Debug.LogWarning($"Cannot apply invalid TRS to {transform}", transform);
+                return;
             }
 
             double3 translation = default;

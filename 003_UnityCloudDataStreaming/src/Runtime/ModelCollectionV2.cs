@@ -86,6 +86,11 @@ namespace Unity.Cloud.DataStreaming.Runtime
                 {
                     k_Logger.LogError(e);
                 }
+                finally
+                {
+                    // Taken off once the removal ends, so a failed removal can be tried again.
+                    m_RemovingStreams.Remove(stream);
+                }
             }
 
             // Throws InvalidCastException for an IModelStream that is not a ModelStream.

@@ -56,18 +56,23 @@ namespace Unity.Cloud.DataStreaming.Runtime
             var tcs = new TaskCompletionSource<bool>();
             m_LoadTasks.Add(source.Id, tcs.Task);
 
-            // If fetching the root URI or adding the tileset throws, the task is never completed
-            // and its entry stays in the map.
-            var uri = await source.UriGetter(CancellationToken.None);
-            var uris = new UriCollection(new[] { uri }, null);
-            var baseUri = uris.GetBaseUri();
-            var node = HierarchyLoaderFactory.CreateNode(uri);
-            await m_ExpansionProvider.AddRootTileset(source.Id, node, baseUri);
-
-            // The entry is removed first: awaiting callers resume inside TrySetResult and would
-            // otherwise find it still pending. The result value is ignored.
-            m_LoadTasks.Remove(source.Id);
-            tcs.TrySetResult(false);
+            // If fetching the root URI or adding the tileset throws, the task is still completed
+            // and its entry removed, so no caller waits for a load that has ended.
+            try
+            {
+                var uri = await source.UriGetter(CancellationToken.None);
+                var uris = new UriCollection(new[] { uri }, null);
+                var baseUri = uris.GetBaseUri();
+                var node = HierarchyLoaderFactory.CreateNode(uri);
+                await m_ExpansionProvider.AddRootTileset(source.Id, node, baseUri);
+            }
+            finally
+            {
+                // The entry is removed first: awaiting callers resume inside TrySetResult and would
+                // otherwise find it still pending. The result value is ignored.
+                m_LoadTasks.Remove(source.Id);
+                tcs.TrySetResult(false);
+            }
         }
 
         public Task DestroyStreamAsync(ModelStream stream)

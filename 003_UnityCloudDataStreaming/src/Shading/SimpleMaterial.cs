@@ -394,6 +394,8 @@ namespace Unity.Cloud.DataStreaming.Shading
             // Keeps global illumination consistent with the culling choice.
             UnityMaterial.doubleSidedGI = doubleSidedEnable;
             UnityMaterial.SetFloat(k_Cull, cull);
+            UnityMaterial.SetFloat(k_DoubleSidedNormalMode, doubleSidedNormalMode);
+            UnityMaterial.SetVector(k_DoubleSidedConstants, doubleSidedConstants);
         }
 
         const string k_DoubleSidedOn = "_DOUBLESIDED_ON";
@@ -406,6 +408,8 @@ namespace Unity.Cloud.DataStreaming.Shading
         /// </summary>
         static readonly int k_DoubleSidedEnable = Shader.PropertyToID("_DoubleSidedEnable");
         static readonly int k_Cull = Shader.PropertyToID("_Cull");
+        static readonly int k_DoubleSidedNormalMode = Shader.PropertyToID("_DoubleSidedNormalMode");
+        static readonly int k_DoubleSidedConstants = Shader.PropertyToID("_DoubleSidedConstants");
         static readonly int k_AlphaClip = Shader.PropertyToID("_AlphaClip");
         static readonly int k_AlphaToMask = Shader.PropertyToID("_AlphaToMask");
 

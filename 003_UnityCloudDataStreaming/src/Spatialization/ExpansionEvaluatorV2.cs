@@ -97,8 +97,9 @@ namespace Unity.Cloud.DataStreaming.Spatialization
                     var item = results[i];
                     // After reversing, an index i in the new block moves to base + count - 1 - (i
                     // - base). For example, with base 5 and count 3, index 5 becomes 7 and index 7
-                    // becomes 5.
-                    item.ParentIndex = newCount -1 - (item.ParentIndex - baseIndex) + baseIndex;
+                    // becomes 5. The subtree root's parent lies before the block and keeps its index.
+                    if (item.ParentIndex >= baseIndex)
+                        item.ParentIndex = newCount -1 - (item.ParentIndex - baseIndex) + baseIndex;
                     for (var j = 0; j < item.ChildIndices.Count; j++)
                     {
                         var childIndex = item.ChildIndices[j];

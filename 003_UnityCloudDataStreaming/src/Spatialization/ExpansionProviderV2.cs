@@ -212,6 +212,7 @@ namespace Unity.Cloud.DataStreaming.Spatialization
                         m_Limiter.Acquire(target.Cost);
                     }
 
+                    m_ExecutingTargets.Remove(target);
                     return;
                 }
 
@@ -245,7 +246,7 @@ namespace Unity.Cloud.DataStreaming.Spatialization
                     m_EditNodeStates.SetCurrentState(id, newNodeState);
                 }
 
-                // The target stays listed as executing until it succeeds; later targets use this
+                // The target stays listed as executing until it completes; later targets use this
                 // list to build dependencies and to skip conflicting expansions.
                 m_ExecutingTargets.Remove(target);
             };

@@ -118,7 +118,8 @@ namespace Unity.Cloud.DataStreaming.Utilities
 
             public void Invoke(T value)
             {
-                foreach (var action in m_Actions)
+                // A snapshot, so a handler can subscribe or unsubscribe while the event runs.
+                foreach (var action in m_Actions.ToArray())
                 {
                     TryExecuteAction(action, value);
                 }
@@ -170,7 +171,8 @@ namespace Unity.Cloud.DataStreaming.Utilities
 
             public void Invoke(TKey key, TValue value)
             {
-                foreach (var action in m_Actions)
+                // A snapshot, so a handler can subscribe or unsubscribe while the event runs.
+                foreach (var action in m_Actions.ToArray())
                 {
                     TryExecuteAction(action, key, value);
                 }
