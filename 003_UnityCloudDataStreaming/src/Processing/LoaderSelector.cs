@@ -185,6 +185,8 @@ namespace Unity.Cloud.DataStreaming.Processing
             {
                 var dataUri = queue.Dequeue();
                 var (resource, loader) = await RequestAsync(dataUri, response);
+                // The pre-fetched response answers the first URI only; the others are requested.
+                response = null;
                 switch (loader)
                 {
                     case IGeometryLoader geometryLoader:

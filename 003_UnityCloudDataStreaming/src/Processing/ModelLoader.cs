@@ -86,8 +86,8 @@ namespace Unity.Cloud.DataStreaming.Processing
                 loadTask = m_LoadTasks.GetValueOrDefault(nodeId);
 
             // A load started through GetLoadRootContentTask for this node is awaited and its
-            // result reused, so content is not decoded twice.
-            if (loadTask != null)
+            // result reused, so content is not decoded twice; a failed one is loaded again.
+            if (loadTask != null && !loadTask.IsFaulted)
                 return await loadTask;
 
             // Content already loaded for this node is returned as is; an empty collection counts
@@ -119,6 +119,9 @@ namespace Unity.Cloud.DataStreaming.Processing
 
         public void Unload(NodeId nodeId)
         {
+            // A load started through GetLoadRootContentTask is forgotten, so the next load starts afresh.
+            lock (m_Lock)
+                m_LoadTasks.Remove(nodeId);
             m_LoaderSelector.UnloadAsync(nodeId);
         }
 
@@ -126,7 +129,8 @@ namespace Unity.Cloud.DataStreaming.Processing
         {
             lock (m_Lock)
             {
-                if (m_LoadTasks.TryGetValue(nodeId, out var task))
+                // A failed load is not shared; it is replaced by a new one.
+                if (m_LoadTasks.TryGetValue(nodeId, out var task) && !task.IsFaulted)
                     return task;
 
                 // Store the task under the lock so concurrent callers for the same node share one
@@ -155,7 +159,7 @@ namespace Unity.Cloud.DataStreaming.Processing
         public async Task<NodeId> AddTopLevelNode(double4x4 transform, float detailMultiplier,
             Func<CancellationToken, Task<Uri>> uriGetter, RefinementMode refinementMode, CancellationToken cancellationToken)
         {
-            var uris = await GetTopLevelUrisAsync(uriGetter, default);
+            var uris = await GetTopLevelUrisAsync(uriGetter, cancellationToken);
 
             var nodeData = new NodeData
             {

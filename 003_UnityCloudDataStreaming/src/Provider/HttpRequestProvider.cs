@@ -109,11 +109,12 @@ namespace Unity.Cloud.DataStreaming.Provider
             bool isSuccess = !isRanged || (acceptRanges != null && acceptRanges.Contains("bytes") && response.StatusCode == System.Net.HttpStatusCode.PartialContent);
             string errorFormat = null;
             // A failed range takes priority over a 404, so a missing file on a range request gets
-            // the partial-content message.
+            // the partial-content message. Braces in the URI are doubled, since the message is a
+            // format string.
             if (isRanged && !isSuccess)
-                errorFormat = $"Failed partial content request for URI [{request.RequestUri}]: {{0}}";
+                errorFormat = $"Failed partial content request for URI [{request.RequestUri.ToString().Replace("{", "{{").Replace("}", "}}")}]: {{0}}";
             else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
-                errorFormat = $"Failed request for URI [{request.RequestUri}]: {{0}}";
+                errorFormat = $"Failed request for URI [{request.RequestUri.ToString().Replace("{", "{{").Replace("}", "}}")}]: {{0}}";
 
             // The response is handed over undisposed; the returned ResourceResponse becomes its
             // owner.

@@ -129,9 +129,12 @@ namespace Unity.Cloud.DataStreaming.Spatialization
         void RemoveDataSourceFromCache(ModelStreamId id, ModelSource source)
         {
             // If the id is absent, node is default(NodeId), and that key is what the next line
-            // removes.
-            m_ModelTopNodes.Remove(source.Id, out var node);
-            m_TopNodeModels.Remove(node);
+            // removes. Both maps are updated under the lock, as the load continuation adds to them.
+            lock (m_Lock)
+            {
+                m_ModelTopNodes.Remove(source.Id, out var node);
+                m_TopNodeModels.Remove(node);
+            }
         }
 
         protected override void Dispose(bool dispose)
