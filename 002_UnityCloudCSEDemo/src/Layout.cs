@@ -48,6 +48,11 @@ namespace Unity.Cloud.CSEDemo
         public IAsset Asset { get; set; }
 
         /// <summary>
+        /// Used when a layout is read from JSON, so the undo stack and hidden position above are set.
+        /// </summary>
+        Layout() { }
+
+        /// <summary>
         /// Order matters: the initial asset begins streaming, then the camera and layout root are
         /// looked up, so RecalculateBounds uses still-default initial bounds.
         /// </summary>

@@ -62,6 +62,24 @@ public sealed class SceneEditingTests
     }
 
     [Fact]
+    public void ALoadedLayoutDeletesAndUndoesAsANewOneDoes()
+    {
+        using var session = new ProgramSession();
+        session.Run("click GuestButton", "wait 2", "click All Collections", "wait 1", "click GridItem_67c3d4e5f6a7b8c9d0e1f2a3", "wait 1", "click LoadLayoutButton", "wait 10");
+        var chair = Assert.Single(Layouts.Current.PlaceableObjects);
+        var position = chair.Transform.position;
+
+        session.Run("click ItemNameButton", "press Player/DeleteObject", "click ConfirmButton");
+        Assert.Empty(Layouts.Current.PlaceableObjects);
+        Assert.DoesNotContain("#ItemNameButton", session.Run("show HierarchyPanel"));
+        Assert.Contains("Chair (10000, 10000, 10000)", session.Run("scene"));
+
+        Layouts.Current.UndoRemovePlaceableObject();
+        Assert.Same(chair, Assert.Single(Layouts.Current.PlaceableObjects));
+        Near(position, chair.Transform.position);
+    }
+
+    [Fact]
     public void ClickingAnObjectSelectsItAndTheDeleteKeyRemovesIt()
     {
         using var session = new ProgramSession();
