@@ -36,7 +36,7 @@ namespace Unity.Cloud.DataStreaming.Runtime
 
         public void SetHighlight(ModelStreamId modelStreamId, IEnumerable<InstanceId> instances, Color32 highlight)
         {
-            ((IInstanceUpdater) m_MaskUpdater).SetHighlight(modelStreamId, instances, highlight);
+            m_MaskUpdater.SetHighlight(modelStreamId, instances, highlight);
             
             // Instances can be hidden, so refresh Expansion state will ensure updates to hidden visibilities
             m_ExpansionProvider.ForceRefresh();
@@ -44,7 +44,7 @@ namespace Unity.Cloud.DataStreaming.Runtime
 
         public void SetVisibility(ModelStreamId modelStreamId, IEnumerable<InstanceId> instances, bool visibility)
         {
-            ((IInstanceUpdater) m_MaskUpdater).SetVisibility(modelStreamId, instances, visibility);
+            m_MaskUpdater.SetVisibility(modelStreamId, instances, visibility);
             
             // Instances can be hidden, so refresh Expansion state will ensure updates to hidden visibilities
             m_ExpansionProvider.ForceRefresh();
@@ -52,7 +52,7 @@ namespace Unity.Cloud.DataStreaming.Runtime
 
         public void SetVisibility(ModelStreamId modelStreamId, IEnumerable<InstanceId> instances, bool visibility, Action completed)
         {
-            ((IInstanceUpdater) m_MaskUpdater).SetVisibility(modelStreamId, instances, visibility, completed);
+            m_MaskUpdater.SetVisibility(modelStreamId, instances, visibility, completed);
             
             // Instances can be hidden, so refresh Expansion state will ensure updates to hidden visibilities
             m_ExpansionProvider.ForceRefresh();
@@ -60,7 +60,7 @@ namespace Unity.Cloud.DataStreaming.Runtime
 
         public void Add(InstanceModifier modifier)
         {
-            ((IInstanceModifierCollection) m_MaskUpdater).Add(modifier);
+            m_MaskUpdater.Add(modifier);
             // Registers this interceptor, not the inner updater, with the modifier, so the
             // modifier's later calls also trigger the refresh.
             modifier.SetInstanceUpdater(this);
@@ -71,7 +71,7 @@ namespace Unity.Cloud.DataStreaming.Runtime
 
         public void Remove(InstanceModifier modifier)
         {
-            ((IInstanceModifierCollection) m_MaskUpdater).Remove(modifier);
+            m_MaskUpdater.Remove(modifier);
             
             // Instances can be hidden, so refresh Expansion state will ensure updates to hidden visibilities
             m_ExpansionProvider.ForceRefresh();
