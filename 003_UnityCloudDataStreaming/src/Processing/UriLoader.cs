@@ -72,34 +72,34 @@ namespace Unity.Cloud.DataStreaming.Processing
                 throw new FileNotFoundException(response.Error);
 
             var loader = GetLoader(uri, response);
-            RenderObjectData obj = null;
+            RenderObjectData renderObject = null;
             IHierarchyNode node = null;
-            if (loader is IGeometryLoader geo)
+            if (loader is IGeometryLoader geometryLoader)
             {
-                obj = await geo.LoadAsync(response, baseUri, token);
+                renderObject = await geometryLoader.LoadAsync(response, baseUri, token);
                 // A null result counts as a cancelled load only when the token is set; it is then
                 // returned without being tracked for unloading.
-                if (obj == null && token.IsCancellationRequested)
-                    return new UriLoadResult(LoadCodes.None, obj, node, uri);
+                if (renderObject == null && token.IsCancellationRequested)
+                    return new UriLoadResult(LoadCodes.None, renderObject, node, uri);
 
                 // Remembers which loader produced the object so UnloadAsync hands it back to that
                 // same loader.
-                m_LoadedObjects.Add(obj, geo);
+                m_LoadedObjects.Add(renderObject, geometryLoader);
             }
-            else if(loader is IHierarchyLoader hierarchy)
+            else if(loader is IHierarchyLoader hierarchyLoader)
             {
-                node = await hierarchy.LoadAsync(response, baseUri, token);
+                node = await hierarchyLoader.LoadAsync(response, baseUri, token);
                 if (node == null && token.IsCancellationRequested)
-                    return new UriLoadResult(LoadCodes.None, obj, node, uri);
+                    return new UriLoadResult(LoadCodes.None, renderObject, node, uri);
 
-                m_LoadedNodes.Add(node, hierarchy);
+                m_LoadedNodes.Add(node, hierarchyLoader);
             }
             else
             {
                 ThrowHelper.ThrowNotSupportedException($"Unsupported loader type {loader.GetType()}.");
             }
 
-            return new UriLoadResult(LoadCodes.None, obj, node, uri);
+            return new UriLoadResult(LoadCodes.None, renderObject, node, uri);
         }
 
         /// <inheritdoc />
