@@ -209,8 +209,8 @@ namespace Unity.Cloud.DataStreaming.Processing
             var unloadGeometries = new List<GeometryInfo>();
             foreach (var node in batch.NodesToHide)
             {
-                m_LoadedRenderObjectData.Remove(node.Node, out var c);
-                unloadGeometries.AddRange(c);
+                m_LoadedRenderObjectData.Remove(node.Node, out var geometries);
+                unloadGeometries.AddRange(geometries);
             }
 
             var changes = wantGeometries.Select(x => new RenderObjectTransition(x.RenderObject, true))
