@@ -169,8 +169,7 @@ namespace Unity.Cloud.DataStreaming.Processing
             foreach (var uri in node.Uris)
             {
                 var origin = node.Uris.GetBaseUri();
-                var loader = m_Loaders[node.ModelStreamId].LoadAsync(uri, origin, token);
-                results.Add(loader);
+                results.Add(m_Loaders[node.ModelStreamId].LoadAsync(uri, origin, token));
             }
 
             // All URIs of a node load in parallel; results are then processed in URI order.
