@@ -67,7 +67,7 @@ namespace Unity.Cloud.DataStreaming.Spatialization
 
         public void SetNodeInfo(IExpansionTarget target, NodePayloadInfo nodeInfo)
         {
-            var t = (ExpansionTarget)target;
+            var expansionTarget = (ExpansionTarget)target;
             var previousCost = m_EditNodeStates.GetLoadingCost(nodeInfo.Node.Id);
             m_EditNodeStates.SetLoadingCost(nodeInfo.Node.Id, nodeInfo.Cost);
             // The limiter holds the estimated cost from when the target was built; swapping it for
@@ -77,10 +77,10 @@ namespace Unity.Cloud.DataStreaming.Spatialization
             {
                 m_Limiter.Release(previousCost);
                 m_Limiter.Acquire(nodeInfo.Cost);
-                t.Cost += nodeInfo.Cost - previousCost;
+                expansionTarget.Cost += nodeInfo.Cost - previousCost;
             }
 
-            AddTilesets(t, nodeInfo.Hierarchies);
+            AddTilesets(expansionTarget, nodeInfo.Hierarchies);
         }
 
         private void AddTilesets(ExpansionTarget target, IReadOnlyCollection<HierarchyInfo> hierarchies)
