@@ -747,8 +747,8 @@ namespace Unity.Cloud.DataStreaming.Spatialization
         {
             foreach (var child in GetChildren(nodeId))
             {
-                var nodeInfo = m_EditNodeStates.GetCurrentState(child);
-                if (!nodeInfo.IsLoaded)
+                var currentState = m_EditNodeStates.GetCurrentState(child);
+                if (!currentState.IsLoaded)
                 {
                     return false;
                 }
@@ -761,8 +761,8 @@ namespace Unity.Cloud.DataStreaming.Spatialization
         {
             foreach (var child in GetChildren(nodeId))
             {
-                var nodeInfo = m_EditNodeStates.GetCurrentState(child);
-                if (nodeInfo.IsLoaded)
+                var currentState = m_EditNodeStates.GetCurrentState(child);
+                if (currentState.IsLoaded)
                 {
                     return false;
                 }
