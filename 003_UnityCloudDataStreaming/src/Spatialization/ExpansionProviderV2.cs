@@ -162,8 +162,7 @@ namespace Unity.Cloud.DataStreaming.Spatialization
                     total = DoubleBounds.Union(total, childBounds);
                 }
 
-                var node = new ModelBounds(modelId, total);
-                worldBounds.Add(node);
+                worldBounds.Add(new ModelBounds(modelId, total));
             }
 
             return worldBounds;
@@ -419,8 +418,7 @@ namespace Unity.Cloud.DataStreaming.Spatialization
 
             // The budget is full: instead of this expansion, a collapse that releases memory is
             // returned, or null when nothing can be reversed.
-            targetData = ReverseCompletedExpansion();
-            return targetData;
+            return ReverseCompletedExpansion();
         }
 
         private NodeId GetParentId(NodeId immediateParentId)
