@@ -22,7 +22,7 @@ namespace Unity.Cloud.DataStreaming.Runtime
 
         public override bool Equals(object obj) => obj is MaterialType other && Equals(other);
 
-        public bool Equals(MaterialType obj) => Lighting == obj.Lighting && AlphaMode == obj.AlphaMode;
+        public bool Equals(MaterialType other) => Lighting == other.Lighting && AlphaMode == other.AlphaMode;
 
         public override int GetHashCode()
         {
