@@ -135,11 +135,11 @@ namespace Unity.Cloud.DataStreaming.Runtime
             // this after the camera has been positioned.
             MiscUtility.CalculateCorners(bounds, m_CachedPoints);
             double lengthSq = 0;
-            foreach (var v3 in m_CachedPoints)
+            foreach (var corner in m_CachedPoints)
             {
                 // Squared lengths avoid one square root per corner; a single root is taken after
                 // the loop.
-                var diff = math.lengthsq(v3 - m_CamTransform.position.ToDouble3());
+                var diff = math.lengthsq(corner - m_CamTransform.position.ToDouble3());
                 lengthSq = math.max(lengthSq, diff);
             }
 
