@@ -96,9 +96,9 @@ namespace Unity.Cloud.CSEDemo
         {
             // First throws if the accessor was never added; the entry leaves with the destroyed
             // holder.
-            var (camera, _) = m_Transforms.First(x => x.Value == accessor);
-            m_Transforms.Remove(camera);
-            Destroy(camera.gameObject);
+            var (holder, _) = m_Transforms.First(x => x.Value == accessor);
+            m_Transforms.Remove(holder);
+            Destroy(holder.gameObject);
         }
 
         void AddModelToTransform(string id, ITransformValuesAccessor model)
