@@ -86,30 +86,30 @@ namespace Unity.Cloud.CSEDemo
         {
             if (m_LayoutService.SelectedObject == null) return;
 
-            var renderer = m_LayoutService.SelectedObject;
+            var selectedObject = m_LayoutService.SelectedObject;
             switch (property)
             {
                 case "Pos":
                 {
-                    var pos = renderer.Transform.position;
+                    var pos = selectedObject.Transform.position;
                     pos[index] = value;
-                    renderer.Transform.position = pos;
+                    selectedObject.Transform.position = pos;
                     break;
                 }
                 case "Rot":
                 {
                     // Euler angles are read back and rewritten, so one typed axis can show the
                     // other two axes normalised to equivalent angles.
-                    var rot = renderer.Transform.eulerAngles;
+                    var rot = selectedObject.Transform.eulerAngles;
                     rot[index] = value;
-                    renderer.Transform.eulerAngles = rot;
+                    selectedObject.Transform.eulerAngles = rot;
                     break;
                 }
                 case "Scale":
                 {
-                    var scale = renderer.Transform.localScale;
+                    var scale = selectedObject.Transform.localScale;
                     scale[index] = value;
-                    renderer.Transform.localScale = scale;
+                    selectedObject.Transform.localScale = scale;
                     break;
                 }
             }
@@ -187,10 +187,10 @@ namespace Unity.Cloud.CSEDemo
 
             Debug.Log("Snap to grid");
             
-            var renderer = m_LayoutService.SelectedObject;
+            var selectedObject = m_LayoutService.SelectedObject;
             
-            var currPos = renderer.Transform.position;
-            renderer.Transform.position = new Vector3(SnapToGrid(currPos.x), SnapToGrid(currPos.y), SnapToGrid(currPos.z));
+            var currPos = selectedObject.Transform.position;
+            selectedObject.Transform.position = new Vector3(SnapToGrid(currPos.x), SnapToGrid(currPos.y), SnapToGrid(currPos.z));
         }
 
         // -------------------- Callbacks --------------------
