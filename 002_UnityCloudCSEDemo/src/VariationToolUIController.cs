@@ -72,15 +72,15 @@ namespace Unity.Cloud.CSEDemo
                 // Copied per iteration so each button's callback captures its own index, e.g. 0,
                 // 1, 2 for three variations.
                 var index = i;
-                var textElement = new ActionButton(() => m_VariationController.SetVariation(index))
+                var variationButton = new ActionButton(() => m_VariationController.SetVariation(index))
                 {
                     label = $"Variation {i}"
                 };
-                textElement.AddToClassList("Button");
-                textElement.AddToClassList("Button:hover");
-                textElement.style.marginBottom = 10;
-                textElement.style.display = DisplayStyle.Flex;
-                m_VariationButtonContainer.Add(textElement);
+                variationButton.AddToClassList("Button");
+                variationButton.AddToClassList("Button:hover");
+                variationButton.style.marginBottom = 10;
+                variationButton.style.display = DisplayStyle.Flex;
+                m_VariationButtonContainer.Add(variationButton);
             }
         }
 
