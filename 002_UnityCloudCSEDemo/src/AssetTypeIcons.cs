@@ -26,15 +26,15 @@ namespace Unity.Cloud.CSEDemo
         public Texture2D GetAssetTypeIcon(AssetType assetType)
         {
             // Find the icon corresponding to the specified asset type
-            var icon = assetPlaceHolders.FirstOrDefault(x => x.assetType == assetType);
+            var placeHolder = assetPlaceHolders.FirstOrDefault(x => x.assetType == assetType);
             // FirstOrDefault yields null when no placeholder matches, so this falls through to the
             // Other entry; an empty or unassigned array gives null either way, or throws if the
             // array is null.
-            if (icon != null)
+            if (placeHolder != null)
             {
                 // The first matching placeholder wins, so a duplicated asset type is served by
                 // whichever entry appears earliest in the array.
-                return icon.assetTypeIcon;
+                return placeHolder.assetTypeIcon;
             }
 
             // If the icon for the specified asset type is not found, return the default asset type icon (Other)
