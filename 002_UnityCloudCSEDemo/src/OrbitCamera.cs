@@ -30,7 +30,7 @@ namespace Unity.Cloud.CSEDemo
         const string k_ZoomActionName = "Zoom";
         const string k_PanActionName = "Pan";
         const string k_FLyMoveActionName = "FlyMove";
-        const string k_FlyDownActionName = "FlyUpDown";
+        const string k_FlyUpDownActionName = "FlyUpDown";
         const string k_FocusActionName = "Focus";
         
         /// <summary>
@@ -360,7 +360,7 @@ namespace Unity.Cloud.CSEDemo
             m_FlyMoveAction.canceled += _ => m_FlyAxisInput = Vector2.zero;
             m_FlyMoveAction.Enable();
 
-            m_FlyUpDownAction = actionMap.FindAction(k_FlyDownActionName);
+            m_FlyUpDownAction = actionMap.FindAction(k_FlyUpDownActionName);
             m_FlyUpDownAction.performed += ctx => m_FlyUpDownInput = ctx.ReadValue<Vector2>();
             m_FlyUpDownAction.canceled += _ => m_FlyUpDownInput = Vector2.zero;
             m_FlyUpDownAction.Enable();
