@@ -683,9 +683,9 @@ namespace Unity.Cloud.CSEDemo
             var jsonData = JsonUtility.ToJson(layout);
             // The writer is not disposed because that would close ms. It is flushed so the JSON
             // reaches ms, and the position is reset so the upload reads from the start.
-            var stream = new StreamWriter(ms);
-            stream.Write(jsonData);
-            stream.Flush();
+            var writer = new StreamWriter(ms);
+            writer.Write(jsonData);
+            writer.Flush();
             ms.Position = 0;
             return ms;
         }
