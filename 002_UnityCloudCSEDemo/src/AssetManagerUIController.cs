@@ -681,8 +681,7 @@ namespace Unity.Cloud.CSEDemo
 
         VisualElement MakeOrganisationItem()
         {
-            var textElement = new Text { size = TextSize.M };
-            return textElement; // Create a new text element for each organisation.
+            return new Text { size = TextSize.M }; // Create a new text element for each organisation.
         }
 
         void OnOrganisationsLoaded(List<IOrganization> listOfOrg)

@@ -361,8 +361,7 @@ namespace Unity.Cloud.CSEDemo
             // A new list each time, so a list handed earlier to listeners is not changed, and a
             // listing replaced by a newer selection neither mixes into nor reports over it.
             var assetProjects = m_AllAssetProjects = new List<IAssetProject>();
-            var organizationId = SelectedOrganization.Id;
-            await foreach (var assetProject in AssetRepository.ListAssetProjectsAsync(organizationId, Range.All, CancellationToken.None))
+            await foreach (var assetProject in AssetRepository.ListAssetProjectsAsync(SelectedOrganization.Id, Range.All, CancellationToken.None))
             {
                 assetProjects.Add(assetProject);
                 Debug.Log("Asset Project: " + assetProject.Name);
@@ -693,8 +692,7 @@ namespace Unity.Cloud.CSEDemo
         MemoryStream GetScreenshotMemoryStream()
         {
             // The screenshot is encoded as PNG, to match the "Preview.png" file name.
-            var ms = new MemoryStream(m_ScreenshotService.GetScreenshot().EncodeToPNG());
-            return ms;
+            return new MemoryStream(m_ScreenshotService.GetScreenshot().EncodeToPNG());
         }
 
         public async Task RenameAsset(IAsset asset, string newName)

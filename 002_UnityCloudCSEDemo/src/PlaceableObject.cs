@@ -196,8 +196,7 @@ namespace Unity.Cloud.CSEDemo
 
                 var uri = new Uri(GlbPath);
                 GlbName = System.IO.Path.GetFileName(uri.AbsolutePath);
-                var downloadLink = GlbPath;
-                var loadBytes = await Utilities.DownloadFile(downloadLink);
+                var loadBytes = await Utilities.DownloadFile(GlbPath);
 
                 // Zero bytes is treated as a failed download; nothing is cached, so a later call
                 // retries.
