@@ -250,15 +250,15 @@ namespace Unity.Cloud.DataStreaming.AssetManager
             cancellationToken.ThrowIfCancellationRequested();
 
             var json = await response.GetContentAsStringAsync();
-            var responseURL = JsonSerialization.Deserialize<RedirectResponse>(json);
+            var redirectResponse = JsonSerialization.Deserialize<RedirectResponse>(json);
 
             // A body that deserializes to nothing is reported as a null Location argument.
-            if (responseURL == null)
+            if (redirectResponse == null)
             {
                 ThrowHelper.ThrowArgumentNull(nameof(RedirectResponse.Location));
             }
 
-            return new Uri(responseURL.Location);
+            return new Uri(redirectResponse.Location);
         }
 
         /// <summary>
