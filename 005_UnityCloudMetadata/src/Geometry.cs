@@ -56,9 +56,9 @@ namespace Unity.Cloud.Metadata
                 WorldTransform = math.mul(math.mul(k_ToUnityFromGltf, WorldTransform), k_ToGltfFromGltfast);
             }
 
-            if (metadataObject.TryGetValue("boundingBox", out node) && node is MetadataArray array2)
+            if (metadataObject.TryGetValue("boundingBox", out node) && node is MetadataArray boundingBoxArray)
             {
-                var values = array2.Select((y) => y.ToNumber()).ToArray();
+                var values = boundingBoxArray.Select((y) => y.ToNumber()).ToArray();
                 // Assumes at least 12 entries: the first three are the center with Z negated for
                 // Unity, and entries 3, 7 and 11 are half-extents, doubled to give size. For
                 // example, half-extents of 1, 2 and 3 give a size of 2, 4 and 6.

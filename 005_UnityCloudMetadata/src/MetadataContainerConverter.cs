@@ -19,8 +19,8 @@ namespace Unity.Cloud.Metadata
 
         static MetadataObject ToMetadataObject(object jsonObject)
         {
-            if (jsonObject is MetadataObject metaObjc)
-                return metaObjc;
+            if (jsonObject is MetadataObject metadataObject)
+                return metadataObject;
 
             // Anything that is not a JSON object, including null, becomes an empty metadata
             // object.
