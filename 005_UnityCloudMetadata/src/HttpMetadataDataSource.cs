@@ -85,7 +85,7 @@ namespace Unity.Cloud.Metadata
             do
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var response = await GetMetadataResponsesAsync(request, options.MaxResultsPerRequest, cursor, cancellationToken);
+                var response = await GetMetadataResponseAsync(request, options.MaxResultsPerRequest, cursor, cancellationToken);
 
                 foreach (var each in response.Results)
                 {
@@ -138,7 +138,7 @@ namespace Unity.Cloud.Metadata
             }
         }
 
-        async Task<GetMetadataResponse> GetMetadataResponsesAsync(GetMetadataRequestJson requestJson, int limit, string cursor, CancellationToken cancellationToken)
+        async Task<GetMetadataResponse> GetMetadataResponseAsync(GetMetadataRequestJson requestJson, int limit, string cursor, CancellationToken cancellationToken)
         {
             // The cursor is appended as an extra query parameter only when present. The first page
             // sends just the limit.
