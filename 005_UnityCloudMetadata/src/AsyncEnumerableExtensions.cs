@@ -18,9 +18,7 @@ namespace Unity.Cloud.Metadata
             // Only one item is pulled, so later results are never requested; an empty stream
             // yields default(T).
             var hasNext = await enumerator.MoveNextAsync();
-            var value = hasNext ? enumerator.Current : default;
-
-            return value;
+            return hasNext ? enumerator.Current : default;
         }
 
         public static async global::System.Threading.Tasks.Task<global::System.Collections.Generic.List<T>> ToListAsync<T>(this global::System.Collections.Generic.IAsyncEnumerable<T> enumerable, global::System.Threading.CancellationToken cancellationToken)

@@ -51,8 +51,7 @@ namespace Unity.Cloud.Metadata
         {
             // Reports false for a key that is present but maps to null, so callers cannot
             // distinguish a null value from a missing key.
-            m_Properties.TryGetValue(key, out var result);
-            value = result;
+            m_Properties.TryGetValue(key, out value);
             return value != null;
         }
 
