@@ -183,13 +183,13 @@ namespace Unity.Cloud.DataStreaming.Filtering
         void CreateAndApplyMasks(RenderObjectData data)
         {
             // Flatten render objects and apply masks.
-            var stack = new Queue<RenderObjectData>();
-            stack.Enqueue(data);
-            // Traversal is breadth-first despite the variable name, and every descendant is
-            // visited, including those without UnityIdData.
-            while (stack.Count > 0)
+            var queue = new Queue<RenderObjectData>();
+            queue.Enqueue(data);
+            // Traversal is breadth-first, and every descendant is visited, including those
+            // without UnityIdData.
+            while (queue.Count > 0)
             {
-                var next = stack.Dequeue();
+                var next = queue.Dequeue();
 
                 if (next.UnityIdData != null)
                 {
@@ -204,7 +204,7 @@ namespace Unity.Cloud.DataStreaming.Filtering
                 {
                     foreach (var child in next.Children)
                     {
-                        stack.Enqueue(child);
+                        queue.Enqueue(child);
                     }
                 }
             }

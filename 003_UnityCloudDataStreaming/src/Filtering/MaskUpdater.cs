@@ -210,15 +210,15 @@ namespace Unity.Cloud.DataStreaming.Filtering
                     if (node.UnityIdData != null)
                     {
                         // Mask state is looked up with the root's ModelId, not the node's.
-                        var currentMask = m_MaskGenerator.CreateMask(node.UnityIdData.IndexTexture, node.UnityIdData.TexCoord, node.UnityIdData.Channels, node.UnityIdData.InstanceIds, 
+                        var newMask = m_MaskGenerator.CreateMask(node.UnityIdData.IndexTexture, node.UnityIdData.TexCoord, node.UnityIdData.Channels, node.UnityIdData.InstanceIds, 
                             instanceId => m_Cache.GetMaskState((renderObject.ModelId, instanceId)));
-                        var swapMask = m_Cache.GetPrevSetNextMask(renderObject, node, currentMask);
+                        var previousMask = m_Cache.GetPrevSetNextMask(renderObject, node, newMask);
 
                         // Every material of the node gets its own swap entry. All entries share
                         // the same pair of masks.
                         foreach (var material in node.Materials)
                         {
-                            result.Add(new MaskSwap(swapMask, currentMask, node.UnityIdData.TexCoord, material));
+                            result.Add(new MaskSwap(previousMask, newMask, node.UnityIdData.TexCoord, material));
                         }
                     }
 
