@@ -212,9 +212,9 @@ namespace Unity.Cloud.DataStreaming.Filtering
 
         async Task ExecutePostTasks()
         {
-            if (InstanceUpdater.TryDequeuePostTasks(out var task))
+            if (InstanceUpdater.TryDequeuePostTasks(out var postTasks))
             {
-                foreach (var t in task)
+                foreach (var t in postTasks)
                 {
                     // Null entries in the post-task list are skipped.
                     if (t != null)
@@ -234,9 +234,9 @@ namespace Unity.Cloud.DataStreaming.Filtering
         public void Dispose()
         {
             // Masks are released before the generator is disposed.
-            foreach (var (obj, data) in m_RenderObjectsToCleanup)
+            foreach (var (renderObject, mask) in m_RenderObjectsToCleanup)
             {
-                ReleaseMask(data);
+                ReleaseMask(mask);
             }
             m_RenderObjectsToCleanup.Clear();
             m_MaskGenerator?.Dispose();
@@ -250,23 +250,23 @@ namespace Unity.Cloud.DataStreaming.Filtering
             }
         }
 
-        void ApplyMask(RenderObjectData obj, IndexMask mask, float indexTexCoord)
+        void ApplyMask(RenderObjectData renderObject, IndexMask mask, float indexTexCoord)
         {
             // Each render object owns at most one mask. The previous one is released before it is
             // replaced, so repeated updates don't leak masks.
-            if (m_RenderObjectsToCleanup.TryGetValue(obj, out var oldMask))
+            if (m_RenderObjectsToCleanup.TryGetValue(renderObject, out var oldMask))
             {
                 ReleaseMask(oldMask);
-                m_RenderObjectsToCleanup.Remove(obj);
+                m_RenderObjectsToCleanup.Remove(renderObject);
             }
 
             if (mask != null)
             {
                 // Only non-null masks are tracked for release at Dispose.
-                m_RenderObjectsToCleanup.Add(obj, mask);
+                m_RenderObjectsToCleanup.Add(renderObject, mask);
             }
 
-            foreach (var material in obj.Materials)
+            foreach (var material in renderObject.Materials)
             {
                 // Each material receives the same mask and the texcoord set used to sample the
                 // index texture.

@@ -146,9 +146,9 @@ namespace Unity.Cloud.DataStreaming.Filtering
 
                 var renderObjectData = new RenderObjectData(m_Cache.Models[id], double4x4.identity);
 
-                foreach (var renderObjectData1 in m_Cache.GetChildrenData(id))
+                foreach (var child in m_Cache.GetChildrenData(id))
                 {
-                    renderObjectData.AddChild(renderObjectData1);
+                    renderObjectData.AddChild(child);
                 }
 
                 commandList.Add(new RenderObjectCommand(CommandType.Update, id, renderObjectData, true));

@@ -54,7 +54,7 @@ namespace Unity.Cloud.DataStreaming.GltfLoader
             return featureIdMap;
         }
 
-        void GltfImportOnMeshResultAssigned(int arg1, int meshIndex, int[] primitiveIndices)
+        void GltfImportOnMeshResultAssigned(int meshResultIndex, int meshIndex, int[] primitiveIndices)
         {
             var gltf = m_GltfImport.GetSourceRoot();
             if (gltf == null)

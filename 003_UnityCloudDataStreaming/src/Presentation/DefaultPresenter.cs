@@ -184,8 +184,8 @@ namespace Unity.Cloud.DataStreaming.Presentation
         {
             while (m_ReleaseQueue.Count > 0)
             {
-                var r = m_ReleaseQueue.Dequeue();
-                m_RendererPool.ReleaseObject(r);
+                var renderer = m_ReleaseQueue.Dequeue();
+                m_RendererPool.ReleaseObject(renderer);
             }
         }
     }
