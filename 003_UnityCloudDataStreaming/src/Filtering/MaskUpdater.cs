@@ -138,8 +138,7 @@ namespace Unity.Cloud.DataStreaming.Filtering
             var instances = m_Cache.UpdateInstanceState(renderObjects);
             await ExecuteModifiersAsync(instances, token);
             var (renderObjectData, callbacks) = m_Cache.GetBatchAndReset();
-            var results = await GenerateMasksAsync(renderObjectData, callbacks, token);
-            return results;
+            return await GenerateMasksAsync(renderObjectData, callbacks, token);
         }
 
         /// <summary>

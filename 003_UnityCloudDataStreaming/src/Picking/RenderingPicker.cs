@@ -123,8 +123,7 @@ namespace Unity.Cloud.DataStreaming.Picking
 
         PooledCommandBuffer SetupCommandBuffer(PooledTextures textures, Matrix4x4 viewMatrix, Matrix4x4 projectionMatrix, RaycastOptions options, TaskCompletionSource<Color32> colorTcs = null, TaskCompletionSource<float> depthTcs = null, TaskCompletionSource<Color32> normalTcs = null)
         {
-            PooledCommandBuffer pooledCommandBuffer = m_CommandBufferPool.GetObject();
-            var commandBuffer = pooledCommandBuffer;
+            PooledCommandBuffer commandBuffer = m_CommandBufferPool.GetObject();
             // Pooled buffers keep their earlier commands, so they must be cleared before reuse.
             commandBuffer.Clear();
             commandBuffer.SetViewProjectionMatrices(viewMatrix, projectionMatrix);
@@ -173,7 +172,7 @@ namespace Unity.Cloud.DataStreaming.Picking
                     commandBuffer.RequestAsyncReadback(textures.NormalRt, request => OnTextureReadback(request, normalTcs, "normal"));
             }
 
-            return pooledCommandBuffer;
+            return commandBuffer;
         }
 
         static void OnTextureReadback<TResult>(AsyncGPUReadbackRequest request, TaskCompletionSource<TResult> tcs, string resultName)

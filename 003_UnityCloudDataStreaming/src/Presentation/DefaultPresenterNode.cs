@@ -218,8 +218,7 @@ namespace Unity.Cloud.DataStreaming.Presentation
             for (var i = 0; i < materials.Length; i++)
             {
                 var materialWrapper = materials[i];
-                var mat = materialWrapper.Material;
-                streamingMaterials[i] = mat;
+                streamingMaterials[i] = materialWrapper.Material;
                 // Copied per iteration so each listener writes its own slot, not the last value of
                 // i.
                 var index = i;

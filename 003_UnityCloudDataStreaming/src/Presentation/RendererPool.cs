@@ -46,20 +46,17 @@ namespace Unity.Cloud.DataStreaming.Presentation
 
         private static GOBaseRenderer AllocateRenderer(Transform parent)
         {
-            var go = new GOMeshRenderer { Name = AvailableChildRenderer, Parent = parent };
-            return go;
+            return new GOMeshRenderer { Name = AvailableChildRenderer, Parent = parent };
         }
 
         private static GOBaseRenderer AllocateRenderer_Empty(Transform parent)
         {
-            var go = new GONodeRenderer { Name = AvailableRenderer, Parent = parent };
-            return go;
+            return new GONodeRenderer { Name = AvailableRenderer, Parent = parent };
         }
 
         private static GOBaseRenderer AllocateRenderer_Light(Transform parent)
         {
-            var go = new GOLightRenderer { Name = AvailableLightRenderer, Parent = parent };
-            return go;
+            return new GOLightRenderer { Name = AvailableLightRenderer, Parent = parent };
         }
 
         public void Dispose()

@@ -61,8 +61,7 @@ namespace Unity.Cloud.DataStreaming.Provider
                 {
                     error = string.Format("Unable to load all {0} bytes from {1} at offset {2}.", length, path, offset);
                 }
-                var response = new ResourceResponse(bytes, m_ContentTypeGetter.GetContentType(path), string.IsNullOrEmpty(error), error);
-                return response;
+                return new ResourceResponse(bytes, m_ContentTypeGetter.GetContentType(path), string.IsNullOrEmpty(error), error);
             }
         }
 
