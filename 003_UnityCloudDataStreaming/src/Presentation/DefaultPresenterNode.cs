@@ -190,7 +190,7 @@ namespace Unity.Cloud.DataStreaming.Presentation
                 instance.Name = data.Name;
                 instance.Metadata = data.Metadata;
                 instance.UnityIdData = data.UnityIdData;
-                ((IPresenterNode)instance).SetTransform(data.Transform);
+                instance.SetTransform(data.Transform);
                 // Mesh and materials are set only for renderable data, which always got the Mesh
                 // type above. Light and empty objects reject or ignore them.
                 if (data.IsRenderable)
