@@ -1,6 +1,5 @@
 using Unity.Mathematics;
 using Unity.Cloud.DataStreaming.Runtime;
-using Double4x4 = Unity.Mathematics.double4x4;
 
 namespace Unity.Cloud.DataStreaming.Presentation
 {
@@ -15,6 +14,6 @@ namespace Unity.Cloud.DataStreaming.Presentation
 
         IPresenterObject CreateObject(PresenterObjectType type);
         void SetTransform(TransformValues transform);
-        void SetTransform(Double4x4 transform);
+        void SetTransform(double4x4 transform);
     }
 }

@@ -2,7 +2,6 @@ using Unity.Cloud.DataStreaming.Runtime;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Double4x4 = Unity.Mathematics.double4x4;
 
 namespace Unity.Cloud.DataStreaming.Presentation
 {
