@@ -63,7 +63,7 @@ namespace Unity.Cloud.DataStreaming.Decoding
         /// <returns><see langword="true" /> if boundaries were retrieved; otherwise, <see langword="false" />.</returns>
         public bool TryGetBounds(out SerializableDoubleBounds bounds)
         {
-            return TryGetValue("com.unity.cloud.data-streaming.bounds", out bounds);
+            return TryGetValue(MetadataKeys.Bounds, out bounds);
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace Unity.Cloud.DataStreaming.Decoding
         /// <returns><see langword="true" /> if the geometric error was retrieved; otherwise, <see langword="false" />.</returns>
         public bool TryGetGeometricError(out float geometricError)
         {
-            return TryGetValue("com.unity.cloud.data-streaming.geometricerror", out geometricError);
+            return TryGetValue(MetadataKeys.GeometricError, out geometricError);
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace Unity.Cloud.DataStreaming.Decoding
         /// <returns><see langword="true" /> if the <see cref="NodeId"/> was retrieved; otherwise, <see langword="false" />.</returns>
         public bool TryGetNodeId(out NodeId nodeId)
         {
-            return TryGetValue("com.unity.cloud.data-streaming.nodeid", out nodeId);
+            return TryGetValue(MetadataKeys.NodeId, out nodeId);
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace Unity.Cloud.DataStreaming.Decoding
         /// <returns><see langword="true" /> if the punctual light data was retrieved; otherwise, <see langword="false" />.</returns>
         public bool TryGetPunctualLightData(out PunctualLightData data)
         {
-            return TryGetValue("com.unity.cloud.data-streaming.punctuallightdata", out data);
+            return TryGetValue(MetadataKeys.PunctualLightData, out data);
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace Unity.Cloud.DataStreaming.Decoding
         /// <param name="nodeId">The <see cref="NodeId"/> to store.</param>
         public void SetNodeId(NodeId nodeId)
         {
-            m_Properties["com.unity.cloud.data-streaming.nodeid"] = nodeId;
+            m_Properties[MetadataKeys.NodeId] = nodeId;
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace Unity.Cloud.DataStreaming.Decoding
         {
             // Stored in serializable form, so TryGetBounds must read SerializableDoubleBounds, not
             // DoubleBounds.
-            m_Properties["com.unity.cloud.data-streaming.bounds"] = (SerializableDoubleBounds)bounds;
+            m_Properties[MetadataKeys.Bounds] = (SerializableDoubleBounds)bounds;
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace Unity.Cloud.DataStreaming.Decoding
         public void SetGeometricError(float geometricError)
         {
             // Stored boxed as float; TryGetGeometricError matches only that exact type.
-            m_Properties["com.unity.cloud.data-streaming.geometricerror"] = geometricError;
+            m_Properties[MetadataKeys.GeometricError] = geometricError;
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace Unity.Cloud.DataStreaming.Decoding
         /// <param name="data">The <see cref="PunctualLightData"/> to store.</param>
         public void SetPunctualLightData(PunctualLightData data)
         {
-            m_Properties["com.unity.cloud.data-streaming.punctuallightdata"] = data;
+            m_Properties[MetadataKeys.PunctualLightData] = data;
         }
 
         ///<inheritdoc cref="IEnumerable{T}.GetEnumerator"/>

@@ -261,7 +261,7 @@ namespace Unity.Cloud.DataStreaming.Filtering
             foreach (var instanceId in instances)
             {
                 // Visibility is stored as a byte mask value: 255 when shown, 0 when hidden.
-                m_Cache.SetVisibility(modelId, instanceId, visibility ? (byte)255 : (byte)0U, func);
+                m_Cache.SetVisibility(modelId, instanceId, visibility ? byte.MaxValue : (byte)0, func);
             }
             
             UpdateInternal(modelId);

@@ -102,7 +102,7 @@ namespace Unity.Cloud.DataStreaming.GltfLoader
             // bounds check is made here.
             var primitive = root.meshes[meshIndex].primitives[primitiveIndex];
             if (primitive.extensions == null ||
-                !primitive.extensions.TryGetValue("UNITY_ids", out MeshPrimitiveUnityId unityIds) ||
+                !primitive.extensions.TryGetValue(ExtensionUnityIds.EXTENSION_NAME, out MeshPrimitiveUnityId unityIds) ||
                 unityIds == null)
             {
                 return false;

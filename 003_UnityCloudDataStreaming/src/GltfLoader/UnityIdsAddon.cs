@@ -75,7 +75,7 @@ namespace Unity.Cloud.DataStreaming.GltfLoader
         {
             unityIdTables = null;
 
-            if (gltf.extensions != null && gltf.extensions.TryGetValue<UnityIdsExtension>("UNITY_ids", out var unityIdsExtension))
+            if (gltf.extensions != null && gltf.extensions.TryGetValue<UnityIdsExtension>(ExtensionUnityIds.EXTENSION_NAME, out var unityIdsExtension))
             {
                 unityIdTables = unityIdsExtension?.tables;
                 return unityIdTables is { Length: > 0 };
