@@ -159,6 +159,31 @@ public sealed class StreamingJobsTests(CloudServiceFixture cloud) : IDisposable
     }
 
     [Fact]
+    public void ClosingWhileAModelStreamsReturns()
+    {
+        var dataset = Wait(cloud.GetDatasetAsync("Streamable"));
+        for (var frames = 1; frames <= 8; frames++)
+        {
+            Open().Models.Add(c => c.FromDataset(dataset, cloud.ServiceHttpClient));
+            for (var frame = 0; frame < frames; frame++)
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(5);
+            }
+
+            // Closed off the test thread, so a close that never returns fails the test rather than hanging it.
+            var streamer = m_Streamer;
+            m_Streamer = null;
+            var closing = Task.Run(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(PlayerLoop.SynchronizationContext);
+                streamer.Close();
+            });
+            Assert.True(closing.Wait(TimeSpan.FromSeconds(10)), $"closing after {frames} frames did not return");
+        }
+    }
+
+    [Fact]
     public void ASecondModelStreamsBesideTheFirstAndStaysWhenTheFirstIsRemoved()
     {
         var stage = Open();

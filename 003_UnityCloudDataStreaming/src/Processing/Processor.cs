@@ -87,7 +87,9 @@ namespace Unity.Cloud.DataStreaming.Processing
                 m_WaitIdleTask = new TaskCompletionSource<bool>();
             }))
             {
-                while (true)
+                // A cancelled run enqueues nothing more: a failed expansion is offered again, and
+                // with the token cancelled its loads fail at once, so the loop would never yield.
+                while (!token.IsCancellationRequested)
                 {
                     if (m_Stopwatch.Elapsed > k_UpdateInterval)
                     {
