@@ -108,13 +108,14 @@ namespace Unity.Cloud.DataStreaming.Provider
             // and answers 206; a plain 200 means the whole file came back instead of the slice.
             bool isSuccess = !isRanged || (acceptRanges != null && acceptRanges.Contains("bytes") && response.StatusCode == System.Net.HttpStatusCode.PartialContent);
             string errorFormat = null;
+            // Braces in the URI are doubled, since the messages below are format strings.
+            var uriText = request.RequestUri.ToString().Replace("{", "{{").Replace("}", "}}");
             // A failed range takes priority over a 404, so a missing file on a range request gets
-            // the partial-content message. Braces in the URI are doubled, since the message is a
-            // format string.
+            // the partial-content message.
             if (isRanged && !isSuccess)
-                errorFormat = $"Failed partial content request for URI [{request.RequestUri.ToString().Replace("{", "{{").Replace("}", "}}")}]: {{0}}";
+                errorFormat = $"Failed partial content request for URI [{uriText}]: {{0}}";
             else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
-                errorFormat = $"Failed request for URI [{request.RequestUri.ToString().Replace("{", "{{").Replace("}", "}}")}]: {{0}}";
+                errorFormat = $"Failed request for URI [{uriText}]: {{0}}";
 
             // The response is handed over undisposed; the returned ResourceResponse becomes its
             // owner.

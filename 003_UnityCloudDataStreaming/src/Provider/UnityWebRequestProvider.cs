@@ -100,12 +100,13 @@ namespace Unity.Cloud.DataStreaming.Provider
             // ignore the range and return the whole file.
             bool isSuccess = !isRange || (acceptRanges != null && acceptRanges.Contains("bytes") && webRequest.downloadedBytes == (ulong)options.Length);
             string errorFormat = null;
-            // A failed range takes priority over a protocol error in choosing the message. Braces
-            // in the URI are doubled, since the message is a format string.
+            // Braces in the URI are doubled, since the messages below are format strings.
+            var uriText = uri.ToString().Replace("{", "{{").Replace("}", "}}");
+            // A failed range takes priority over a protocol error in choosing the message.
             if (isRange && !isSuccess)
-                errorFormat = $"Failed partial content request for URI [{uri.ToString().Replace("{", "{{").Replace("}", "}}")}]: {{0}}";
+                errorFormat = $"Failed partial content request for URI [{uriText}]: {{0}}";
             else if (webRequest.result == UnityWebRequest.Result.ProtocolError)
-                errorFormat = $"Failed request for URI [{uri.ToString().Replace("{", "{{").Replace("}", "}}")}]: {{0}}";
+                errorFormat = $"Failed request for URI [{uriText}]: {{0}}";
 
             return new ResourceResponse(contentTypeGetter, webRequest, errorFormat);
         }
